@@ -1,0 +1,26 @@
+using System.Text.RegularExpressions;
+
+namespace GtaAssistant.FiveM;
+
+public static partial class FiveMMapScanner
+{
+    [GeneratedRegex(@"^\s*this_is_a_map\s+['""]yes['""]", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
+    private static partial Regex ThisIsAMapPattern();
+
+    [GeneratedRegex(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]", RegexOptions.Multiline | RegexOptions.IgnoreCase)]
+    private static partial Regex DataFilePattern();
+}
+
+public sealed record ArchetypeRef(
+    string Name,
+    uint NameHash,
+    string TypeName,
+    string AssetName,
+    string ResourceName,
+    string SourcePath);
+
+public sealed record EntityRef(
+    string ArchetypeName,
+    uint ArchetypeHash,
+    string ResourceName,
+    string SourcePath);
