@@ -4,11 +4,11 @@ namespace GtaAssistant.FiveM;
 
 public static partial class FiveMMapScanner
 {
-    [GeneratedRegex(@"^\s*this_is_a_map\s+['""]yes['""]", RegexOptions.IgnoreCase | RegexOptions.Multiline)]
-    private static partial Regex ThisIsAMapPattern();
+    private static readonly Regex ThisIsAMapPatternRegex = new(@"^\s*this_is_a_map\s+['""]yes['""]", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+    private static Regex ThisIsAMapPattern() => ThisIsAMapPatternRegex;
 
-    [GeneratedRegex(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]", RegexOptions.Multiline | RegexOptions.IgnoreCase)]
-    private static partial Regex DataFilePattern();
+    private static readonly Regex DataFilePatternRegex = new(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+    private static Regex DataFilePattern() => DataFilePatternRegex;
 }
 
 public sealed record ArchetypeRef(

@@ -18,15 +18,15 @@ public static partial class ResourceScanner
 
     // `this_is_a_map 'yes'` makes the client fetch the resource's map files. Anchored at
     // the start of a line so a commented-out line does not count.
-    [GeneratedRegex(@"^\s*this_is_a_map\s+['""]yes['""]",
-        RegexOptions.Multiline | RegexOptions.IgnoreCase)]
-    private static partial Regex MapManifestPattern();
+    private static readonly Regex MapManifestPatternRegex = new(@"^\s*this_is_a_map\s+['""]yes['""]",
+        RegexOptions.Multiline | RegexOptions.IgnoreCase);
+    private static Regex MapManifestPattern() => MapManifestPatternRegex;
 
     // `data_file 'DLC_WEAPON_PACK_FILE' 'stream/dlc.rpf'` — the launch-time archive route
     // FiveM resources use besides plain stream/ files.
-    [GeneratedRegex(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]",
-        RegexOptions.Multiline | RegexOptions.IgnoreCase)]
-    private static partial Regex DataFilePattern();
+    private static readonly Regex DataFilePatternRegex = new(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]",
+        RegexOptions.Multiline | RegexOptions.IgnoreCase);
+    private static Regex DataFilePattern() => DataFilePatternRegex;
 
     /// <summary>Scan a server's resources folder for resources and their streamed content.</summary>
     public static List<FiveMResource> Scan(string resourcesRoot, CancellationToken cancellation = default)

@@ -40,7 +40,7 @@ public static class ArchiveEditor
         }
         // A readable archive that is not fully supported is still listed in full, only labelled
         // read-only; Save rejects it later.
-        if (a.SupportLevel != RpfSupportLevel.Fully)
+        if (a.SupportLevel != RpfSupportLevel.Supported)
             root.Kind = $"šifriran ({a.Encryption}) — samo za branje";
         Build(a, "", root);
         return root;
@@ -133,7 +133,7 @@ public static class ArchiveEditor
             for (var i = 0; i < parts.Length; i++)
             {
                 var last = i == parts.Length - 1;
-                var childPath = string.Join('/', parts[..(i + 1)]);
+                var childPath = string.Join("/", parts, 0, i + 1);
                 var child = node.Children.FirstOrDefault(c => c.Name == parts[i]);
                 if (child == null)
                 {
@@ -146,7 +146,7 @@ public static class ArchiveEditor
                         IsDirectory = !last || nested,
                         Nested = nested,
                         Size = last && !nested ? (e.IsCompressed ? e.UncompressedSize : e.SizeOnDisk) : 0,
-                        Kind = nested ? "arhiv (odpri za vsebino)" : last ? (e.Kind == RpfEntryKind.Resource ? "vir" : "datoteka") : "mapa"
+                        Kind = nested ? "arhiv (odpri za vsebino)" : last ? (e.Kind == RpfEntryKind.ResourceFile ? "vir" : "datoteka") : "mapa"
                     };
                     node.Children.Add(child);
                 }
@@ -212,7 +212,7 @@ public static class ArchiveEditor
         // Rekonstrukcija je dopustna SAMO za nešifrirane arhive — pri šifriranih
         // prebrano nije več surovo (entry imena so CleanFilename...), payloadi
         // pa bi po ponovnem "šifriranju" postali slučajni bajti.
-        if (a.SupportLevel != RpfSupportLevel.Fully)
+        if (a.SupportLevel != RpfSupportLevel.Supported)
             throw new GtaAssistantException($"Arhiva ni mogoče urejati: {a.Encryption} šifriranje. Rekonstrukcija bi ga pokvarila.");
         // ToDictionary throws if the archive lists the same path twice.
         var existing = a.Files.ToDictionary(f => f.Path, StringComparer.Ordinal);
@@ -227,7 +227,7 @@ public static class ArchiveEditor
     {
         // Marker copies the original's encryption value; after the check in Save only fully
         // supported archives reach here.
-        var b = new RpfBuilder { Compression = RpfCompressionMode.Always, Marker = a.Encryption };
+        var b = new RpfBuilder { Compression = RpfCompressionMode.Auto, Marker = a.Encryption };
         foreach (var (path, entry) in existing)
         {
             if (deletions.Contains(path)) { r.Deleted++; continue; }

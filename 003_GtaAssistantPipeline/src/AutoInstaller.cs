@@ -27,7 +27,7 @@ public static class AutoInstaller
         // Nothing is written to the mods folder before the scan succeeds, so an empty or
         // unreadable Downloads folder leaves the existing install untouched.
         var report = ModScanner.Scan(settings.DownloadsFolder, settings.EffectiveWorkFolder,
-                                     false, progress, ct, realMakesOnly: true);
+                                     false, progress, ct, incremental: true);
         if (report.Mods.Count == 0)
             throw new GtaAssistantException("V tej mapi ni ničesar, kar bi znal namestiti.");
 
@@ -192,7 +192,7 @@ public static class AutoInstaller
         {
             _extensions = extensions;
             Weapons = new RpfBuilder
-                { Compression = compress ? RpfCompressionMode.Compressed : RpfCompressionMode.Raw };
+                { Compression = compress ? RpfCompressionMode.Auto : RpfCompressionMode.None };
             Taken = new(StringComparer.OrdinalIgnoreCase);
         }
         public RpfBuilder Weapons { get; }

@@ -88,7 +88,8 @@ public static class ModInstaller
                 // An unreadable or encrypted existing archive is ignored here and leaves
                 // FromExistingArchive at its default; Install is what reports the error.
                 using var existing = RpfArchive.OpenFile(target, null);
-                plan.FromExistingArchive = existing.Files.Count();
+                using var nested = OpenNestedPack(existing);
+                plan.FromExistingArchive = (nested ?? existing).Files.Count(f => !f.IsNestedArchive);
             }
             catch { }
         }
@@ -115,7 +116,7 @@ public static class ModInstaller
 
         if (existing is not null)
         {
-            if (existing.SupportLevel != RpfSupportLevel.Full)
+            if (existing.SupportLevel != RpfSupportLevel.Supported)
                 throw new GtaAssistantException(
                     $"Obstoječi {name} je {existing.Encryption}-šifriran in ga ni mogoče združiti. Preimenuj cilj ali izklopi združevanje.");
 

@@ -283,7 +283,7 @@ public sealed class RageResource
             deflate.CopyTo(target);
             inflated = target.ToArray();
         }
-        catch (InvalidDataException ex)
+        catch (Exception ex) when (ex is InvalidDataException or IOException) // Mono's inflater throws IOException
         {
             throw new RpfParseException($"The body of '{name}' is not a valid raw-deflate stream.", ex)
             {
@@ -294,6 +294,24 @@ public sealed class RageResource
         }
 
         return new RageResource(name, version, systemFlags, graphicsFlags, compressed.Length, inflated);
+    }
+
+    /// <summary>What the editor shows for a loose resource file: its header, sizes and whether they agree, and what it holds.</summary>
+    public static object Identify(string path)
+    {
+        var resource = OpenFile(path);
+        return new
+        {
+            name = resource.Name,
+            version = resource.Version,
+            systemSize = resource.SystemSize,
+            graphicsSize = resource.GraphicsSize,
+            storedLength = resource.StoredLength,
+            inflatedSize = resource.InflatedSize,
+            sizeMatchesFlags = resource.SizeMatchesFlags,
+            versionMatchesFlags = resource.VersionMatchesFlags,
+            kind = Meta.MetaFile.IsMeta(resource) ? "meta" : Path.GetExtension(path).TrimStart('.').ToLowerInvariant(),
+        };
     }
 
     public override string ToString() => $"{Name} (RSC7 v{Version}, system {SystemSize} B, graphics {GraphicsSize} B)";

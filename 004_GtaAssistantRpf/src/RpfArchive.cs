@@ -55,7 +55,7 @@ public sealed class RpfArchive : IDisposable
     public RpfSupportLevel SupportLevel => Encryption switch
     {
         RpfEncryption.None or RpfEncryption.CitizenFx => RpfSupportLevel.Supported,
-        RpfEncryption.Ng or RpfEncryption.Aes => CanDecrypt ? RpfSupportLevel.Supported : RpfSupportLevel.NeedsKeys,
+        RpfEncryption.Ng or RpfEncryption.Aes => CanDecrypt ? RpfSupportLevel.Supported : RpfSupportLevel.Unsupported,
         _ => RpfSupportLevel.Unsupported,
     };
 
@@ -191,7 +191,7 @@ public sealed class RpfArchive : IDisposable
 
         var decoded = new RpfEntry[entryCount];
         var parent = new int[entryCount];
-        Array.Fill(parent, -1);
+        parent.AsSpan().Fill(-1);
 
         if(entryCount > 0)
         {
@@ -473,7 +473,7 @@ public sealed class RpfArchive : IDisposable
             deflate.CopyTo(output);
             return output.ToArray();
         }
-        catch (InvalidDataException e)
+        catch (Exception e) when (e is InvalidDataException or IOException) // Mono's inflater throws IOException
         {
             throw new RpfParseException($"Entry '{entry.Path}' is flagged compressed but raw-deflate decoding failed at offset 0x{entry.Offset:X}.", e)
             {
@@ -560,6 +560,14 @@ public sealed class RpfArchive : IDisposable
                 Offset = entry.Offset,
             };
         }
+    }
+
+    /// <summary>The entry's payload as stored: still deflated or encrypted, a resource's header area as it is on disk.</summary>
+    internal byte[] ReadStored(RpfEntry entry)
+    {
+        var stored = new byte[entry.SizeOnDisk];
+        _source.Read(entry.Offset, stored);
+        return stored;
     }
 
     public RpfArchive OpenNested(RpfEntry entry)

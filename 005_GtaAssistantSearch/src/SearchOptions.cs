@@ -10,11 +10,11 @@ public sealed class SearchOptions
     /// <summary>Choose whether to search file names, file contents, or both.</summary>
     public SearchTarget Target { get; init; } = SearchTarget.Content;
 
-    public QueryMode Mode { get; init; } = QueryMode.Literal;
+    public QueryMode Mode { get; init; } = QueryMode.Substring;
     public bool CaseSensitive { get; init; }
 
-    public IReadOnlySet<string> Extensions { get; init; } = new HashSet<string>();
-    public IReadOnlySet<string> ExcludeDirectories { get; init; } =
+    public ISet<string> Extensions { get; init; } = new HashSet<string>();
+    public ISet<string> ExcludeDirectories { get; init; } =
         new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "bin", "obj", ".git" };
 
     /// <summary>Cap the number of matches collected per file.</summary>

@@ -23,10 +23,19 @@ public sealed class SearchService
         {
             cancellation.ThrowIfCancellationRequested();
 
+            if (_options.MaxFiles is int max && summary.FilesWithMatches >= max)
+                yield break;
+
             string display = file;
             SearchHit? hit = null;
             try
             {
+                if (new FileInfo(file).Length > _options.MaxFileSizeBytes)
+                {
+                    summary.FilesSkippedTooLarge++;
+                    continue;
+                }
+
                 var data = File.ReadAllBytes(file);
                 summary.FilesScanned++;
 

@@ -45,7 +45,8 @@ public static class RageCrypto
         aes.Padding = PaddingMode.None;
         // Input and output are the same span, so the plaintext overwrites the ciphertext.
         var whole = data[..blocks];
-        aes.DecryptEcb(whole, whole, PaddingMode.None);
+        using var decryptor = aes.CreateDecryptor();
+        decryptor.TransformFinalBlock(whole.ToArray(), 0, blocks).CopyTo(whole);
     }
 
     /// <summary>

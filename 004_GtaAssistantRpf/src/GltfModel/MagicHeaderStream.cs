@@ -36,7 +36,7 @@ internal sealed class MagicHeaderStream : Stream
 
     public override void Write(byte[] buffer, int offset, int count) => Write(buffer.AsSpan(offset, count));
 
-    public override void Write(ReadOnlySpan<byte> buffer)
+    public void Write(ReadOnlySpan<byte> buffer)
     {
         // Only the bytes still missing from the four are copied; for example writes of 3 and then
         // 10 bytes store 3, then 1, and ignore the rest.

@@ -157,7 +157,7 @@ public sealed class MetaFile
                     NameHash: BinaryPrimitives.ReadUInt32LittleEndian(raw.Slice(0x00, 4)),
                     Offset: BinaryPrimitives.ReadInt32LittleEndian(raw.Slice(0x04, 4)),
                     Type: (MetaFieldType)raw[0x08],
-                    Layout: BinaryPrimitives.ReadInt16LittleEndian(raw.Slice(0x0A, 2)),
+                    ReferenceTypeIndex: BinaryPrimitives.ReadInt16LittleEndian(raw.Slice(0x0A, 2)),
                     ReferenceKey: BinaryPrimitives.ReadUInt32LittleEndian(raw.Slice(0x0C, 4)));
             }
 

@@ -96,7 +96,7 @@ public static partial class BlockCompressor
         return @out.ToArray();
     }
 
-    private static byte[] EncodeBlocks(byte[] rgba, int width, int height, int sizeBytes, Action<Span<byte>, Span<byte>> encodeBlock)
+    private static byte[] EncodeBlocks(byte[] rgba, int width, int height, int sizeBytes, BlockEncoder encodeBlock)
     {
         // The block counts round up, so a 5×3 image becomes 2×1 blocks, 16 bytes in DXT1.
         var blocksX = (width + 3) / 4;

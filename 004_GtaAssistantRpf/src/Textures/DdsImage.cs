@@ -185,6 +185,6 @@ public sealed class DdsImage
 
         // Pixels holds every mip level after the header; Read does not record the mip count, so
         // callers must work out level sizes from Width, Height and Format.
-        return new DdsImage { Width = width, Height = height, Format = format, Pixels = file[pixelStart..] };
+        return new DdsImage { Width = width, Height = height, Format = format, Pixels = file.AsSpan(pixelStart).ToArray() };
     }
 }

@@ -121,7 +121,7 @@ public static class TextureDictionaryWriter
         // A texture that carries its own mip chain — keep it when complete
         var chain = TextureDecoder.MipChainSize(texture.Format, texture.Width, texture.Height, texture.Levels);
         if (texture.Data.Length >= chain)
-            return texture.Data.Length == chain ? texture.Data : texture.Data[..chain];
+            return texture.Data.Length == chain ? texture.Data : texture.Data.AsSpan(0, chain).ToArray();
 
         // Level 0 shipped alone — recompress the decodable level-0 image
         var rgba = TextureDecoder.Decode(new GtaTexture
