@@ -11,13 +11,13 @@ namespace Bridge;
 /// <summary>
 /// App-side licensing: the stored key is verified against <see cref="ApiBase"/>
 /// (bound to this machine's hwid) and the last good status is cached locally so the
-/// app keeps working offline for the granted grace period. An empty
-/// <see cref="ApiBase"/> disables licensing and every feature is available.
+/// app keeps working offline for the granted grace period. <see cref="ApiBase"/> is
+/// never empty, so licensing is always on.
 /// </summary>
 internal sealed class LicenseManager
 {
-    // Set empty to disable licensing entirely (everything available, no key).
-    public const string ApiBase = "https://gta-assistant-api.example";
+    // The server address: GTA_ASSISTANT_API when set and not empty (e.g. the licence stand-in), else the built-in one.
+    public static readonly string ApiBase = Environment.GetEnvironmentVariable("GTA_ASSISTANT_API") is { Length: > 0 } api ? api : "https://gta-assistant-api.example";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);

@@ -10,8 +10,10 @@ namespace Bridge;
 
 internal sealed class MemoryHelpers
 {
-    internal static ReadOnlySpan<TElement> AsReadOnlySpan<TSource, TElement>(in TSource buffer, int length) =>
-    MemoryMarshal.CreateReadOnlySpan(ref Unsafe.As<TSource, TElement>(ref Unsafe.AsRef(in buffer)), length);
+    // net48 has no MemoryMarshal.CreateReadOnlySpan: the span is made from the address, so the buffer must not move
+    // (a local or a pinned value) while the span is in use.
+    internal static unsafe ReadOnlySpan<TElement> AsReadOnlySpan<TSource, TElement>(in TSource buffer, int length) =>
+    new(Unsafe.AsPointer(ref Unsafe.As<TSource, TElement>(ref Unsafe.AsRef(in buffer))), length);
 
     internal static ref TElement ElementRef<TSource, TElement>(ref TSource source, int index) => ref Unsafe.Add(ref Unsafe.As<TSource, TElement>(ref source), index);
 }

@@ -32,7 +32,7 @@ internal static class DiagnosticLog
         // logged.
         TaskScheduler.UnobservedTaskException += (_, e) => { LogException(e.Exception, "unobserved task"); e.SetObserved(); };
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        try { SetProcessDpiAwarenessContext(-4); } catch { } // per-monitor v2; ni ga pred Windows 10 ali izven Windows
         K.A();
         Application.Run(new MainForm());
     }
@@ -66,6 +66,9 @@ internal static class DiagnosticLog
         }
         catch { /* popup je bonus, log je bistvo */ }
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool SetProcessDpiAwarenessContext(nint value);
 
     private static int _reported; // Interlocked zaradi sočasnih niti (UI nit + task), brez race.
 }

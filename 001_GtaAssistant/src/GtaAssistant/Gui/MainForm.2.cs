@@ -47,7 +47,6 @@ public sealed partial class MainForm : Form
         {
             using var dialog = new FolderBrowserDialog
             {
-                UseDescriptionForTitle = true,
                 Description = asDds ? "Kam shranim teksture (DDS, brezizgubno)?" : "Kam shranim teksture (PNG)?",
             };
             if (dialog.ShowDialog(Owner) == DialogResult.OK)
@@ -149,7 +148,6 @@ public sealed partial class MainForm : Form
                     }
                     builder.AddFile(ytd.Path, skinned, false);
                     rpfPath = outBase + ".rpf";
-                    archive.Dispose();
                     builder.Write(rpfPath, null);
                 }
                 return rpfPath;
@@ -448,7 +446,6 @@ public sealed partial class MainForm : Form
         {
             using var dialog = new FolderBrowserDialog
             {
-                UseDescriptionForTitle = true,
                 Description = "Dodatna FiveM 'mods' mapa",
             };
             if (dialog.ShowDialog(Owner) == DialogResult.OK)
@@ -538,7 +535,6 @@ public sealed partial class MainForm : Form
         {
             using var dialog = new FolderBrowserDialog
             {
-                UseDescriptionForTitle = true,
                 Description = "Izberi mapo",
             };
             string current = which switch

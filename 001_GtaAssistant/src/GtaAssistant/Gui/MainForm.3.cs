@@ -142,10 +142,11 @@ public sealed partial class MainForm
     private async Task RefreshLicenseAndUpdatesAsync()
     {
         await Task.Delay(300);
-        bool wasGated = _license.LoadCached();
+        bool wasGated = _license.RefreshFromCache();
         if (!wasGated && _license.Gated)
             PostToWeb("gate", new { reason = _license.HasKey ? "offline-expired" : "nokey" });
-        await _license.RefreshAsync();
+        await _license.ValidateAsync();
+        _licenseChecked.TrySetResult(true);
         if (_license.Gated)
             PostToWeb("gate", new { reason = _license.Current.Reason });
         else if (_license.Current.Ok)
@@ -156,13 +157,13 @@ public sealed partial class MainForm
                 PostToWeb("licensed", new { tier = _license.Current.Tier });
         }
         await Task.Delay(1500);
-        if (await _updates.CheckAsync())
+        if (await _updates.TryPrepareUpdateAsync())
             PostToWeb("updateAvailable", new { version = _updates.PendingVersion });
     }
 
     private async Task ApplyUpdateAsync()
     {
-        try { await _updates.ApplyAndRestartAsync(); }
-        catch (Exception ex) { DiagnosticLog.Capture(ex, "apply-update"); PostToWeb("updateFailed", new { message = $"Posodobitev ni uspela: {ex.Message}" }); }
+        try { await _updates.ApplyUpdateAsync(); }
+        catch (Exception ex) { DiagnosticLog.LogException(ex, "apply-update"); PostToWeb("updateFailed", new { message = $"Posodobitev ni uspela: {ex.Message}" }); }
     }
 }

@@ -116,7 +116,7 @@ public sealed partial class MainForm : Form
     {
         try
         {
-            var view = new WebViewContext();
+            var view = new WebViewContext { Owner = this };
             string userData = Path.Combine(Path.GetTempPath(), "gta-assistant-webview");
             var options = new CoreWebView2EnvironmentOptions("--disable-gpu-compositing", null, null, false, null);
             var env = await CoreWebView2Environment.CreateAsync(null, userData, options);
@@ -139,8 +139,8 @@ public sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            global::Bridge.DiagnosticLog.A(ex, "webview2-init");
-            _splash.A();
+            global::Bridge.DiagnosticLog.LogException(ex, "webview2-init");
+            _splash.Close();
             Hide();
             try
             {
@@ -185,6 +185,6 @@ public sealed partial class MainForm : Form
         pick.path = null;
         Invoke(new Action(pick.PickArchive));
         if (pick.path is null) return;
-        await OpenEditorArchiveAsync(pick.path);
+        await OpenEditorAsync(pick.path);
     }
 }

@@ -69,7 +69,7 @@ public sealed partial class MainForm : Form
         try
         {
             var result = await Task.Run(() =>
-                GtaAssistant.Pipeline.Saver.WriteFile(paths, outPath!, format, msg.Key ?? ""));
+                GtaAssistant.Pipeline.ModInstaller.PackTo(outPath!, paths));
             PostToWeb("saveDone", new { result });
         }
         catch (Exception ex) { PostToWeb("editorError", new { message = ex.Message }); }
@@ -86,7 +86,6 @@ public sealed partial class MainForm : Form
             using var dlg = new FolderBrowserDialog
             {
                 Description = which == "downloads" ? "Mapa Downloads" : which == "mods" ? "Mapa mods" : "GTA GaX",
-                UseDescriptionForTitle = true,
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) picked = dlg.SelectedPath;
         }));
@@ -126,7 +125,6 @@ public sealed partial class MainForm : Form
         {
             using var dlg = new FolderBrowserDialog
             {
-                UseDescriptionForTitle = true,
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) folder = dlg.SelectedPath;
         }));
@@ -153,19 +151,19 @@ public sealed partial class MainForm : Form
             // Loose means Query names an existing file with a .ytd extension in any letter case,
             // so "a.YTD" counts.
             var loose = File.Exists(msg.Query) && Path.GetExtension(msg.Query).Equals(".ytd", StringComparison.OrdinalIgnoreCase);
-            await Task.Run(() => ReplaceTexture(msg, image, loose));
+            await Task.Run(new TextureSaveJob { loose = loose, Source = new TextureReplaceJob { msg = msg, Owner = this, image = image } }.ReplaceTexture);
             PostToWeb("textureReplaced", new { texture = msg.Texture });
             // The preview is read from the archive entry only when Path is set and the texture is
             // not loose. Every other case, including a blank Path with a non-loose Query, reads it
             // as a loose texture.
             if (!string.IsNullOrWhiteSpace(msg.Path) && !loose)
             {
-                var preview = await Task.Run<object>(() => ReadTextureEntry(msg));
+                var preview = await Task.Run<object>(new TextureReplaceJob { msg = msg }.ReadTextureEntry);
                 PostToWeb("entryPreview", preview);
             }
             else
             {
-                var preview = await Task.Run<object>(() => ReadLooseTexture(msg));
+                var preview = await Task.Run<object>(new TextureReplaceJob { msg = msg }.ReadLooseTexture);
                 PostToWeb("entryPreview", preview);
             }
         }

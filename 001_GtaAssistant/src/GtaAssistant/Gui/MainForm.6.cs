@@ -9,7 +9,7 @@ namespace GtaAssistant.Gui;
 public sealed partial class MainForm : Form
 {
     // ── Load opravilo ───────────────────────────────────────────────────────
-    private async Task RunInstallAsync(ArchiveRequest msg)
+    private async Task SaveMetaXmlAsync(ArchiveRequest msg)
     {
         if (string.IsNullOrWhiteSpace(msg.Path)) return;
 
@@ -38,7 +38,7 @@ public sealed partial class MainForm : Form
     private async Task HandleGetAccountAsync()
     {
         try { await _license.ValidateAsync(); }
-        catch (Exception ex) { DiagnosticLog.Write(ex, "get-account"); }
+        catch (Exception ex) { DiagnosticLog.LogException(ex, "get-account"); }
 
         var account = _license.Current;
         PostToWeb("account", new
@@ -56,22 +56,13 @@ public sealed partial class MainForm : Form
     
     private async Task HandleLicenseSkinArtAsync()
     {
-        string? image = null, baseFile = null;
-        bool cover = true;
-        Invoke(() =>
-        {
-            image = Dialogs.OpenImage("Izberi sliko za skin grafiko");
-            if (image == null) return;
-            baseFile = Dialogs.SaveFile(
-                "Shrani skin grafiko",
-                $"{Path.GetFileNameWithoutExtension(image)} art",
-                new[] { ("FiveM streaming (*.ydd.png)", "*.ydd.png"), ("PNG (*.png)", "*.png") });
-        });
-        if (image == null || baseFile == null) return;
+        var art = new SkinArtContext { Owner = this };
+        Invoke(art.PickSkinFiles);
+        if (art.image == null || art.baseFile == null) return;
 
         try
         {
-            string f = await Task.Run(() => BridgeApi.Art(image, baseFile, cover));
+            string f = await Task.Run(art.BuildSkin);
             PostToWeb("skinArtDone", new { message = $"Skin narejen: {Path.GetFileName(f)}" });
             BridgeApi.RevealInExplorer(f);
         }
@@ -93,7 +84,7 @@ public sealed partial class MainForm : Form
 
         try
         {
-            await Task.Run(() => { BridgeApi.Art(image, msg.Query, cover); });
+            await Task.Run(new SkinApplyJob { Owner = this, msg = msg, image = image, cover = cover }.ApplySkin);
             PostToWeb("skinDone", new { message = "Skin narejen — varnostna kopija shranjena." });
         }
         catch (Exception ex)
@@ -149,8 +140,7 @@ public sealed partial class MainForm : Form
         {
             await Task.Run(() =>
             {
-                if (add) RpfWriteActions.YtdAdd(msg.Query, image!);
-                else RpfWriteActions.YtdRemove(msg.Query, msg.Texture!);
+                new TextureAddJob { Owner = this, msg = msg, image = image!, @add = add }.WriteTexture();
             });
             PostToWeb("ytdDone", new { message = $"Tekstura {(add ? "dodana" : "odstranjena")} — testiraj .ytd v FiveM." });
         }
@@ -192,22 +182,12 @@ public sealed partial class MainForm : Form
 
         // Convert the edits from the page to pipeline records
         var edits = msg.Edits
-            .Select(e => new ArchiveEdit
-            {
-                Name = e.Name,
-                GxtValue = e.GxtValue,
-                Delete = e.Delete,
-            })
+            .Select(e => new ArchiveEdit(e.LogicalPath, e.Src, e.Delete))
             .ToList();
 
         try
         {
-            var result = await Task.Run(() => PipelineClient.Save(
-                msg.Path,
-                msg.InnerPath ?? "",
-                format,
-                outPath,
-                edits));
+            var result = await Task.Run(() => ArchiveEditor.Save(msg.Path, edits, outPath));
 
             PostToWeb("saveDone", new { result });
         }

@@ -20,15 +20,15 @@ public sealed class NativeFallbackForm : Form
     // ── navigation ───────────────────────────────────────────────────────────
     private readonly Panel _navHost;
     private readonly Panel _content;
-    private FlatButton _navInstall = null!;
-    private FlatButton _navFiles = null!;
+    private RoundedButton _navInstall = null!;
+    private RoundedButton _navFiles = null!;
     private Panel _installView = null!;
     private Panel _filesView = null!;
 
     // ── install screen ───────────────────────────────────────────────────────
     private readonly TextBox _downloads, _modsFolder;
     private readonly RichTextBox _log;
-    private FlatButton _install = null!;
+    private RoundedButton _install = null!;
 
     // ── files screen ─────────────────────────────────────────────────────────
     private readonly TreeView _tree;
@@ -137,9 +137,9 @@ public sealed class NativeFallbackForm : Form
         _navHost.Controls.AddRange(new Control[] { _navInstall, _navFiles, line });
     }
 
-    private FlatButton Pill(string text, int index)
+    private RoundedButton Pill(string text, int index)
     {
-        var p = new FlatButton { Text = text, Size = new Size(100, 32), Subtle = true };
+        var p = new RoundedButton { Text = text, Size = new Size(100, 32), Subtle = true };
         p.Click += (_, _) => ShowView(index);
         return p;
     }
@@ -191,7 +191,7 @@ public sealed class NativeFallbackForm : Form
         grid.Controls.Add(BrowseButton(_modsFolder), 2, 1);
         form.Controls.Add(grid);
 
-        _install = new FlatButton
+        _install = new RoundedButton
         {
             Text = "Poberi vse in namesti",
             Size = new Size(320, 46), Location = new Point(24, 188),
@@ -236,7 +236,7 @@ public sealed class NativeFallbackForm : Form
             if (result.Scan.Unreadable.Count > 0)
                 Log($"     {result.Scan.Unreadable.Count} arhivov se ni dalo odpreti.", Dim);
 
-            var skipped = result.Scan.Mods.Where(m => m.Package.Kind is GtaAssistant.FiveM.ModKind.Particles or GtaAssistant.FiveM.ModKind.Animation)
+            var skipped = result.Scan.Mods.Where(m => m.Package.Kind is GtaAssistant.FiveM.ModKind.Particles or GtaAssistant.FiveM.ModKind.Animations)
                 .Select(m => m.Package.DisplayName).Distinct().ToList();
             if (skipped.Count > 0)
             {
@@ -271,7 +271,7 @@ public sealed class NativeFallbackForm : Form
     {
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = Bg, Padding = new Padding(20) };
 
-        var open = new FlatButton { Text = "Odpri .rpf …", Size = new Size(140, 34), Dock = DockStyle.Top };
+        var open = new RoundedButton { Text = "Odpri .rpf …", Size = new Size(140, 34), Dock = DockStyle.Top };
         open.Click += (_, _) =>
         {
             using var dialog = new OpenFileDialog { Filter = "RPF arhiv (*.rpf)|*.rpf|Vse (*.*)|*.*" };
@@ -446,12 +446,12 @@ public sealed class NativeFallbackForm : Form
         Dock = DockStyle.Fill, Margin = new Padding(0, 6, 0, 6),
     };
 
-    private FlatButton BrowseButton(TextBox target)
+    private RoundedButton BrowseButton(TextBox target)
     {
-        var b = new FlatButton { Text = "Prebrskaj", Dock = DockStyle.Fill, Margin = new Padding(6) };
+        var b = new RoundedButton { Text = "Prebrskaj", Dock = DockStyle.Fill, Margin = new Padding(6) };
         b.Click += (_, _) =>
         {
-            using var d = new FolderBrowserDialog { UseDescriptionForTitle = true, Description = "Izberi mapo" };
+            using var d = new FolderBrowserDialog { Description = "Izberi mapo" };
             if (Directory.Exists(target.Text)) d.SelectedPath = target.Text;
             if (d.ShowDialog(this) == DialogResult.OK) target.Text = d.SelectedPath;
         };
