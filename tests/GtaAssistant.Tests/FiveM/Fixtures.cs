@@ -1,62 +1,15 @@
 /*
- * Test data for the FiveM tests, made in code: a temporary folder, .rpf packages built with
- * RpfBuilder, texture dictionaries built with TextureDictionaryWriter and Meta map files (ytyp/ymap).
+ * Test data for the FiveM tests, made in code: a package's assembly.xml and Meta map files (ytyp/ymap).
  */
 using System.Buffers.Binary;
-using System.Text;
 using GtaAssistant.Rpf;
 using GtaAssistant.Rpf.Crypto;
-using GtaAssistant.Rpf.Textures;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.FiveM;
 
-internal sealed class TempFolder : IDisposable
-{
-    public string Root { get; } = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gta-tests-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public string File(string relative, byte[] data)
-    {
-        var path = Path.Combine(Root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        System.IO.File.WriteAllBytes(path, data);
-        return path;
-    }
-
-    public string File(string relative, string text) => File(relative, Encoding.UTF8.GetBytes(text));
-
-    public void Dispose() { try { Directory.Delete(Root, true); } catch { } }
-}
-
 internal static class Fixtures
 {
-    /// <summary>An .rpf with the given files; a value that is itself an .rpf goes in as a nested archive.</summary>
-    public static byte[] Archive(params (string Path, byte[] Data)[] files)
-    {
-        var temp = Path.GetTempFileName();
-        try
-        {
-            var builder = new RpfBuilder();
-            foreach (var (path, data) in files)
-                builder.AddFile(path, data, path.EndsWith(".rpf", StringComparison.OrdinalIgnoreCase));
-            builder.Write(temp);
-            return System.IO.File.ReadAllBytes(temp);
-        }
-        finally { System.IO.File.Delete(temp); }
-    }
-
-    /// <summary>A .ytd holding one 4x4 A8R8G8B8 texture per name, filled with <paramref name="shade"/>.</summary>
-    public static byte[] Ytd(byte shade, params string[] names)
-    {
-        var empty = TextureDictionary.Read(RageResource.Read(RageResource.Assemble(new byte[0x40], new byte[16], 0, 13), "t.ytd"));
-        var pixels = Enumerable.Repeat(shade, 64).ToArray();
-        return TextureDictionaryWriter.Write(empty, names.Select(n => new GtaTexture
-        {
-            Name = n, Width = 4, Height = 4, Levels = 1, Format = TextureFormat.A8R8G8B8, Data = pixels, RawRecord = new byte[0x90],
-        }).ToList());
-    }
-
-    public static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
-
     public static byte[] Assembly(string name) => Text($"<?xml version=\"1.0\"?><package><metadata><name>{name}</name></metadata></package>");
 
     /// <summary>

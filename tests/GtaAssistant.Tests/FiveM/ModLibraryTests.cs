@@ -8,6 +8,7 @@ using GtaAssistant.Rpf;
 using GtaAssistant.Rpf.Textures;
 using Xunit;
 using static GtaAssistant.Tests.FiveM.Fixtures;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.FiveM;
 
@@ -20,7 +21,7 @@ public class ModLibraryTests
     [Fact]
     public void ScanReadsPackagesNestedArchivesIncluded()
     {
-        using var dir = new TempFolder();
+        using var dir = new TestFolder();
         dir.File("mods/a/gold.rpf", PistolSkin(200));
         dir.File("mods/b/gold (1).rpf", PistolSkin(200));
         dir.File("mods/broken.rpf", Text("not an archive"));
@@ -48,7 +49,7 @@ public class ModLibraryTests
     [InlineData(ModKind.Unknown, "Unknown")]
     public void ReadDirectoryClassifiesByContent(ModKind kind, string display, params string[] files)
     {
-        using var dir = new TempFolder();
+        using var dir = new TestFolder();
         Directory.CreateDirectory(Path.Combine(dir.Root, "pkg"));
         foreach (var file in files) dir.File("pkg/" + file, Text("x"));
 
@@ -62,7 +63,7 @@ public class ModLibraryTests
     [Fact]
     public void ReadDirectoryTakesTheDeviceNameAndMatchesThePackedFingerprint()
     {
-        using var dir = new TempFolder();
+        using var dir = new TestFolder();
         dir.File("loose/setup2.xml", Text("<?xml version=\"1.0\"?>\n<SSetupData><deviceName> dlc_gold </deviceName></SSetupData>"));
         dir.File("loose/x/w_pi_pistol.ytd", Ytd(200, "w_pi_pistol"));
         var packed = ModLibrary.Read(dir.File("packed.rpf", Archive(("setup2.xml", File.ReadAllBytes(Path.Combine(dir.Root, "loose/setup2.xml"))), ("w_pi_pistol.ytd", Ytd(200, "w_pi_pistol")))));
@@ -76,7 +77,7 @@ public class ModLibraryTests
 
 public class ModMergeTests : IDisposable
 {
-    readonly TempFolder _dir = new();
+    readonly TestFolder _dir = new();
     readonly ModPackage _first, _copy, _second, _map, _readme;
 
     public ModMergeTests()

@@ -6,6 +6,7 @@ using GtaAssistant.FiveM;
 using GtaAssistant.Rpf.Crypto;
 using Xunit;
 using static GtaAssistant.Tests.FiveM.Fixtures;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.FiveM;
 
@@ -14,7 +15,7 @@ public class ResourceScannerTests
     [Fact]
     public void ScanFindsResourcesAndTheirMapContent()
     {
-        using var dir = new TempFolder();
+        using var dir = new TestFolder();
         dir.File("resources/[cars]/[sports]/adder/fxmanifest.lua",
             "fx_version 'cerulean'\n-- this_is_a_map 'yes'\n  data_file \"VEHICLE_METADATA_FILE\" 'data\\vehicles.meta'\n");
         dir.File("resources/[cars]/[sports]/adder/stream/sub/adder.yft", Text("model"));

@@ -92,8 +92,8 @@ public sealed class DrawableExportTests
         return bin.Slice(view.GetProperty("byteOffset").GetInt32(), view.GetProperty("byteLength").GetInt32());
     }
 
-    private static byte[] Resource(string extension, bool halfUvs)
-        => RageResource.Assemble(System(extension, halfUvs), Graphics(halfUvs), 0, 0);
+    internal static byte[] Resource(string extension, bool halfUvs, bool uvs = true)
+        => RageResource.Assemble(System(extension, halfUvs), Graphics(halfUvs, uvs), 0, 0);
 
     /// <summary>The structures, with the drawable at 0x40 below a .yft's or .ydd's root (at 0 for a .ydr).</summary>
     private static byte[] System(string extension, bool halfUvs)
@@ -134,7 +134,7 @@ public sealed class DrawableExportTests
         return system;
     }
 
-    private static byte[] Graphics(bool halfUvs)
+    private static byte[] Graphics(bool halfUvs, bool uvs = true)
     {
         var graphics = new byte[0x110];
         var stride = halfUvs ? 32 : 36;
@@ -142,7 +142,7 @@ public sealed class DrawableExportTests
         {
             for (var axis = 0; axis < 3; axis++)
                 BinaryPrimitives.WriteInt32LittleEndian(graphics.AsSpan(v * stride + axis * 4), BitConverter.SingleToInt32Bits(Positions[v * 3 + axis]));
-            for (var axis = 0; axis < 2; axis++)
+            for (var axis = 0; axis < 2 && uvs; axis++)
             {
                 var uv = Uvs[v * 2 + axis];
                 if (halfUvs)

@@ -6,7 +6,8 @@ using GtaAssistant.Core;
 using GtaAssistant.Pipeline;
 using GtaAssistant.Rpf;
 using Xunit;
-using static GtaAssistant.Tests.Pipeline.Scratch;
+using static GtaAssistant.Tests.Pipeline.Packs;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Pipeline;
 
@@ -15,8 +16,8 @@ public sealed class EditorTests
     [Fact]
     public void ReadsTreeNestedTreeAndEntryBytes()
     {
-        using var t = new Scratch();
-        var path = t.Rpf("a.rpf", ("data/a.txt", Bytes("aa")), ("b.meta", Bytes("b")), ("inner.rpf", t.RpfBytes(("x/y.ydr", Bytes("y")))));
+        using var t = new TestFolder();
+        var path = t.Rpf("a.rpf", ("data/a.txt", Text("aa")), ("b.meta", Text("b")), ("inner.rpf", Archive(("x/y.ydr", Text("y")))));
 
         var (tree, total, freeTail, align, legacy) = ArchiveTree.ReadTreeOnly(path);
 
@@ -37,8 +38,8 @@ public sealed class EditorTests
     [Fact]
     public void SavesAdditionsReplacementsAndDeletionsToRpfAndZip()
     {
-        using var t = new Scratch();
-        var path = t.Rpf("a.rpf", ("data/a.txt", Bytes("a")), ("b.meta", Bytes("b")), ("inner.rpf", t.RpfBytes(("y.ydr", Bytes("y")))));
+        using var t = new TestFolder();
+        var path = t.Rpf("a.rpf", ("data/a.txt", Text("a")), ("b.meta", Text("b")), ("inner.rpf", Archive(("y.ydr", Text("y")))));
         ArchiveEdit[] edits = [new("new\\n.txt", t.File("n.txt", "n")), new("b.meta", t.File("b2.meta", "b2")), new("data/a.txt", Delete: true)];
 
         var rpf = ArchiveEditor.Save(path, edits, Path.Combine(t.Root, "out.rpf"));
@@ -63,8 +64,8 @@ public sealed class EditorTests
     [Fact]
     public void EncryptedArchiveIsShownButNotSaved()
     {
-        using var t = new Scratch();
-        var path = t.Rpf("enc.rpf", ("a.txt", Bytes("a")));
+        using var t = new TestFolder();
+        var path = t.Rpf("enc.rpf", ("a.txt", Text("a")));
         // The header's last word is the encryption marker.
         using (var f = File.OpenWrite(path)) { f.Position = 12; f.Write(BitConverter.GetBytes((uint)RpfEncryption.Aes), 0, 4); }
 
@@ -79,7 +80,7 @@ public sealed class EditorTests
     [Fact]
     public void SettingsFillBlanksSaveAndLoadAgain()
     {
-        using var t = new Scratch();
+        using var t = new TestFolder();
         Assert.StartsWith(Path.Combine(Path.GetTempPath(), "gta-tests-profile"), AppSettings.FilePath);
         var legacy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "gta-assistant", "settings.json");
         Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);

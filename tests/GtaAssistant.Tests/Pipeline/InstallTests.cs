@@ -7,7 +7,8 @@ using GtaAssistant.Core;
 using GtaAssistant.Pipeline;
 using GtaAssistant.Rpf;
 using Xunit;
-using static GtaAssistant.Tests.Pipeline.Scratch;
+using static GtaAssistant.Tests.Pipeline.Packs;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Pipeline;
 
@@ -19,18 +20,18 @@ public sealed class InstallTests
     [InlineData(ConflictStrategy.ByName, "alpha")]
     public void InstallsDownloadsAsOnePackage(ConflictStrategy strategy, string winner)
     {
-        using var t = new Scratch();
-        var alpha = t.Zip("dl/alpha.zip", ("alpha/w_pi_pistol.ydr", Bytes("alpha")), ("readme.txt", Bytes("hi")),
-            ("alpha/stream.rpf", t.RpfBytes(("w_ar_carbinerifle.yft", Bytes("rifle")))));
-        var bravo = t.Tar("dl/bravo.tar", ("w_pi_pistol.ydr", Bytes("bravo")));
-        t.Rpf("dl/charlie.rpf", ("w_sb_smg.ydr", Bytes("charlie")));
+        using var t = new TestFolder();
+        var alpha = t.Zip("dl/alpha.zip", ("alpha/w_pi_pistol.ydr", Text("alpha")), ("readme.txt", Text("hi")),
+            ("alpha/stream.rpf", Archive(("w_ar_carbinerifle.yft", Text("rifle")))));
+        var bravo = t.Tar("dl/bravo.tar", ("w_pi_pistol.ydr", Text("bravo")));
+        t.Rpf("dl/charlie.rpf", ("w_sb_smg.ydr", Text("charlie")));
         File.SetLastWriteTimeUtc(alpha, DateTime.UtcNow.AddHours(-2));
         File.SetLastWriteTimeUtc(bravo, DateTime.UtcNow.AddHours(-1));
 
         var mods = t.Dir("mods");
         t.File("mods/gta-assistant.rpf", "old package");
-        t.Rpf("mods/stray.rpf", ("w_sb_smg.ydr", Bytes("stray")));
-        t.Rpf("mods/dlc.rpf", ("assembly.xml", Bytes("<package/>")));
+        t.Rpf("mods/stray.rpf", ("w_sb_smg.ydr", Text("stray")));
+        t.Rpf("mods/dlc.rpf", ("assembly.xml", Text("<package/>")));
         var backups = t.Dir("backups");
         t.File("backups/gta-assistant.rpf.backup-20000101-000000-0000000", "oldest");
         t.File("backups/gta-assistant.rpf.backup-20000102-000000-0000000", "older");
@@ -74,10 +75,10 @@ public sealed class InstallTests
     [InlineData("no-assets", "Modi so bili prebrani, a nobeden ne nosi uporabnih datotek za igro.")]
     public void RefusesWhenNothingCanBeInstalled(string downloads, string message)
     {
-        using var t = new Scratch();
+        using var t = new TestFolder();
         var dl = t.Dir("dl");
-        if (downloads == "disabled") t.Zip("dl/mod.zip", ("w_pi_pistol.ydr", Bytes("x")));
-        if (downloads == "no-assets") t.Zip("dl/mod.zip", ("readme.txt", Bytes("x")));
+        if (downloads == "disabled") t.Zip("dl/mod.zip", ("w_pi_pistol.ydr", Text("x")));
+        if (downloads == "no-assets") t.Zip("dl/mod.zip", ("readme.txt", Text("x")));
         var settings = new AppSettings { DownloadsFolder = dl, ModsFolder = t.Dir("mods"), WorkFolder = t.Dir("work") };
         if (downloads == "disabled") settings.DisabledMods.Add("mod.zip");
 
@@ -91,7 +92,7 @@ public sealed class InstallTests
     [Fact]
     public void InstallsChosenFilesAndMergesTheExistingPack()
     {
-        using var t = new Scratch();
+        using var t = new TestFolder();
         var mods = t.Dir("mods");
         t.File("mods/loose.ymt", "loose");
         var pick = t.Dir("pick");
@@ -125,7 +126,7 @@ public sealed class InstallTests
     [Fact]
     public void PacksFilesIntoRpfOrZipOnly()
     {
-        using var t = new Scratch();
+        using var t = new TestFolder();
         var pick = t.Dir("pick");
         t.File("pick/a.ydr", "a");
         t.File("pick/sub/b.ydr", "b");
@@ -148,8 +149,8 @@ public sealed class InstallTests
     [Fact]
     public void ExportsThePackageAsZipWithReadme()
     {
-        using var t = new Scratch();
-        var package = t.Rpf("mods/gta-assistant.rpf", ("w_pi_pistol.ydr", Bytes("x")));
+        using var t = new TestFolder();
+        var package = t.Rpf("mods/gta-assistant.rpf", ("w_pi_pistol.ydr", Text("x")));
 
         var result = PackExporter.Export(package, Path.Combine(t.Root, "share", "paket.zip"), "  Za Miha  ");
 

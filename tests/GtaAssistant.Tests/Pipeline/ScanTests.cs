@@ -4,7 +4,8 @@
 using GtaAssistant.Core;
 using GtaAssistant.Pipeline;
 using Xunit;
-using static GtaAssistant.Tests.Pipeline.Scratch;
+using static GtaAssistant.Tests.Pipeline.Packs;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Pipeline;
 
@@ -13,11 +14,11 @@ public sealed class ScanTests
     [Fact]
     public void ScansDownloadsAndReportsDuplicatesConflictsAndUnreadable()
     {
-        using var t = new Scratch();
-        (string, byte[])[] one = [("w_pi_pistol.ydr", Bytes("one")), ("common.meta", Bytes("m1"))];
+        using var t = new TestFolder();
+        (string, byte[])[] one = [("w_pi_pistol.ydr", Text("one")), ("common.meta", Text("m1"))];
         t.Zip("dl/one.zip", one);
         t.Zip("dl/copy.zip", one);
-        t.Tar("dl/two.tar", ("w_pi_pistol.ydr", Bytes("two")), ("common.meta", Bytes("m2")));
+        t.Tar("dl/two.tar", ("w_pi_pistol.ydr", Text("two")), ("common.meta", Text("m2")));
         t.File("dl/broken.7z", "not an archive");
         t.Zip("dl/empty.zip");
         t.File("dl/notes.txt", "ignored");
@@ -42,8 +43,8 @@ public sealed class ScanTests
     [Fact]
     public void RescanReusesEarlierExtractionUnlessFull()
     {
-        using var t = new Scratch();
-        t.Zip("dl/one.zip", ("w_pi_pistol.ydr", Bytes("one")));
+        using var t = new TestFolder();
+        t.Zip("dl/one.zip", ("w_pi_pistol.ydr", Text("one")));
         var dl = t.Dir("dl");
         var work = t.Dir("work");
         ModScanner.Scan(dl, work, withPreviews: false);
@@ -69,7 +70,7 @@ public sealed class ScanTests
     [InlineData("gone.zip", InputKind.Missing)]
     public void ClassifiesInputs(string name, InputKind kind)
     {
-        using var t = new Scratch();
+        using var t = new TestFolder();
         if (name == "mods") t.Dir(name);
         else if (name != "gone.zip") t.File(name, "x");
         Assert.Equal(kind, AutoPipeline.Classify(Path.Combine(t.Root, name)));
@@ -80,13 +81,13 @@ public sealed class ScanTests
     [InlineData(false)]
     public void UnpacksDownloadWithNestedArchives(bool removeNested)
     {
-        using var t = new Scratch();
-        var download = t.Zip("in/download.oiv", ("mod/w.ydr", Bytes("w")), ("pack.rpf", t.RpfBytes(("p.ydr", Bytes("p")))),
-            ("inner.zip", ZipBytes(("deep.7z", SevenZipBytes(("x/x.ydr", Bytes("x")))))),
-            ("broken.rar", Bytes("not a rar")));
+        using var t = new TestFolder();
+        var download = t.Zip("in/download.oiv", ("mod/w.ydr", Text("w")), ("pack.rpf", Archive(("p.ydr", Text("p")))),
+            ("inner.zip", ZipBytes(("deep.7z", SevenZipBytes(("x/x.ydr", Text("x")))))),
+            ("broken.rar", Text("not a rar")));
         var events = new List<PipelineEvent>();
 
-        var result = new AutoPipeline(removeNested, new Sync(events)).Process(download, t.Dir("out"), CancellationToken.None);
+        var result = new AutoPipeline(removeNested, new SyncProgress<PipelineEvent>(events)).Process(download, t.Dir("out"), CancellationToken.None);
 
         var root = Path.Combine(t.Root, "out", "download.oiv.extracted");
         Assert.Equal(root, result.OutputDir);
@@ -102,10 +103,10 @@ public sealed class ScanTests
     [Fact]
     public void UnpacksRpfFolderAndPlainFile()
     {
-        using var t = new Scratch();
-        var rpf = t.Rpf("in/pack.rpf", ("data/a.meta", Bytes("a")), ("inner.rpf", t.RpfBytes(("b.ydr", Bytes("b")))));
+        using var t = new TestFolder();
+        var rpf = t.Rpf("in/pack.rpf", ("data/a.meta", Text("a")), ("inner.rpf", Archive(("b.ydr", Text("b")))));
         var folder = t.Dir("in/folder");
-        t.Zip("in/folder/sub/mod.zip", ("c.ydr", Bytes("c")));
+        t.Zip("in/folder/sub/mod.zip", ("c.ydr", Text("c")));
         var plain = t.File("in/w.ydr", "w");
         var pipeline = new AutoPipeline(true, null);
         var output = t.Dir("out");
@@ -121,15 +122,10 @@ public sealed class ScanTests
     [Fact]
     public void RefusesMissingOrBrokenInput()
     {
-        using var t = new Scratch();
+        using var t = new TestFolder();
         var pipeline = new AutoPipeline(false, null);
         Assert.StartsWith("Ni najdeno: ", Assert.Throws<GtaAssistantException>(() => pipeline.Process(Path.Combine(t.Root, "gone.zip"), t.Root, default)).Message);
         var broken = t.File("broken.zip", "not a zip");
         Assert.StartsWith("broken.zip se ni razpakiral: ", Assert.Throws<GtaAssistantException>(() => pipeline.Process(broken, t.Root, default)).Message);
-    }
-
-    private sealed class Sync(List<PipelineEvent> events) : IProgress<PipelineEvent>
-    {
-        public void Report(PipelineEvent value) => events.Add(value);
     }
 }

@@ -2,23 +2,21 @@
  * The bridge's own work, which needs no window: texture and model previews, the FiveM server report,
  * the mods-folder scan, the archive search, meta to XML, the diff against the installed package, and
  * merging or exporting mods. Replies are read back as the JSON the page gets. Test data is built in
- * code with the FiveM fixtures.
+ * code with the shared test data, the FiveM fixtures and the model tests' drawable.
  */
 using System.Buffers.Binary;
 using System.Text.Json;
 using Bridge;
 using GtaAssistant.Core;
-using GtaAssistant.Rpf;
-using GtaAssistant.Rpf.Textures;
-using GtaAssistant.Tests.FiveM;
 using Xunit;
 using static GtaAssistant.Tests.FiveM.Fixtures;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Program;
 
 public sealed class BridgeTests : IDisposable
 {
-    private readonly TempFolder _dir = new();
+    private readonly TestFolder _dir = new();
 
     public void Dispose() => _dir.Dispose();
 
@@ -27,15 +25,7 @@ public sealed class BridgeTests : IDisposable
     private static string[] Strings(JsonElement array) => array.EnumerateArray().Select(e => e.GetString()!).ToArray();
 
     // A .ytd with one square A8R8G8B8 texture per (name, side).
-    private static byte[] SizedYtd(params (string Name, int Side)[] textures)
-    {
-        var empty = TextureDictionary.Read(RageResource.Read(RageResource.Assemble(new byte[0x40], new byte[16], 0, 13), "t.ytd"));
-        return TextureDictionaryWriter.Write(empty, textures.Select(t => new GtaTexture
-        {
-            Name = t.Name, Width = t.Side, Height = t.Side, Levels = 1, Format = TextureFormat.A8R8G8B8,
-            Data = Enumerable.Repeat((byte)0x80, t.Side * t.Side * 4).ToArray(), RawRecord = new byte[0x90],
-        }).ToList());
-    }
+    private static byte[] SizedYtd(params (string Name, int Side)[] textures) => Ytd(textures.Select(t => Square(t.Name, t.Side, 0x80)).ToArray());
 
     private static int PngWidth(string dataUri)
     {
@@ -67,28 +57,8 @@ public sealed class BridgeTests : IDisposable
         Assert.Equal(8, PngWidth(reply.GetProperty("texture").GetString()!));
     }
 
-    // A .ydr with one quad: drawable → model list → model → geometry → vertex/index buffers and a
-    // declaration of position, normal, colour and one float UV set (36-byte vertices).
-    private static byte[] Quad()
-    {
-        var system = new byte[0x320];
-        var graphics = new byte[0x110];
-        void Put(int at, ulong value) => BinaryPrimitives.WriteUInt64LittleEndian(system.AsSpan(at), value);
-        const ulong sys = 0x50000000, gfx = 0x60000000;
-        Put(0x50, sys + 0x120); Put(0x120, sys + 0x130); Put(0x128, 1); Put(0x130, sys + 0x140);
-        Put(0x148, sys + 0x170); Put(0x150, 1); Put(0x170, sys + 0x180);
-        Put(0x180 + 0x18, sys + 0x220); Put(0x180 + 0x38, sys + 0x2A0);
-        Put(0x228, 36); Put(0x230, gfx); Put(0x238, 4); Put(0x250, sys + 0x310);
-        Put(0x2A8, 6); Put(0x2B0, gfx + 0x100);
-        Put(0x310, 0x59); Put(0x318, 0x7755555555996996UL);
-        float[] positions = [-1, -2, 0, 1, -2, 0, 1, 2, 3, -1, 2, 3];
-        for (var i = 0; i < positions.Length; i++)
-            BinaryPrimitives.WriteInt32LittleEndian(graphics.AsSpan(i / 3 * 36 + i % 3 * 4), BitConverter.SingleToInt32Bits(positions[i]));
-        ushort[] indices = [0, 1, 2, 0, 2, 3];
-        for (var i = 0; i < indices.Length; i++)
-            BinaryPrimitives.WriteUInt16LittleEndian(graphics.AsSpan(0x100 + i * 2), indices[i]);
-        return RageResource.Assemble(system, graphics, 0, 0);
-    }
+    // A .ydr with one quad, laid out as the model export tests lay theirs (36-byte vertices), its UV set left zero.
+    private static byte[] Quad() => Models.DrawableExportTests.Resource(".ydr", false, uvs: false);
 
     [Fact]
     public void PreviewsOfUnreadableBytesAreErrorReplies()
@@ -131,7 +101,7 @@ public sealed class BridgeTests : IDisposable
         _dir.File("mods/b.rpf", Archive(("w_pi_pistol.ytd", Ytd(2, "w_pi_pistol"))));
         var seen = new List<string>();
 
-        var result = Json(await BridgeApi.ScanModFolder(Path.Combine(_dir.Root, "mods"), new SyncProgress(seen), CancellationToken.None));
+        var result = Json(await BridgeApi.ScanModFolder(Path.Combine(_dir.Root, "mods"), new SyncProgress<string>(seen), CancellationToken.None));
 
         Assert.Equal(3, result.GetProperty("mods").GetArrayLength());
         Assert.Equal(3, seen.Count);
@@ -213,10 +183,5 @@ public sealed class BridgeTests : IDisposable
         Assert.Equal(Ytd(1, "w_pi_pistol"), File.ReadAllBytes(Path.Combine(folder, "stream", "w_pi_pistol.ytd")));
         Assert.Equal(2, export.GetProperty("files").GetInt32());
         Assert.Equal(1, export.GetProperty("superseded").GetArrayLength());
-    }
-
-    private sealed class SyncProgress(List<string> seen) : IProgress<string>
-    {
-        public void Report(string value) => seen.Add(value);
     }
 }

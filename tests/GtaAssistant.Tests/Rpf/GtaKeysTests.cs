@@ -17,7 +17,7 @@ public class GtaKeysTests
     [Fact]
     public void LoadReadsTheKeyFolder()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         scratch.File("gtav_aes_key.dat", Noise(31, 1));
         Assert.False(GtaKeys.Load(scratch.Root).CanDecryptAes);
 
@@ -34,7 +34,7 @@ public class GtaKeysTests
     [Fact]
     public void AesEncryptedArchiveOpensWithItsKey()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         var key = Noise(32, 5);
         scratch.File("gtav_aes_key.dat", key);
         var bytes = Sample(scratch);
@@ -62,7 +62,7 @@ public class GtaKeysTests
     [Fact]
     public void RecoverAesKeyFindsNothingInAnExecutableWithoutIt()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         Assert.Null(GtaKeys.RecoverAesKey(scratch.Root));
         var exe = scratch.File("GTA5.exe", Noise(4096, 9));
         Assert.Equal(exe, GtaKeys.ResolveExecutable(scratch.Root));

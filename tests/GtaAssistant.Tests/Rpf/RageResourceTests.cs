@@ -6,6 +6,7 @@ using GtaAssistant.Core;
 using GtaAssistant.Rpf;
 using Xunit;
 using static GtaAssistant.Tests.Rpf.RpfTestData;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Rpf;
 
@@ -14,7 +15,7 @@ public class RageResourceTests
     [Fact]
     public void AssembledResourceReadsBackAndRepacks()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         var system = Noise(300, 7);
         var graphics = Noise(9000, 8);
         var path = scratch.File("thing.ytd", RageResource.Assemble(system, graphics, 0, 13));

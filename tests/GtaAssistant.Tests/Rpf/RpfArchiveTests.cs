@@ -8,6 +8,7 @@ using GtaAssistant.Rpf;
 using GtaAssistant.Rpf.Crypto;
 using Xunit;
 using static GtaAssistant.Tests.Rpf.RpfTestData;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Rpf;
 
@@ -16,7 +17,7 @@ public class RpfArchiveTests
     [Fact]
     public void OpenFileReadsEveryKindOfEntry()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         Sample(scratch);
         using var archive = RpfArchive.OpenFile(scratch.PathOf("sample.rpf"));
 
@@ -47,7 +48,7 @@ public class RpfArchiveTests
     [Fact]
     public void OpenBufferReadsTheSameAsOpenFile()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         using var archive = RpfArchive.OpenBuffer(Sample(scratch), "sample.rpf");
         var meta = archive.Files.Single(e => e.Name == "deflated.meta");
         Assert.Equal(Compressible, archive.ReadEntry(meta));
@@ -60,7 +61,7 @@ public class RpfArchiveTests
     [InlineData(RpfEncryption.Aes)]
     public void EncryptedArchiveWithoutKeysListsNothingAndRefusesToRead(RpfEncryption marker)
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         var bytes = Sample(scratch);
         BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(12), (uint)marker);
         using var archive = RpfArchive.OpenBuffer(bytes, "sample.rpf", GtaKeys.Load(scratch.Root));
@@ -83,7 +84,7 @@ public class RpfArchiveTests
     [Fact]
     public void BuilderWritesBytesFilesAndEntriesThatReadBackEqual()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         Sample(scratch);
         var loose = scratch.File("loose.dat", Compressible);
 
@@ -127,7 +128,7 @@ public class RpfArchiveTests
     [InlineData(RpfCompressionMode.Preserve, false, true)]
     public void CompressionModeDecidesHowFilesAreStored(RpfCompressionMode mode, bool looseDeflated, bool copiedStillDeflated)
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         Sample(scratch);
         using var source = RpfArchive.OpenFile(scratch.PathOf("sample.rpf"));
         var copied = source.Files.Single(e => e.Name == "deflated.meta");
@@ -153,7 +154,7 @@ public class RpfArchiveTests
     [Fact]
     public void WriteReadsTheSourceThenReleasesItBeforeReplacingTheOutput()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         Sample(scratch);
         var path = scratch.PathOf("sample.rpf");
         var before = System.IO.File.ReadAllBytes(path);
@@ -186,7 +187,7 @@ public class RpfArchiveTests
     [Fact]
     public void SoundArchiveValidatesWithoutErrors()
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         using var archive = RpfArchive.OpenBuffer(Sample(scratch), "sample.rpf");
         var report = RpfValidator.Validate(archive, deep: true);
         Assert.True(report.IsValid);
@@ -201,7 +202,7 @@ public class RpfArchiveTests
     [InlineData("deflate", "PAYLOAD_UNREADABLE")]
     public void DamagedArchiveGetsFindings(string damage, string code)
     {
-        using var scratch = new Scratch();
+        using var scratch = new TestFolder();
         var bytes = Sample(scratch);
         // Root, then its children (data, inner.rpf, stored.bin), then data's (deflated.meta, models).
         var stored = Record(bytes, 3);

@@ -1,32 +1,15 @@
 /*
- * Test data for the archive tests, made in code: a temporary folder, RAGE resources and RPF7
- * archives built with RpfBuilder, and the byte offsets of an archive's entry table.
+ * Test data for the archive tests, made in code: RAGE resources and RPF7 archives built with
+ * RpfBuilder, and the byte offsets of an archive's entry table.
  */
 using System.Buffers.Binary;
-using System.Text;
 using GtaAssistant.Rpf;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Rpf;
 
-internal sealed class Scratch : IDisposable
-{
-    public string Root { get; } = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gta-rpf-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public string PathOf(string name) => Path.Combine(Root, name);
-
-    public string File(string name, byte[] data)
-    {
-        System.IO.File.WriteAllBytes(PathOf(name), data);
-        return PathOf(name);
-    }
-
-    public void Dispose() { try { Directory.Delete(Root, true); } catch { } }
-}
-
 internal static class RpfTestData
 {
-    public static byte[] Text(string text) => Encoding.UTF8.GetBytes(text);
-
     /// <summary>Text that deflates well, so Auto keeps it compressed.</summary>
     public static byte[] Compressible => Text(string.Concat(Enumerable.Repeat("<Item>weapon_pistol</Item>\n", 40)));
 
@@ -43,11 +26,9 @@ internal static class RpfTestData
     /// An archive with a stored, a deflated and a resource entry under folders, and a nested archive
     /// holding one file.
     /// </summary>
-    public static byte[] Sample(Scratch scratch)
+    public static byte[] Sample(TestFolder scratch)
     {
-        var inner = new RpfBuilder();
-        inner.AddFile("a.txt", Text("inner file"), false);
-        inner.Write(scratch.PathOf("inner.rpf"));
+        scratch.File("inner.rpf", Archive(("a.txt", Text("inner file"))));
 
         var builder = new RpfBuilder();
         builder.AddFile("stored.bin", Noise(700, 1), true);

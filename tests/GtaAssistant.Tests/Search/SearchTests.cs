@@ -6,8 +6,8 @@ using System.Text;
 using GtaAssistant.Formats;
 using GtaAssistant.Rpf;
 using GtaAssistant.Search;
-using GtaAssistant.Tests.FiveM;
 using Xunit;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Search;
 
@@ -24,7 +24,7 @@ public class SearchTests
     public void SearchDirectoryAppliesTheOptions(string query, QueryMode mode, bool caseSensitive, bool binary,
         SearchTarget target, int? maxFiles, string expected)
     {
-        using var dir = new TempFolder();
+        using var dir = new TestFolder();
         dir.File("notes.txt", "first\r\nHello World, HELLO\r\nlast\r\n");
         dir.File("sub/utf16.lua", Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("local x = 'hello'")).ToArray());
         dir.File("bin/skipped.txt", "hello");
@@ -54,12 +54,12 @@ public class SearchTests
     [Fact]
     public void SearchArchiveDescendsIntoNestedArchivesAndCollectsErrors()
     {
-        using var dir = new TempFolder();
-        var path = dir.File("outer.rpf", Fixtures.Archive(
-            ("readme.txt", Fixtures.Text("find the needle here")),
-            ("inner.rpf", Fixtures.Archive(("deep/config.xml", Fixtures.Text("<a>\nNeedle\n</a>")))),
-            ("broken.rpf", Fixtures.Text("not an archive")),
-            ("huge.txt", Fixtures.Text(new string('n', 300) + "needle"))));
+        using var dir = new TestFolder();
+        var path = dir.File("outer.rpf", Archive(
+            ("readme.txt", Text("find the needle here")),
+            ("inner.rpf", Archive(("deep/config.xml", Text("<a>\nNeedle\n</a>")))),
+            ("broken.rpf", Text("not an archive")),
+            ("huge.txt", Text(new string('n', 300) + "needle"))));
         using var archive = RpfArchive.OpenFile(path);
         var summary = new SearchSummary();
 

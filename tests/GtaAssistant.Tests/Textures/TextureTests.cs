@@ -8,6 +8,7 @@ using GtaAssistant.Core;
 using GtaAssistant.Rpf;
 using GtaAssistant.Rpf.Textures;
 using Xunit;
+using static GtaAssistant.Tests.TestData;
 
 namespace GtaAssistant.Tests.Textures;
 
@@ -33,12 +34,6 @@ public class TextureTests
         Name = name, Width = width, Height = height, Levels = levels, Format = format,
         Data = BlockCompressor.EncodeMipChain(rgba, width, height, format, levels), RawRecord = new byte[0x90],
     };
-
-    private static byte[] Ytd(params GtaTexture[] textures)
-    {
-        var empty = TextureDictionary.Read(RageResource.Read(RageResource.Assemble(new byte[0x40], new byte[16], 0, 13), "t.ytd"));
-        return TextureDictionaryWriter.Write(empty, textures);
-    }
 
     private static byte[] Pixels(byte[] ytd, string name)
         => TextureDecoder.Decode(TextureDictionary.Read(RageResource.Read(ytd, "t.ytd")).Textures.Single(t => t.Name == name))!;
