@@ -76,8 +76,7 @@ public static class SkinMaker
 
     /// <summary>
     /// Scales the image (or, for <see cref="Fit.Cover"/>, its centre cut to the target's aspect ratio)
-    /// to <paramref name="targetWidth"/> × <paramref name="targetHeight"/>, each pixel the average of the
-    /// source pixels it covers (the nearest one when enlarging).
+    /// to <paramref name="targetWidth"/> × <paramref name="targetHeight"/>.
     /// </summary>
     private static byte[] Resize(byte[] rgba, int width, int height, int targetWidth, int targetHeight, Fit fit)
     {
@@ -86,38 +85,6 @@ public static class SkinMaker
             cropWidth = (double)height * targetWidth / targetHeight;
         else if (fit == Fit.Cover)
             cropHeight = (double)width * targetHeight / targetWidth;
-        var left = (width - cropWidth) / 2;
-        var top = (height - cropHeight) / 2;
-
-        var output = new byte[targetWidth * targetHeight * 4];
-        for (var y = 0; y < targetHeight; y++)
-        {
-            var (y0, y1) = Span(top, cropHeight, targetHeight, y, height);
-            for (var x = 0; x < targetWidth; x++)
-            {
-                var (x0, x1) = Span(left, cropWidth, targetWidth, x, width);
-                for (var channel = 0; channel < 4; channel++)
-                {
-                    long sum = 0;
-                    for (var sy = y0; sy < y1; sy++)
-                    {
-                        for (var sx = x0; sx < x1; sx++)
-                            sum += rgba[(sy * width + sx) * 4 + channel];
-                    }
-
-                    output[(y * targetWidth + x) * 4 + channel] = (byte)(sum / ((y1 - y0) * (x1 - x0)));
-                }
-            }
-        }
-
-        return output;
-    }
-
-    /// <summary>The source pixels [first, end) that target pixel <paramref name="index"/> covers along one axis, at least one.</summary>
-    private static (int First, int End) Span(double start, double length, int targetSize, int index, int sourceSize)
-    {
-        var first = Math.Min(sourceSize - 1, (int)(start + index * length / targetSize));
-        var end = Math.Min(sourceSize, (int)(start + (index + 1) * length / targetSize));
-        return (first, Math.Max(first + 1, end));
+        return TextureDecoder.Resample(rgba, width, height, (width - cropWidth) / 2, (height - cropHeight) / 2, cropWidth, cropHeight, targetWidth, targetHeight);
     }
 }

@@ -115,38 +115,47 @@ public static class TextureDecoder
         // Rounded half down, so halving an odd side gives what MipChainSize expects (5×4 → 2×2).
         var newWidth = (int)Math.Max(1, (2L * width * maxSide + longSide - 1) / (2L * longSide));
         var newHeight = (int)Math.Max(1, (2L * height * maxSide + longSide - 1) / (2L * longSide));
-        var output = new byte[newWidth * newHeight * 4];
-        for (var y = 0; y < newHeight; y++)
-        {
-            var y0 = (int)((long)y * height / newHeight);
-            var y1 = Math.Max(y0 + 1, (int)((long)(y + 1) * height / newHeight));
-            for (var x = 0; x < newWidth; x++)
-            {
-                var x0 = (int)((long)x * width / newWidth);
-                var x1 = Math.Max(x0 + 1, (int)((long)(x + 1) * width / newWidth));
-                long r = 0, g = 0, b = 0, a = 0;
-                for (var sy = y0; sy < y1; sy++)
-                {
-                    for (var sx = x0; sx < x1; sx++)
-                    {
-                        var i = (sy * width + sx) * 4;
-                        r += rgba[i];
-                        g += rgba[i + 1];
-                        b += rgba[i + 2];
-                        a += rgba[i + 3];
-                    }
-                }
+        return (Resample(rgba, width, height, 0, 0, width, height, newWidth, newHeight), newWidth, newHeight);
+    }
 
+    /// <summary>
+    /// Scales the region <paramref name="left"/>, <paramref name="top"/>, <paramref name="cropWidth"/> ×
+    /// <paramref name="cropHeight"/> of the image to <paramref name="targetWidth"/> × <paramref name="targetHeight"/>,
+    /// each pixel the rounded average of the source pixels it covers (the nearest one when enlarging).
+    /// </summary>
+    internal static byte[] Resample(byte[] rgba, int width, int height, double left, double top, double cropWidth, double cropHeight, int targetWidth, int targetHeight)
+    {
+        var output = new byte[targetWidth * targetHeight * 4];
+        for (var y = 0; y < targetHeight; y++)
+        {
+            var (y0, y1) = Cover(top, cropHeight, targetHeight, y, height);
+            for (var x = 0; x < targetWidth; x++)
+            {
+                var (x0, x1) = Cover(left, cropWidth, targetWidth, x, width);
                 var n = (y1 - y0) * (x1 - x0);
-                var o = (y * newWidth + x) * 4;
-                output[o] = (byte)((r + n / 2) / n);
-                output[o + 1] = (byte)((g + n / 2) / n);
-                output[o + 2] = (byte)((b + n / 2) / n);
-                output[o + 3] = (byte)((a + n / 2) / n);
+                for (var channel = 0; channel < 4; channel++)
+                {
+                    long sum = 0;
+                    for (var sy = y0; sy < y1; sy++)
+                    {
+                        for (var sx = x0; sx < x1; sx++)
+                            sum += rgba[(sy * width + sx) * 4 + channel];
+                    }
+
+                    output[(y * targetWidth + x) * 4 + channel] = (byte)((sum + n / 2) / n);
+                }
             }
         }
 
-        return (output, newWidth, newHeight);
+        return output;
+    }
+
+    /// <summary>The source pixels [first, end) that target pixel <paramref name="index"/> covers along one axis, at least one.</summary>
+    private static (int First, int End) Cover(double start, double length, int targetSize, int index, int sourceSize)
+    {
+        var first = Math.Min(sourceSize - 1, (int)(start + index * length / targetSize));
+        var end = Math.Min(sourceSize, (int)(start + (index + 1) * length / targetSize));
+        return (first, Math.Max(first + 1, end));
     }
 
     /// <summary>
