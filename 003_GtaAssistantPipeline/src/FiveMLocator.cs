@@ -1,7 +1,6 @@
 /*
  * Finds the FiveM installs on this computer. FiveM keeps its game data in a "FiveM.app" folder
  * (by default under %LocalAppData%\FiveM); mods go in its "mods" subfolder, which may not exist yet.
- * FiveM runs only on Windows, so elsewhere nothing is found.
  */
 namespace GtaAssistant.Pipeline;
 
@@ -13,7 +12,6 @@ public static class FiveMLocator
     public static IReadOnlyList<FiveMLocation> Find()
     {
         var found = new List<FiveMLocation>();
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return found;
 
         // The default install first, then the folders people pick when they install elsewhere.
         var roots = new List<string> { Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) };

@@ -82,18 +82,21 @@ public sealed class EditorTests
     {
         using var t = new TestFolder();
         Assert.StartsWith(Path.Combine(Path.GetTempPath(), "gta-tests-profile"), AppSettings.FilePath);
-        var legacy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "gta-assistant", "settings.json");
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var legacy = Path.Combine(local, "gta-assistant", "settings.json");
+        var fiveM = Directory.CreateDirectory(Path.Combine(local, "FiveM", "FiveM.app")).FullName;
         Directory.CreateDirectory(Path.GetDirectoryName(legacy)!);
         File.WriteAllText(legacy, "{\"packageName\":\"legacy\",\"conflictStrategy\":\"OldestDownload\"}");
         if (File.Exists(AppSettings.FilePath)) File.Delete(AppSettings.FilePath);
 
         var s = AppSettings.Load();
 
-        // The older local settings folder is taken over once, and blanks get their defaults.
+        // The older local settings folder is taken over once, and blanks get their defaults: the FiveM install found.
+        Assert.Contains(new FiveMLocation(fiveM, Path.Combine(fiveM, "mods")), FiveMLocator.Find());
         Assert.True(File.Exists(AppSettings.FilePath));
         Assert.Equal(("legacy.rpf", ConflictStrategy.OldestDownload, 3), (s.PackageName, s.ConflictStrategy, s.BackupsToKeep));
         Assert.EndsWith("Downloads", s.DownloadsFolder);
-        Assert.EndsWith(Path.Combine("FiveM", "FiveM.app", "mods"), s.ModsFolder);
+        Assert.Equal(Path.Combine(fiveM, "mods"), s.ModsFolder);
 
         s.ConflictStrategy = ConflictStrategy.ByName;
         s.BackupsToKeep = 5;
@@ -107,5 +110,6 @@ public sealed class EditorTests
         File.WriteAllText(AppSettings.FilePath, "{ broken");
         Assert.Equal("gta-assistant.rpf", AppSettings.Load().PackageName);
         File.Delete(legacy);
+        Directory.Delete(fiveM);
     }
 }

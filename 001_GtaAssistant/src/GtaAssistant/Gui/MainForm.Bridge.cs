@@ -275,8 +275,9 @@ public sealed partial class MainForm
 
     private string GetPackagePath() => Path.Combine(_settings.ModsFolder ?? "", _settings.PackageName);
 
+    // A process that has ended since the list was taken throws on ProcessName; it is not FiveM.
     private static bool IsFiveMRunning() =>
-        Process.GetProcesses().Any(p => p.ProcessName.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase));
+        Process.GetProcesses().Any(p => { try { return p.ProcessName.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase); } catch (InvalidOperationException) { return false; } });
 
     // A new job cancels the one before it.
     private CancellationToken RenewWorkToken()
