@@ -8,9 +8,6 @@ namespace GtaAssistant.Pipeline;
 
 public static class ArchiveTree
 {
-    /// <summary>RPF7 payloads start on 512-byte blocks.</summary>
-    private const int Align = 512;
-
     /// <returns>The tree; the number of files; the bytes after the last payload; the payload
     /// alignment; and whether the archive is not plaintext and so only read, never saved.</returns>
     public static (ArchiveNode tree, int total, long freeTail, int align, bool legacy) ReadTreeOnly(string path)
@@ -22,6 +19,6 @@ public static class ArchiveTree
         var end = files.Count == 0
             ? 16L + a.DeclaredEntryCount * 16L + a.NamesLength
             : files.Max(f => f.Offset + f.SizeOnDisk);
-        return (tree, files.Count, Math.Max(0, a.Length - end), Align, !a.Encryption.IsPlaintext());
+        return (tree, files.Count, Math.Max(0, a.Length - end), RpfFormat.SectorSize, !a.Encryption.IsPlaintext());
     }
 }

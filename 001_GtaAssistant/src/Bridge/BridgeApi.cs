@@ -164,7 +164,7 @@ public static class BridgeApi
         var summary = new SearchSummary();
         List<SearchHit> hits;
         if (Directory.Exists(path))
-            hits = service.SearchDirectory(path, summary, ct).Take(500).ToList();
+            hits = service.SearchDirectory(path, summary, ct).ToList();
         else
         {
             using var archive = RpfArchive.OpenFile(path);

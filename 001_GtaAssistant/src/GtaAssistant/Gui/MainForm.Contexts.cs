@@ -52,16 +52,8 @@ public sealed partial class MainForm
             }
         }
 
-        internal async Task RunExportAsync(CancellationToken ct)
-        {
-            var progress = new Progress<string>(line => Owner.PostToWeb("mergeProgress", new { message = line }));
-            try
-            {
-                var result = await Task.Run(() => BridgeApi.ExportResource(msg.Paths!, folder!, name, progress, ct), ct);
-                Owner.PostToWeb("resourceExported", result);
-            }
-            finally { Owner.PostToWeb("mergeBusy", new BusyState<bool>(false)); }
-        }
+        internal Task RunExportAsync(CancellationToken ct) =>
+            Owner.RunMergeJobAsync("resourceExported", progress => BridgeApi.ExportResource(msg.Paths!, folder!, name, progress, ct), ct);
     }
 
     // Extract the chosen archive entries into a folder, keeping their paths.
@@ -113,16 +105,16 @@ public sealed partial class MainForm
             }
         }
 
-        internal async Task RunMergeAsync(CancellationToken ct)
-        {
-            var progress = new Progress<string>(line => Owner.PostToWeb("mergeProgress", new { message = line }));
-            try
-            {
-                var result = await Task.Run(() => BridgeApi.MergeMods(msg.Paths!, outPath!, device, progress, ct), ct);
-                Owner.PostToWeb("mergeDone", result);
-            }
-            finally { Owner.PostToWeb("mergeBusy", new BusyState<bool>(false)); }
-        }
+        internal Task RunMergeAsync(CancellationToken ct) =>
+            Owner.RunMergeJobAsync("mergeDone", progress => BridgeApi.MergeMods(msg.Paths!, outPath!, device, progress, ct), ct);
+    }
+
+    // The merge screen's jobs: progress lines as they come, the result as doneType, and the busy state cleared at the end.
+    private async Task RunMergeJobAsync(string doneType, Func<IProgress<string>, object> work, CancellationToken ct)
+    {
+        var progress = new Progress<string>(line => PostToWeb("mergeProgress", new { message = line }));
+        try { PostToWeb(doneType, await Task.Run(() => work(progress), ct)); }
+        finally { PostToWeb("mergeBusy", new BusyState<bool>(false)); }
     }
 
     // The dropped .rpf against the installed package.
