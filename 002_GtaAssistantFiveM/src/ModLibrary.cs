@@ -26,6 +26,7 @@ public static class ModLibrary
             cancellation.ThrowIfCancellationRequested();
             progress?.Report(Path.GetFileName(path));
             try { packages.Add(Read(path, withPreviews, previewMaxSide, cancellation)); }
+            catch (OperationCanceledException) { throw; }
             catch { /* unreadable packages are skipped */ }
         }
         return packages;
@@ -141,6 +142,7 @@ public static class ModLibrary
             if (entry.IsNestedArchive)
             {
                 try { using var nested = archive.OpenNested(entry); WalkArchive(nested, pathPrefix + entry.Path + "/", assets, ref packageName, ref deviceName, ref best, formats, ref unreadable, withPreview, cancellation); }
+                catch (OperationCanceledException) { throw; }
                 catch { /* an unreadable nested archive is skipped rather than failing the whole scan */ }
                 continue;
             }
@@ -158,7 +160,8 @@ public static class ModLibrary
                 if (raw is not null) AddDictionary(raw, name, formats, ref unreadable, ref best, withPreview);
             }
             raw ??= ReadBytes(archive, entry);
-            if (raw is not null) assets.Add(new ModAsset(pathPrefix + entry.Path, name, entry.SizeOnDisk, Convert.ToHexString(SHA256.HashData(raw))));
+            // An entry too large to read (or unreadable) is still an asset, with no content hash.
+            assets.Add(new ModAsset(pathPrefix + entry.Path, name, entry.SizeOnDisk, raw is null ? "" : Convert.ToHexString(SHA256.HashData(raw))));
         }
     }
 
@@ -173,6 +176,7 @@ public static class ModLibrary
             if (name.EndsWith(".rpf", StringComparison.OrdinalIgnoreCase))
             {
                 try { using var nested = RpfArchive.OpenFile(path); WalkArchive(nested, pathPrefix: Path.GetRelativePath(rootForRelative, path).Replace('\\', '/') + "/", assets, ref packageName, ref deviceName, ref best, formats, ref unreadable, withPreview, cancellation); }
+                catch (OperationCanceledException) { throw; }
                 catch { /* an unreadable nested archive is skipped rather than failing the whole scan */ }
                 continue;
             }
@@ -189,7 +193,7 @@ public static class ModLibrary
                 if (raw is not null) AddDictionary(raw, name, formats, ref unreadable, ref best, withPreview);
             }
             raw ??= ReadBytes(path);
-            if (raw is not null) assets.Add(new ModAsset(Path.GetRelativePath(rootForRelative, path).Replace('\\', '/'), name, raw.Length, Convert.ToHexString(SHA256.HashData(raw))));
+            assets.Add(new ModAsset(Path.GetRelativePath(rootForRelative, path).Replace('\\', '/'), name, raw?.Length ?? new FileInfo(path).Length, raw is null ? "" : Convert.ToHexString(SHA256.HashData(raw))));
         }
         foreach (var sub in Directory.EnumerateDirectories(dir))
             WalkDirectory(sub, rootForRelative, assets, ref packageName, ref deviceName, ref best, formats, ref unreadable, withPreview, cancellation);
@@ -332,7 +336,8 @@ public static class ModLibrary
     private static string StripAttachmentSuffix(string link)
     {
         var lower = link.ToLowerInvariant();
-        foreach (var suffix in new[] { "_hi", "+hi", "_mag1", "_mag2", "_mag3", "_clip1", "_clip2", "_sight", "_sight_hi", "_supp", "_supp_hi" })
+        // The longer suffixes come first, so "_sight_hi" is not cut as "_hi".
+        foreach (var suffix in new[] { "_sight_hi", "_supp_hi", "_hi", "+hi", "_mag1", "_mag2", "_mag3", "_clip1", "_clip2", "_sight", "_supp" })
             if (lower.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return link[..^suffix.Length];
         return link;
     }

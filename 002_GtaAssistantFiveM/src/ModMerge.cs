@@ -81,7 +81,8 @@ public static class ModMerge
     ///
     /// <para>
     /// Packages sharing one fingerprint are one mod listed twice, not a conflict, so a
-    /// path counts only when mods with different fingerprints claim it.
+    /// path counts only when mods with different fingerprints claim it. A package without
+    /// a fingerprint is told apart by its file.
     /// </para>
     /// </summary>
     public static List<ModConflict> FindConflicts(IEnumerable<ModPackage> mods)
@@ -91,7 +92,8 @@ public static class ModMerge
             .SelectMany(m => m.Targets.Select(t => (Target: t, Package: m)))
             .GroupBy(x => x.Target, StringComparer.OrdinalIgnoreCase)
             .Where(g => g
-                .Select(x => x.Package.Fingerprint).Distinct(StringComparer.Ordinal).Count() > 1)
+                .Select(x => x.Package.Fingerprint.Length > 0 ? x.Package.Fingerprint : x.Package.SourcePath)
+                .Distinct(StringComparer.Ordinal).Count() > 1)
             .Select(g => new ModConflict(g.Key, [.. g.Select(x => x.Package).Distinct()]))
             .OrderBy(c => c.Target, StringComparer.Ordinal)
             .ToList();
@@ -196,7 +198,9 @@ public static class ModMerge
         var claimed = new Dictionary<string, ModPackage>(StringComparer.OrdinalIgnoreCase);
         var hasMaps = false;
 
-        // Created before any mod is read: every copied file lands under it.
+        // Created before any mod is read: every copied file lands under it. What was there
+        // already is remembered, so a failed export removes only what it made.
+        var created = !Directory.Exists(folder) ? folder : !Directory.Exists(streamFolder) ? streamFolder : null;
         Directory.CreateDirectory(streamFolder);
 
         foreach (var mod in mods)
@@ -213,8 +217,9 @@ public static class ModMerge
         if (result.FilesWritten == 0)
         {
             // Remove what was created so a failed export does not leave an empty
-            // resource that looks like one that succeeded.
-            try { Directory.Delete(folder, recursive: true); } catch { }
+            // resource that looks like one that succeeded; a resource already there stays.
+            if (created is not null)
+                try { Directory.Delete(created, recursive: true); } catch { }
             throw new GtaAssistantException(
                 "Nothing to export: none of the selected mods carry game assets.");
         }
@@ -241,6 +246,7 @@ public static class ModMerge
                     using var nested = archive.OpenNested(entry);
                     added += CopyArchive(nested, streamFolder, claimed, mod, result, ref hasMaps, cancellation);
                 }
+                catch (OperationCanceledException) { throw; }
                 catch
                 {
                     // An unreadable nested archive costs its own contents, not the whole export.
@@ -400,6 +406,7 @@ public static class ModMerge
                     opened.Add(nested);
                     added += AddArchive(nested, directory, payload, claimed, mod, result, opened, cancellation);
                 }
+                catch (OperationCanceledException) { throw; }
                 catch
                 {
                     // An unreadable nested archive costs its own contents in this merge,

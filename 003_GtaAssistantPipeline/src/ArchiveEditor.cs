@@ -64,11 +64,12 @@ public static class ArchiveEditor
     {
         using var root = RpfArchive.OpenFile(rootRpf);
         var disposables = new List<IDisposable>();
-        // The out parameter replaces the list made above. Nested archives are disposed in the
-        // finally block before the using on root closes the outer file.
-        var archive = Open(root, nestedPath, out disposables);
         try
         {
+            // The out parameter replaces the list made above, also when Open throws part way.
+            // Nested archives are disposed in the finally block before the using on root closes
+            // the outer file.
+            var archive = Open(root, nestedPath, out disposables);
             var node = new ArchiveNode { Name = nestedPath, Path = nestedPath, IsDirectory = true };
             // An unresolved path still yields a directory node, just with no children.
             if (archive != null)
@@ -234,7 +235,8 @@ public static class ArchiveEditor
             // A path that is both deleted and added counts only as Deleted here, and as Replaced
             // below.
             if (additions.ContainsKey(path)) continue; // replaced by an addition below
-            b.AddEntryFrom(a, entry, path);
+            if (SaveNested(a, entry, deletions, additions, r) is { } rebuilt) b.AddFile(path, rebuilt, true);
+            else b.AddEntryFrom(a, entry, path);
             r.CarriedOver++;
         }
         foreach (var (path, src) in additions)
@@ -268,7 +270,7 @@ public static class ArchiveEditor
                 if (additions.ContainsKey(path)) continue;
                 // The whole entry is read into memory before it is written.
                 using var es = zip.CreateEntry(path, CompressionLevel.Optimal).Open();
-                es.Write(a.ReadEntry(entry));
+                es.Write(SaveNested(a, entry, deletions, additions, r) ?? a.ReadEntry(entry));
                 r.CarriedOver++; r.FileCount++;
             }
             foreach (var (path, src) in additions)
@@ -284,6 +286,33 @@ public static class ArchiveEditor
         // Validated stays false for zip output; only the RPF path sets it.
         r.Bytes = new FileInfo(outputPath).Length;
         return r;
+    }
+
+    /// <summary>Rebuilds a nested archive that edits reach into (their paths start with its path and
+    /// <c>/</c>) and returns its bytes, or null when no edit does. The additions it takes are removed
+    /// from <paramref name="additions"/>, so they are not added at the top as well.</summary>
+    private static byte[]? SaveNested(RpfArchive a, RpfEntry entry, HashSet<string> deletions,
+        Dictionary<string, string> additions, SaveResult r)
+    {
+        var pref = entry.Path + "/";
+        var innerDeletions = deletions.Where(d => d.StartsWith(pref, StringComparison.OrdinalIgnoreCase))
+            .Select(d => d[pref.Length..]).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var innerAdditions = additions.Where(e => e.Key.StartsWith(pref, StringComparison.OrdinalIgnoreCase))
+            .ToDictionary(e => e.Key[pref.Length..], e => e.Value, StringComparer.OrdinalIgnoreCase);
+        if (!entry.IsNestedArchive || innerDeletions.Count + innerAdditions.Count == 0) return null;
+        foreach (var path in innerAdditions.Keys) additions.Remove(pref + path);
+        using var child = a.OpenNested(entry);
+        if (child.SupportLevel != RpfSupportLevel.Supported)
+            throw new GtaAssistantException($"Arhiva ni mogoče urejati: {child.Encryption} šifriranje. Rekonstrukcija bi ga pokvarila.");
+        var tmp = Path.GetTempFileName();
+        try
+        {
+            var inner = SaveRpf(child, child.Files.ToDictionary(f => f.Path, StringComparer.Ordinal),
+                innerDeletions, innerAdditions, tmp, new SaveResult());
+            r.Added += inner.Added; r.Replaced += inner.Replaced; r.Deleted += inner.Deleted;
+            return File.ReadAllBytes(tmp);
+        }
+        finally { File.Delete(tmp); }
     }
 
     private static string Normalize(string p) => p.Replace('\\', '/').Trim('/');

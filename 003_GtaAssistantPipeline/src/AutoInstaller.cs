@@ -113,7 +113,7 @@ public static class AutoInstaller
         // folder is deleted above, so the client sees only the package there.
         Directory.CreateDirectory(AppSettings.DataDir);
         result.ReadmePath = Path.Combine(AppSettings.DataDir, "NAMESTITEV.md");
-        var text = Readme(result);
+        var text = Readme(result, disabled);
         File.WriteAllText(result.ReadmePath, text, new UTF8Encoding(false));
 
         // Extra folders receive a copy of the finished package only after it has been written. A
@@ -260,17 +260,14 @@ public static class AutoInstaller
             ct.ThrowIfCancellationRequested();
             if (e.IsNestedArchive)
             {
-                try
-                {
-                    // A nested archive that fails to open is skipped along with its contents. The
-                    // archive walk continues with the next entry.
-                    var nested = archive.OpenNested(e);
-                    // Each nested archive is registered for disposal right after it opens. Entries
-                    // added from it are read later, when the package is written.
-                    opened.Add(nested);
-                    WalkArchive(nested, owner, sink, report, opened, ct);
-                }
-                catch { }
+                RpfArchive nested;
+                // A nested archive that fails to open is skipped along with its contents. The
+                // archive walk continues with the next entry.
+                try { nested = archive.OpenNested(e); } catch { continue; }
+                // Each nested archive is registered for disposal right after it opens. Entries
+                // added from it are read later, when the package is written.
+                opened.Add(nested);
+                WalkArchive(nested, owner, sink, report, opened, ct);
                 continue;
             }
             if (sink.Accepts(e.Name))
@@ -320,7 +317,7 @@ public static class AutoInstaller
         }
     }
 
-    private static string Readme(AutoInstallResult r)
+    private static string Readme(AutoInstallResult r, HashSet<string> disabled)
     {
         var sb = new StringBuilder();
 
@@ -349,9 +346,9 @@ public static class AutoInstaller
         sb.AppendLine();
         sb.AppendLine("| Mod | Vrsta | Iz datoteke |");
         sb.AppendLine("| --- | --- | --- |");
-        // The list covers every scanned mod that is not disabled, including mods whose files all
-        // lost conflicts.
-        foreach (var m in r.Scan.Mods.Where(m => !r.SkippedByUser.Contains(m.Package.DisplayName))
+        // The list covers every scanned mod that is not disabled (by archive file name), including
+        // mods whose files all lost conflicts.
+        foreach (var m in r.Scan.Mods.Where(m => !disabled.Contains(Path.GetFileName(m.SourceArchive)))
                                      .OrderBy(m => m.Package.DisplayName, StringComparer.OrdinalIgnoreCase))
             sb.AppendLine($"| {m.Package.DisplayName} | {m.Package.Kind} | {Path.GetFileName(m.SourceArchive)} |");
         sb.AppendLine();

@@ -14,8 +14,9 @@ public static class ModInstaller
     private const string DefaultArchiveName = "gta-assistant-pack.rpf";
 
     /// <summary>
-    /// Opens the first nested archive in the pack; returns null when there is none or it cannot be
-    /// opened, and the caller then reads the outer archive directly.
+    /// Opens the first nested archive in the pack; returns null when there is none, and the caller
+    /// then reads the outer archive directly. One that cannot be opened is an error, since its
+    /// content would otherwise be lost.
     /// </summary>
     private static RpfArchive? OpenNestedPack(RpfArchive archive)
     {
@@ -25,9 +26,9 @@ public static class ModInstaller
         {
             return archive.OpenNested(entry);
         }
-        catch
+        catch (Exception ex)
         {
-            return null;
+            throw new GtaAssistantException($"Notranjega arhiva {entry.Path} ni mogoče odpreti: {ex.Message}", ex);
         }
     }
 
@@ -210,6 +211,8 @@ public static class ModInstaller
             // The zip is built in a temporary file first, so a failure while compressing never
             // leaves a half-written output or destroys the previous one.
             var temp = outputPath + ".tmp";
+            // Leftovers from an earlier failed pack are removed, because Create mode needs a fresh file.
+            if (File.Exists(temp)) File.Delete(temp);
             using (var zip = ZipFile.Open(temp, ZipArchiveMode.Create))
             {
                 foreach (var (name, path) in files)
@@ -281,10 +284,10 @@ public static class ModScanner
         Directory.CreateDirectory(workRoot);
 
         // Delovne mape arhivov, ki jih ni več, pobrišemo.
-        var keep = archives.Select(a => Safe(Path.GetFileNameWithoutExtension(a)))
+        var keep = archives.Select(a => Safe(Path.GetFileName(a)))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // Work folders whose archive name no longer appears are deleted. Names are matched after
-        // Safe(), so two archives differing only in extension share one work folder.
+        // Work folders whose archive name no longer appears are deleted. Names keep the extension,
+        // so two archives differing only in extension get a work folder each.
         foreach (var stale in Directory.EnumerateDirectories(workRoot))
         {
             if (keep.Contains(Path.GetFileName(stale))) continue;
@@ -295,7 +298,7 @@ public static class ModScanner
         {
             ct.ThrowIfCancellationRequested();
             progress?.Report(Path.GetFileName(source));
-            var mine = Path.Combine(workRoot, Safe(Path.GetFileNameWithoutExtension(source)));
+            var mine = Path.Combine(workRoot, Safe(Path.GetFileName(source)));
             var notes = new List<string>();
 
             // Mapa je novejša od arhiva in ni prazna: razpakiranje ponovno uporabimo.

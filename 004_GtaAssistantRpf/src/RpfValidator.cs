@@ -131,7 +131,7 @@ public static class RpfValidator
             if (entry.Path.StartsWith("<orphan:", StringComparison.Ordinal))
             {
                 report.AddFinding(ValidationSeverity.Warning, "ENTRY_UNREACHABLE",
-                    $"Entry {entry.Index} is not reachable from the root directory.", entry.Name);
+                    $"Entry {entry.Index} is not reachable from the root directory.", entry.Path);
             }
 
             // Index 0 is exempt because the root entry is allowed an empty name.

@@ -100,12 +100,24 @@ public sealed class ContentSearcher
 
     /// <summary>
     /// Byte-pattern search over the whole buffer. The query is encoded as ASCII and as
-    /// UTF-16LE and occurrences of each encoding are reported.
+    /// UTF-16LE and occurrences of each encoding are reported; a regex query runs over the
+    /// bytes read one character each.
     /// </summary>
     List<SearchMatch> ScanBytes(ReadOnlySpan<byte> data, out int totalMatches)
     {
         totalMatches = 0;
         var matches = new List<SearchMatch>();
+        if (_options.Mode == QueryMode.Regex)
+        {
+            // Latin-1 maps each byte to one character, so a match's index is its byte offset.
+            foreach (Match m in _matcher.Matches(Encoding.GetEncoding(28591).GetString(data)))
+            {
+                totalMatches++;
+                if (matches.Count < _options.MaxMatchesPerFile)
+                    matches.Add(new SearchMatch(LineNumber: null, Line: $"<ascii match at 0x{m.Index:X}>", Column: 1, ByteOffset: m.Index));
+            }
+            return matches;
+        }
         var candidates = new List<(byte[] Pattern, string Label)>
         {
             (Encoding.ASCII.GetBytes(_options.Query), "ascii"),

@@ -105,7 +105,7 @@ internal sealed class SplashOverlay : Panel
         using var smallFont = new Font("Segoe UI", 8.5f);
         using var textBrush = new SolidBrush(Color.FromArgb(236, 238, 247));
         using var dimBrush = new SolidBrush(Color.FromArgb(154, 160, 183));
-        var format = new StringFormat { Alignment = StringAlignment.Center };
+        using var format = new StringFormat { Alignment = StringAlignment.Center };
         // The spinner ends at 22 + 26 = 48 px below the hexagon, so the title at 62 px sits 14 px
         // under it.
         g.DrawString("gta-assistant", font, textBrush, cx, cy + outerR + 62, format);

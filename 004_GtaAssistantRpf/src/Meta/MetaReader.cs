@@ -101,8 +101,10 @@ public static class MetaReader
                 return Scalar(name, ((ushort)ReadInt16(data, at)));
 
             case MetaFieldType.SignedInt:
-            case MetaFieldType.UnsignedInt:
                 return Scalar(name, ReadInt32(data, at));
+
+            case MetaFieldType.UnsignedInt:
+                return Scalar(name, ((uint)ReadInt32(data, at)).ToString(CultureInfo.InvariantCulture), MetaScalarKind.Integer);
 
             case MetaFieldType.Float:
                 return Scalar(name, Text(BitConverter.Int32BitsToSingle(ReadInt32(data, at))), MetaScalarKind.Float);

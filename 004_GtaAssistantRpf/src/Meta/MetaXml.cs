@@ -2,7 +2,7 @@
  * Renders a meta tree as indented XML text. Write emits the declaration, then the private
  * overloads pick an object, array or scalar writer by runtime type, and each writer appends to one
  * shared StringBuilder. Every nesting level adds two spaces. Objects become elements holding their
- * fields. Arrays become either one line of space-separated scalars or a list of Item elements.
+ * fields. Arrays become either one line of space-separated numbers or a list of Item elements.
  * Scalars become a value attribute, x/y/z/w attributes or text content.
  */
 using System.Text;
@@ -67,10 +67,10 @@ public static class MetaXml
             Indent(builder, indent).Append('<').Append(open).AppendLine(" />");
             return;
         }
-        // Arrays whose items are all non-vector scalars are written on one line, e.g. integers 1,
-        // 2, 3 give <Name>1 2 3</Name>. Vectors are excluded because each one needs its own
-        // x/y/z/w attributes.
-        if (value.Items.All(item => item is MetaScalar scalar && scalar.Kind != MetaScalarKind.Vector))
+        // Arrays whose items are all non-vector, non-text scalars are written on one line, e.g.
+        // integers 1, 2, 3 give <Name>1 2 3</Name>. Vectors are excluded because each one needs its
+        // own x/y/z/w attributes, and text because an item may be empty or hold a space.
+        if (value.Items.All(item => item is MetaScalar { Kind: not (MetaScalarKind.Vector or MetaScalarKind.Text) }))
         {
             Indent(builder, indent).Append('<').Append(open).Append('>');
             builder.Append(string.Join(' ', value.Items.Cast<MetaScalar>().Select(scalar => Escape(scalar.Text))));

@@ -79,16 +79,18 @@ public sealed class DdsImage
         }
         else
         {
-            BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 4)..], 0x41);
+            // X8R8G8B8 declares no alpha: no alpha flag and an empty alpha mask.
+            var opaque = format == TextureFormat.X8R8G8B8;
+            BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 4)..], opaque ? 0x40u : 0x41u);
             BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 12)..], 32);
-            var bgra = format == TextureFormat.A8R8G8B8;
-            // A8R8G8B8 declares its red mask in the third byte position and every other 32-bit
-            // format declares it in the first, which is the rMask test Read uses to tell the two
-            // apart.
+            var bgra = format is TextureFormat.A8R8G8B8 or TextureFormat.X8R8G8B8;
+            // A8R8G8B8 and X8R8G8B8 declare their red mask in the third byte position and every
+            // other 32-bit format declares it in the first, which is the rMask test Read uses to tell
+            // them apart.
             BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 16)..], bgra ? 0x00FF0000u : 0x000000FFu);
             BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 20)..], 0x0000FF00u);
             BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 24)..], bgra ? 0x000000FFu : 0x00FF0000u);
-            BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 28)..], 0xFF000000u);
+            BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 28)..], opaque ? 0u : 0xFF000000u);
         }
 
         // The caps field gets extra bits only when more than one mip level is present, mirroring
@@ -128,6 +130,7 @@ public sealed class DdsImage
         var fourCc = BinaryPrimitives.ReadUInt32LittleEndian(pf[8..12]);
         var rgbBitCount = BinaryPrimitives.ReadUInt32LittleEndian(pf[12..16]);
         var rMask = BinaryPrimitives.ReadUInt32LittleEndian(pf[16..20]);
+        var aMask = BinaryPrimitives.ReadUInt32LittleEndian(pf[28..32]);
 
         // Legacy files start pixels at byte 128; the extended header moves this to 148.
         var pixelStart = 124 + 4;
@@ -169,9 +172,10 @@ public sealed class DdsImage
         }
         else if (rgbBitCount == 32)
         {
-            // Any 32-bit layout whose red mask is not 0x00FF0000 is taken as A8B8G8R8, including
-            // layouts with no alpha mask.
-            format = rMask == 0x00FF0000 ? TextureFormat.A8R8G8B8 : TextureFormat.A8B8G8R8;
+            // Red in the third byte is A8R8G8B8, or X8R8G8B8 with no alpha mask. Any other 32-bit
+            // layout is taken as A8B8G8R8, including layouts with no alpha mask.
+            format = rMask != 0x00FF0000 ? TextureFormat.A8B8G8R8
+                : aMask == 0 ? TextureFormat.X8R8G8B8 : TextureFormat.A8R8G8B8;
         }
         else
         {

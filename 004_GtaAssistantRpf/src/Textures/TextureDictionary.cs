@@ -114,8 +114,9 @@ public sealed class TextureDictionary
         var pixels = ResolvePointer(resource, pixelDataPointer, size);
         if (pixels.IsEmpty)
         {
-            // the full chain doesn't fit — keep what level 0 alone provides
+            // the full chain doesn't fit — keep what level 0 alone provides, as the one level
             pixels = ResolvePointer(resource, pixelDataPointer, size = levelZeroSize);
+            mipCount = 1;
         }
 
         if (pixels.IsEmpty)
@@ -128,7 +129,7 @@ public sealed class TextureDictionary
             Name = ReadString(resource, namePointer),
             Width = typeNoSwizzle,
             Height = typeXSwizzle,
-            Levels = Math.Max((int)levels, 1),
+            Levels = mipCount,
             Format = format,
             Data = pixels.ToArray(),
             DataPointer = pixelDataPointer,
@@ -165,7 +166,8 @@ public sealed class TextureDictionary
             return "";
 
         var offset = (long)(pointer & 0x0FFFFFFF);
-        var data = resource.SystemSegment;
+        // Read from the segment the pointer names, the one ResolvePointer checked it against.
+        var data = (pointer >> 28) == 6 ? resource.GraphicsSegment : resource.SystemSegment;
         var rest = data.Slice((int)offset);
         var terminator = rest.IndexOf((byte)0);
         var length = terminator < 0 ? Math.Min(128, data.Length - (int)offset) : terminator;

@@ -48,12 +48,16 @@ public static class TextureDictionaryWriter
         // buffer first so the file length is known before the pointer table has to reference it.
         var graphics = new MemoryStream();
         var dataOffsets = new int[count];
+        var levels = new int[count];
         for (var i = 0; i < count; i++)
         {
             Page(graphics, 256);
             dataOffsets[i] = (int)graphics.Length;
             var bytes = EncodeImage(textures[i]);
             graphics.Write(bytes, 0, bytes.Length);
+            // A level 0 that could not be rebuilt into its chain goes in alone, and its record says so.
+            var texture = textures[i];
+            levels[i] = bytes.Length >= TextureDecoder.MipChainSize(texture.Format, texture.Width, texture.Height, texture.Levels) ? texture.Levels : 1;
         }
         Page(graphics, 256);
         var graphicsBytes = graphics.ToArray();
@@ -103,7 +107,7 @@ public static class TextureDictionaryWriter
             BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(dst + 0x54), 1);                    // size3
             BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(dst + 0x56), (ushort)StrideOf(texture.Format, texture.Width));
             BinaryPrimitives.WriteUInt32LittleEndian(system.AsSpan(dst + 0x58), (uint)texture.Format);
-            system[dst + 0x5D] = (byte)Math.Max(1, texture.Levels);
+            system[dst + 0x5D] = (byte)Math.Max(1, levels[i]);
             Put(system, dst + 0x70, GraphicsBase | (uint)dataOffsets[i]);
         }
 

@@ -110,10 +110,10 @@ public static class TexturePatcher
                                                 $"the DDS is {dds.Width}x{dds.Height} {dds.Format}.");
 
             // Reuse as-is only when it carries the full chain — a DDS with fewer bytes gets its
-            // smaller mips rebuilt from level 0.
+            // smaller mips rebuilt from its level 0.
             encoded = dds.Pixels.Length >= pixelBytes
                 ? dds.Pixels
-                : ExtendMipChain(dds.Pixels, target);
+                : ExtendMipChain(dds.Pixels.AsSpan(0, Math.Min(dds.Pixels.Length, TextureDecoder.LevelSize(target.Format, target.Width, target.Height))).ToArray(), target);
         }
         else
         {

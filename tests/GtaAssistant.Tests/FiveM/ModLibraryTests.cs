@@ -103,6 +103,10 @@ public class ModMergeTests : IDisposable
         Assert.Equal(["w_pi_pistol"], conflicts.Select(c => c.Target));
         Assert.Equal([_first, _copy, _second], conflicts[0].Packages);
         Assert.Empty(ModMerge.FindConflicts([_first, _copy]));
+
+        // Mods with no fingerprint are told apart by their file.
+        ModPackage Bare(string path) { var m = new ModPackage { SourcePath = path, DisplayName = path, Kind = ModKind.WeaponSkin, Size = 0 }; m.Targets.Add("w_pi_pistol"); return m; }
+        Assert.Equal("w_pi_pistol", Assert.Single(ModMerge.FindConflicts([Bare("a.rpf"), Bare("b.rpf")])).Target);
     }
 
     [Fact]
@@ -159,5 +163,10 @@ public class ModMergeTests : IDisposable
         var resources = Path.Combine(_dir.Root, "resources");
         Assert.Throws<GtaAssistantException>(() => ModMerge.ExportResource([_readme], resources, "empty"));
         Assert.False(Directory.Exists(Path.Combine(resources, "empty")));
+
+        // A resource already there under that name keeps its files.
+        var kept = _dir.File("resources/mine/stream/w_pi_pistol.ytd", "mine");
+        Assert.Throws<GtaAssistantException>(() => ModMerge.ExportResource([_readme], resources, "mine"));
+        Assert.True(File.Exists(kept));
     }
 }

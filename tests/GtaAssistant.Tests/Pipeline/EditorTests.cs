@@ -40,22 +40,27 @@ public sealed class EditorTests
     {
         using var t = new TestFolder();
         var path = t.Rpf("a.rpf", ("data/a.txt", Text("a")), ("b.meta", Text("b")), ("inner.rpf", Archive(("y.ydr", Text("y")))));
-        ArchiveEdit[] edits = [new("new\\n.txt", t.File("n.txt", "n")), new("b.meta", t.File("b2.meta", "b2")), new("data/a.txt", Delete: true)];
+        ArchiveEdit[] edits = [new("new\\n.txt", t.File("n.txt", "n")), new("b.meta", t.File("b2.meta", "b2")), new("data/a.txt", Delete: true),
+            new("inner.rpf/z.ydr", t.File("z.ydr", "z")), new("inner.rpf/y.ydr", Delete: true)];
 
         var rpf = ArchiveEditor.Save(path, edits, Path.Combine(t.Root, "out.rpf"));
 
-        Assert.Equal((1, 1, 1, 1, 3), (rpf.Added, rpf.Replaced, rpf.Deleted, rpf.CarriedOver, rpf.FileCount));
+        Assert.Equal((2, 1, 2, 1, 3), (rpf.Added, rpf.Replaced, rpf.Deleted, rpf.CarriedOver, rpf.FileCount));
         using (var a = RpfArchive.OpenFile(rpf.OutputPath))
         {
             Assert.Equal(["b.meta", "inner.rpf", "new/n.txt"], a.Files.Select(f => f.Path).OrderBy(p => p, StringComparer.Ordinal));
             Assert.Equal("b2", Read(a, "b.meta"));
             using var inner = a.OpenNested(a.Files.Single(f => f.IsNestedArchive));
-            Assert.Equal("y", Read(inner, "y.ydr"));
+            Assert.Equal("z", Read(inner, Assert.Single(inner.Files).Path));
         }
 
         var zip = ArchiveEditor.Save(path, edits, Path.Combine(t.Root, "out.zip"));
         using (var z = ZipFile.OpenRead(zip.OutputPath))
+        {
             Assert.Equal(["b.meta", "inner.rpf", "new/n.txt"], z.Entries.Select(e => e.FullName).OrderBy(p => p, StringComparer.Ordinal));
+            using var inner = RpfArchive.OpenBuffer(new BinaryReader(z.GetEntry("inner.rpf")!.Open()).ReadBytes(1 << 20), "inner.rpf");
+            Assert.Equal(["z.ydr"], inner.Files.Select(f => f.Path));
+        }
 
         Assert.Equal("Nepodprt ciljni format: .7z. Uporabi .rpf ali .zip.",
             Assert.Throws<GtaAssistantException>(() => ArchiveEditor.Save(path, edits, Path.Combine(t.Root, "out.7z"))).Message);

@@ -121,6 +121,12 @@ public sealed class InstallTests
         using var payload = pack.OpenNested(pack.Files.Single(f => f.IsNestedArchive));
         Assert.Equal("a2", Read(payload, "a.ydr"));
         Assert.Equal("loose", Read(payload, "loose.ymt"));
+
+        // An existing pack whose inner archive does not open is not merged as if it were empty.
+        var broken = t.Rpf("mods/broken.rpf", ("assembly.xml", Text("<package/>")), ("content/payload.rpf", Text("not an archive")));
+        var before = File.ReadAllBytes(broken);
+        Assert.Throws<GtaAssistantException>(() => ModInstaller.Install(mods, [d], "broken", includeLoose: false, mergeExistingArchive: true, backups));
+        Assert.Equal(before, File.ReadAllBytes(broken));
     }
 
     [Fact]
@@ -136,6 +142,8 @@ public sealed class InstallTests
             Assert.Equal("b", Read(a, "sub/b.ydr"));
         Assert.Equal(2, rpf.FileCount);
 
+        // A temporary file left by an earlier failed pack does not stop the next one.
+        t.File("out.zip.tmp", "left over");
         var zip = ModInstaller.PackTo(Path.Combine(t.Root, "out.zip"), [pick]);
         using (var z = ZipFile.OpenRead(zip.OutputPath))
             Assert.Equal(["a.ydr", "sub/b.ydr"], z.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));

@@ -49,7 +49,7 @@ public sealed class ScanTests
         var work = t.Dir("work");
         ModScanner.Scan(dl, work, withPreviews: false);
         // Only a reused extraction still holds a file added after the first scan.
-        t.File("work/one/one.zip.extracted/added.ymt", "x");
+        t.File("work/one.zip/one.zip.extracted/added.ymt", "x");
 
         var reused = ModScanner.Scan(dl, work, withPreviews: false);
         var fresh = ModScanner.Scan(dl, work, withPreviews: false, incremental: false);

@@ -49,7 +49,7 @@ public class MetaTests
         I16(0xAE, 1);
 
         Field(0xB0, "name", 0, MetaFieldType.Hash, 0);
-        Field(0xC0, "flags", 4, MetaFieldType.SignedInt, 0);
+        Field(0xC0, "flags", 4, MetaFieldType.UnsignedInt, 0);
         Field(0xD0, "lodLevel", 8, MetaFieldType.IntEnum, JenkinsHashExact("rage__eLodType"));
         Field(0xE0, "position", 16, MetaFieldType.Vector3, 0);
         Field(0xF0, "", 0, MetaFieldType.Structure, JenkinsHashExact("CEntityDef"));
@@ -71,7 +71,7 @@ public class MetaTests
         I64(0x160, Base + 0x198);
 
         U32(0x168, JenkinsHash("my_map"));
-        U32(0x16C, 2);
+        U32(0x16C, 0x80000002);
         U32(0x170, 1);
         U32(0x178, BitConverter.ToUInt32(BitConverter.GetBytes(1f), 0));
         U32(0x17C, BitConverter.ToUInt32(BitConverter.GetBytes(2.5f), 0));
@@ -102,7 +102,7 @@ public class MetaTests
             <?xml version="1.0" encoding="UTF-8"?>
             <CMapData>
               <name>my_map</name>
-              <flags value="2" />
+              <flags value="2147483650" />
               <lodLevel>LODTYPES_DEPTH_LOD</lodLevel>
               <position x="1" y="2.5" z="-3" />
               <entities itemType="CEntityDef">
@@ -116,6 +116,22 @@ public class MetaTests
             </CMapData>
             """;
         Assert.Equal(expected.Replace("\r\n", "\n"), MetaXml.FromResource(resource).Replace("\r\n", "\n").TrimEnd());
+    }
+
+    [Fact]
+    public void TextArrayItemsStayApart()
+    {
+        var root = new MetaObject { TypeName = "CMapTypes" };
+        var names = new MetaArray { Name = "dependencies" };
+        names.Items.AddRange([new MetaScalar { Text = "a b", Kind = MetaScalarKind.Text }, new MetaScalar { Text = "", Kind = MetaScalarKind.Text }]);
+        var numbers = new MetaArray { Name = "counts" };
+        numbers.Items.AddRange([new MetaScalar { Text = "1", Kind = MetaScalarKind.Integer }, new MetaScalar { Text = "2", Kind = MetaScalarKind.Integer }]);
+        root.Fields.AddRange([names, numbers]);
+
+        var xml = MetaXml.Write(root).Replace("\r\n", "\n");
+
+        Assert.Contains("<dependencies>\n    <Item>a b</Item>\n    <Item />\n  </dependencies>", xml);
+        Assert.Contains("<counts>1 2</counts>", xml);
     }
 
     [Fact]

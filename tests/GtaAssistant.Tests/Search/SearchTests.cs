@@ -19,6 +19,7 @@ public class SearchTests
     [InlineData("hello", QueryMode.Substring, false, true, SearchTarget.Content, null, "data.bin,notes.txt,utf16.lua")]
     [InlineData("H.llo", QueryMode.Substring, false, false, SearchTarget.Content, null, "")]
     [InlineData("H.llo", QueryMode.Regex, true, false, SearchTarget.Content, null, "notes.txt")]
+    [InlineData("h.llo", QueryMode.Regex, false, true, SearchTarget.Content, null, "data.bin,notes.txt,utf16.lua")]
     [InlineData("notes|data", QueryMode.Regex, false, false, SearchTarget.Name, null, "data.bin,notes.txt")]
     [InlineData("hello", QueryMode.Substring, false, false, SearchTarget.Content, 1, "x")]
     public void SearchDirectoryAppliesTheOptions(string query, QueryMode mode, bool caseSensitive, bool binary,

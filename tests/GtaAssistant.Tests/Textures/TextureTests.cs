@@ -72,6 +72,26 @@ public class TextureTests
         Assert.Equal(level0, replaced.Data.Take(level0.Length));
         Assert.Equal(TextureDecoder.MipChainSize(TextureFormat.Dxt5, 16, 16, 5), replaced.Data.Length);
         Assert.Equal(read.DataPointer, replaced.DataPointer);
+        // A DDS with only some of the levels: they are rebuilt from level 0 alike.
+        var twoLevels = DdsImage.Write(16, 16, 2, TextureFormat.Dxt5, BlockCompressor.EncodeMipChain(fromDds, 16, 16, TextureFormat.Dxt5, 2));
+        var fromTwo = TexturePatcher.Replace(patched, "body", twoLevels, ".dds");
+        Assert.Equal(replaced.Data, TextureDictionary.Read(RageResource.Read(fromTwo, "t.ytd")).Textures.Single(t => t.Name == "body").Data);
+    }
+
+    [Fact]
+    public void DeclaredMipLevelsFollowTheDataThere()
+    {
+        // A level 0 that cannot be decoded to rebuild its mips is written as one level.
+        var bc7 = new GtaTexture { Name = "bc7", Width = 16, Height = 16, Levels = 5, Format = TextureFormat.Bc7, Data = new byte[256], RawRecord = new byte[0x90] };
+        var written = TextureDictionary.Read(RageResource.Read(Ytd(bc7), "t.ytd")).Textures.Single();
+        Assert.Equal((1, 1), (written.RawRecord[0x5D], written.Levels));
+
+        // A record whose mip chain runs past the data is read as its level 0 alone.
+        var resource = RageResource.Read(Ytd(Square("big", 64, 9)), "t.ytd"); // fills its 8 KB pages
+        var system = resource.SystemSegment.ToArray();
+        system[0x60 + 0x5D] = 5; // the only record, after the header, hash and pointer tables
+        var read = TextureDictionary.Read(RageResource.Read(RageResource.Assemble(system, resource.GraphicsSegment.ToArray(), 0, 13), "t.ytd")).Textures.Single();
+        Assert.Equal((1, 64 * 64 * 4), (read.Levels, read.Data.Length));
     }
 
     [Fact]
@@ -99,6 +119,7 @@ public class TextureTests
     [InlineData(TextureFormat.Bc7)]
     [InlineData(TextureFormat.A8R8G8B8)]
     [InlineData(TextureFormat.A8B8G8R8)]
+    [InlineData(TextureFormat.X8R8G8B8)]
     public void DdsReadsBackWhatWasWritten(TextureFormat format)
     {
         var pixels = Enumerable.Range(0, TextureDecoder.MipChainSize(format, 8, 4, 2)).Select(i => (byte)i).ToArray();
