@@ -294,12 +294,13 @@ public static class ArchiveEditor
     private static byte[]? SaveNested(RpfArchive a, RpfEntry entry, HashSet<string> deletions,
         Dictionary<string, string> additions, SaveResult r)
     {
+        if (!entry.IsNestedArchive) return null;
         var pref = entry.Path + "/";
         var innerDeletions = deletions.Where(d => d.StartsWith(pref, StringComparison.OrdinalIgnoreCase))
             .Select(d => d[pref.Length..]).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var innerAdditions = additions.Where(e => e.Key.StartsWith(pref, StringComparison.OrdinalIgnoreCase))
             .ToDictionary(e => e.Key[pref.Length..], e => e.Value, StringComparer.OrdinalIgnoreCase);
-        if (!entry.IsNestedArchive || innerDeletions.Count + innerAdditions.Count == 0) return null;
+        if (innerDeletions.Count + innerAdditions.Count == 0) return null;
         foreach (var path in innerAdditions.Keys) additions.Remove(pref + path);
         using var child = a.OpenNested(entry);
         if (child.SupportLevel != RpfSupportLevel.Supported)

@@ -110,7 +110,7 @@ public sealed class ContentSearcher
         if (_options.Mode == QueryMode.Regex)
         {
             // Latin-1 maps each byte to one character, so a match's index is its byte offset.
-            foreach (Match m in _matcher.Matches(Encoding.GetEncoding(28591).GetString(data)))
+            foreach (Match m in _matcher.Matches(FormatDetector.Latin1.GetString(data)))
             {
                 totalMatches++;
                 if (matches.Count < _options.MaxMatchesPerFile)

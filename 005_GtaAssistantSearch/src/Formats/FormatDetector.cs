@@ -30,7 +30,7 @@ public static class FormatDetector
 
     static readonly byte[] Utf8Bom = [0xEF, 0xBB, 0xBF], Utf16LeBom = [0xFF, 0xFE], Utf16BeBom = [0xFE, 0xFF];
     static readonly Encoding StrictUtf8 = new UTF8Encoding(false, throwOnInvalidBytes: true);
-    static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+    internal static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
     /// <summary>
     /// Detects the format of <paramref name="head"/> (the first bytes of a file), with
