@@ -57,7 +57,7 @@ public sealed class StandInBridgeTests
             string root = RepoRoot();
             string appDir = Path.Combine(_home, "app");
             var build = Start(Tool("DOTNET_HOST_PATH", "dotnet"),
-                $"build \"{Path.Combine(root, "001_GtaAssistant", "GtaAssistant.csproj")}\" -nologo -v q -nodeReuse:false -p:UseSharedCompilation=false -p:WebView2StandIn=true -o \"{appDir}\"");
+                $"build \"{Path.Combine(root, "src", "GtaAssistant", "GtaAssistant.csproj")}\" -nologo -v q -nodeReuse:false -p:UseSharedCompilation=false -p:WebView2StandIn=true -o \"{appDir}\"");
             string buildLog = build.StandardOutput.ReadToEnd();
             build.WaitForExit();
             Assert.True(build.ExitCode == 0, "Stand-in build failed:\n" + buildLog);
