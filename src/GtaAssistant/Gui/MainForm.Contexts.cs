@@ -1,7 +1,7 @@
 /*
- * The handler locals of MainForm that the other parts name but nobody declared, in the shape of the
- * closure classes in MainForm.2.cs: the export, extract and merge contexts with their dialogs and
- * work, the diff, the browser's process-failure handler, and the cached lambdas (DelegateCache).
+ * More handler state of MainForm, in the same shape as MainForm.Jobs.cs: the export, extract and
+ * merge contexts with their dialogs and work, the diff, the browser's process-failure handler, and
+ * the cached lambdas (DelegateCache).
  */
 using System.Diagnostics;
 using Bridge;
