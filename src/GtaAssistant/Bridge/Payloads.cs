@@ -5,7 +5,7 @@
 namespace Bridge;
 
 // "serverReport"
-internal sealed record b<T>(T report);
+internal sealed record ServerReport<T>(T report);
 
 // "mergeBusy"
 internal sealed record BusyState<T>(T busy);

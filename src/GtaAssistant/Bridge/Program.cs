@@ -1,8 +1,8 @@
 /*
  * Startup runs the Velopack install and update hooks first. It then sends UI-thread,
  * background-thread and unobserved-task exceptions to LogException, sets per-monitor DPI, calls
- * K.A() and runs MainForm. LogException appends each error to crash.log under LocalApplicationData
- * and shows a warning without ending the program.
+ * ApplicationConfiguration.Initialize() and runs MainForm. LogException appends each error to
+ * crash.log under LocalApplicationData and shows a warning without ending the program.
  */
 using System.Text;
 using Velopack;
@@ -33,7 +33,7 @@ internal static class DiagnosticLog
         TaskScheduler.UnobservedTaskException += (_, e) => { LogException(e.Exception, "unobserved task"); e.SetObserved(); };
 
         try { SetProcessDpiAwarenessContext(-4); } catch { } // per-monitor v2; ni ga pred Windows 10 ali izven Windows
-        K.A();
+        ApplicationConfiguration.Initialize();
         Application.Run(new MainForm());
     }
 

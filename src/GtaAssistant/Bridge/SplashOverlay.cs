@@ -65,8 +65,8 @@ internal sealed class SplashOverlay : Panel
             double a = Math.PI / 180.0 * (60 * i - 90);
             hexOut[i] = new PointF(cx + outerR * (float)Math.Cos(a), cy + outerR * (float)Math.Sin(a));
         }
-        using (var oBrush = new LinearGradientBrush(new PointF(cx - outerR, cy - outerR), new PointF(cx + outerR, cy + outerR), c1, c2))
-        using (var pen = new Pen(oBrush, 4f) { LineJoin = LineJoin.Round })
+        using (var outlineBrush = new LinearGradientBrush(new PointF(cx - outerR, cy - outerR), new PointF(cx + outerR, cy + outerR), c1, c2))
+        using (var pen = new Pen(outlineBrush, 4f) { LineJoin = LineJoin.Round })
         {
             // This uses the same two colours at alpha 38, giving a faint fill under the opaque
             // gradient outline.
@@ -78,7 +78,7 @@ internal sealed class SplashOverlay : Panel
             const float scale = 17f / 16f;
             // The bolt points are offsets from the centre times scale. The largest vertical
             // offset, 21 × 17/16 ≈ 22.3 px, stays inside outerR of 34.
-            var tr = new[]
+            var bolt = new[]
             {
                 new PointF(cx + 2 * scale, cy - 21 * scale),
                 new PointF(cx - 11 * scale, cy + 2 * scale),
@@ -89,7 +89,7 @@ internal sealed class SplashOverlay : Panel
             };
             // The bolt is filled with the outline's gradient brush so it shares the hexagon's
             // colours.
-            g.FillPolygon(oBrush, tr);
+            g.FillPolygon(outlineBrush, bolt);
         }
 
         // Vrteči se 300-stopinjski lok.

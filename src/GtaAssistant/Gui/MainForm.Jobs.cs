@@ -636,7 +636,7 @@ public sealed partial class MainForm : Form
             work.Owner = this;
             work.token = token;
             object report = await Task.Run(() => work.LoadReport(), work.token);
-            Owner.PostToWeb("serverReport", new Bridge.b<object>(report));
+            Owner.PostToWeb("serverReport", new ServerReport<object>(report));
         }
     }
 

@@ -4,9 +4,9 @@
  */
 namespace Bridge;
 
-internal static class K
+internal static class ApplicationConfiguration
 {
-    internal static void A()
+    internal static void Initialize()
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
