@@ -15,8 +15,8 @@ namespace GtaAssistant.Rpf {
         /// Three floats make one vertex, so 9 positions count as 3; integer division drops any
         /// leftover values.
         /// </summary>
-        public int VertexCount => Parts.Sum(b => b.Positions.Length / 3);
-        public int TriangleCount => Parts.Sum(b => b.Indices.Length / 3);
+        public int VertexCount => Parts.Sum(part => part.Positions.Length / 3);
+        public int TriangleCount => Parts.Sum(part => part.Indices.Length / 3);
         public (float X, float Y, float Z) Min { get; internal set; }
         public (float X, float Y, float Z) Max { get; internal set; }
     }

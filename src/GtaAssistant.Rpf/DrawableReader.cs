@@ -85,13 +85,13 @@ public static class DrawableReader
     {
         if (Pointer(resource, geometry + 0x18) is not { } vertexBuffer
             || Pointer(resource, geometry + 0x38) is not { } indexBuffer
-            || At(resource, vertexBuffer, 0x38) is not { } vb
-            || At(resource, indexBuffer, 0x18) is not { } ib)
+            || At(resource, vertexBuffer, 0x38) is not { } vertexBufferAt
+            || At(resource, indexBuffer, 0x18) is not { } indexBufferAt)
             return null;
 
         var data = resource.Data;
-        var stride = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(vb + 0x08, 2));
-        var vertexCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(vb + 0x18, 4));
+        var stride = BinaryPrimitives.ReadUInt16LittleEndian(data.Slice(vertexBufferAt + 0x08, 2));
+        var vertexCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(vertexBufferAt + 0x18, 4));
         if (Pointer(resource, vertexBuffer + 0x30) is not { } declarationPointer
             || At(resource, declarationPointer, 0x10) is not { } declaration
             || vertexCount <= 0 || vertexCount > MaxVertices)
@@ -117,7 +117,7 @@ public static class DrawableReader
             || At(resource, verticesPointer, (long)vertexCount * stride) is not { } vertices)
             return null;
 
-        var indexCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(ib + 0x08, 4)) / 3 * 3;
+        var indexCount = BinaryPrimitives.ReadInt32LittleEndian(data.Slice(indexBufferAt + 0x08, 4)) / 3 * 3;
         if (indexCount <= 0 || indexCount > MaxVertices * 3
             || Pointer(resource, indexBuffer + 0x10) is not { } indicesPointer
             || At(resource, indicesPointer, indexCount * 2L) is not { } indexData)

@@ -205,7 +205,7 @@ public sealed class RageResource
 
     /// <summary>True if <paramref name="header"/>'s first four bytes are the RSC7 magic — the cheap sniff a loader needs before ever trying to decompress.</summary>
     public static bool LooksLikeResource(ReadOnlySpan<byte> header) =>
-        header.Length >= 4 && header[..4].SequenceEqual(RpfFormat.ResourceMagic);
+        header.Length >= RpfFormat.ResourceMagicLength && header[..RpfFormat.ResourceMagicLength].SequenceEqual(RpfFormat.ResourceMagic);
 
     /// <summary>
     /// True if the file at <paramref name="path"/> can be opened and its first four bytes are the

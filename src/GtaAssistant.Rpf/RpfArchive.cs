@@ -166,25 +166,25 @@ public sealed class RpfArchive : IDisposable
             VerifyDecryption(table, name, encryption);
         }
 
-        var records = new (uint NameOffset, uint SecondWord, uint Position, uint Packed)[entryCount];
+        var records = new (uint NameOffset, uint SecondWord, uint ThirdWord, uint FourthWord)[entryCount];
         for(var i = 0; i < entryCount; i++)
         {
-            var @record = table.AsSpan(i * 16, 16);
+            var record = table.AsSpan(i * 16, 16);
             records[i] = (
-                BinaryPrimitives.ReadUInt32LittleEndian(@record[..4]),
-                BinaryPrimitives.ReadUInt32LittleEndian(@record[4..8]),
-                BinaryPrimitives.ReadUInt32LittleEndian(@record[8..12]),
-                BinaryPrimitives.ReadUInt32LittleEndian(@record[12..16]));
+                BinaryPrimitives.ReadUInt32LittleEndian(record[..4]),
+                BinaryPrimitives.ReadUInt32LittleEndian(record[4..8]),
+                BinaryPrimitives.ReadUInt32LittleEndian(record[8..12]),
+                BinaryPrimitives.ReadUInt32LittleEndian(record[12..16]));
         }
 
         // Payload start offsets of all files; a file's size can be bounded by the next payload start.
         var payloadStarts = new SortedSet<long>();
         for(var i = 0; i < entryCount; i++)
         {
-            if(records[i].SecondWord == 0x7FFFFF00u)
+            if(records[i].SecondWord == RpfBuilder.DirectoryMarker)
                 continue;
 
-            var offset = (RpfFormat.ReadUInt24(table.AsSpan(i * 16, 16), 5) & 0x7FFFFFu) * 512L;
+            var offset = (RpfFormat.ReadUInt24(table.AsSpan(i * 16, 16), 5) & 0x7FFFFFu) * RpfFormat.SectorSize;
             if(offset > 0)
                 payloadStarts.Add(offset);
         }
@@ -208,19 +208,19 @@ public sealed class RpfArchive : IDisposable
 
                 visited[index] = true;
 
-                var (nameOffset, secondWord, position, packed) = records[index];
-                var isDir = secondWord == 0x7FFFFF00u;
+                var (nameOffset, secondWord, thirdWord, fourthWord) = records[index];
+                var isDir = secondWord == RpfBuilder.DirectoryMarker;
                 var record = table.AsSpan(index * 16, 16).ToArray();
 
                 if(isDir)
                 {
                     var entryName = GetNameAt(nameOffset);
                     var path = string.IsNullOrEmpty(entryName) ? folder : folder.Length == 0 ? entryName : $"{folder}/{entryName}";
-                    decoded[index] = new RpfEntry { Index = index, Name = entryName, Path = path, Kind = RpfEntryKind.Directory, ParentIndex = parent[index], FirstChildIndex = (int)position, ChildCount = (int)packed, RawRecord = record };
+                    decoded[index] = new RpfEntry { Index = index, Name = entryName, Path = path, Kind = RpfEntryKind.Directory, ParentIndex = parent[index], FirstChildIndex = (int)thirdWord, ChildCount = (int)fourthWord, RawRecord = record };
 
                     // Descend in reverse so that they come out in order.
-                    long firstChild = position;
-                    long childCount = packed;
+                    long firstChild = thirdWord;
+                    long childCount = fourthWord;
                     for(long child = (firstChild + childCount) - 1; child >= firstChild; child--)
                     {
                         if(child >= 0 && child < entryCount)
@@ -232,7 +232,7 @@ public sealed class RpfArchive : IDisposable
                 }
                 else
                 {
-                    var file = ParseFileAttributes(record, position, packed, GetNameAt, GetPayloadSize);
+                    var file = ParseFileAttributes(record, thirdWord, fourthWord, GetNameAt, GetPayloadSize);
                     decoded[index] = new RpfEntry { Index = index, Name = file.Name, Path = folder.Length == 0 ? file.Name : $"{folder}/{file.Name}", Kind = file.Kind, ParentIndex = parent[index], Offset = file.Offset, SizeOnDisk = file.SizeOnDisk, UncompressedSize = file.UncompressedSize, IsCompressed = file.IsCompressed, IsEncrypted = file.IsEncrypted, SystemFlags = file.SystemFlags, GraphicsFlags = file.GraphicsFlags, RawRecord = record };
                 }
             }
@@ -243,18 +243,18 @@ public sealed class RpfArchive : IDisposable
                 if (decoded[i] is not null)
                     continue;
 
-                var (nameOffset, secondWord, position, packed) = records[i];
-                var isDir = secondWord == 0x7FFFFF00u;
+                var (nameOffset, secondWord, thirdWord, fourthWord) = records[i];
+                var isDir = secondWord == RpfBuilder.DirectoryMarker;
                 var record = table.AsSpan(i * 16, 16).ToArray();
 
                 if (isDir)
                 {
                     var entryName = GetNameAt(nameOffset);
-                    decoded[i] = new RpfEntry { Index = i, Name = entryName, Path = $"<orphan:{i}>/{entryName}", Kind = RpfEntryKind.Directory, FirstChildIndex = (int)position, ChildCount = (int)packed, RawRecord = record };
+                    decoded[i] = new RpfEntry { Index = i, Name = entryName, Path = $"<orphan:{i}>/{entryName}", Kind = RpfEntryKind.Directory, FirstChildIndex = (int)thirdWord, ChildCount = (int)fourthWord, RawRecord = record };
                 }
                 else
                 {
-                    var file = ParseFileAttributes(record, position, packed, GetNameAt, GetPayloadSize);
+                    var file = ParseFileAttributes(record, thirdWord, fourthWord, GetNameAt, GetPayloadSize);
                     decoded[i] = new RpfEntry { Index = i, Name = file.Name, Path = $"<orphan:{i}>/{file.Name}", Kind = file.Kind, Offset = file.Offset, SizeOnDisk = file.SizeOnDisk, UncompressedSize = file.UncompressedSize, IsCompressed = file.IsCompressed, IsEncrypted = file.IsEncrypted, SystemFlags = file.SystemFlags, GraphicsFlags = file.GraphicsFlags, RawRecord = record };
                 }
             }
@@ -273,11 +273,11 @@ public sealed class RpfArchive : IDisposable
             return Encoding.UTF8.GetString(names, start, length);
         }
 
-        long GetPayloadSize(long nextOffset)
+        long GetPayloadSize(long offset)
         {
-            var nextStart = payloadStarts.GetViewBetween(nextOffset + 1, long.MaxValue);
-            var end = nextStart.Count > 0 ? nextStart.Min : source.Length;
-            return Math.Max(0, Math.Min(end, source.Length) - nextOffset);
+            var laterStarts = payloadStarts.GetViewBetween(offset + 1, long.MaxValue);
+            var end = laterStarts.Count > 0 ? laterStarts.Min : source.Length;
+            return Math.Max(0, Math.Min(end, source.Length) - offset);
         }
     }
 
@@ -289,22 +289,22 @@ public sealed class RpfArchive : IDisposable
         uint systemFlagsWord,
         uint graphicsFlagsWord,
         Func<uint, string> readNameFromNameTable,
-        Func<long, long> payloadSizeFromNextOffset)
+        Func<long, long> payloadSizeAt)
     {
         var name = readNameFromNameTable(BinaryPrimitives.ReadUInt16LittleEndian(packedBlock[..2]));
         var sizeField = RpfFormat.ReadUInt24(packedBlock, 2);
-        var offset = (RpfFormat.ReadUInt24(packedBlock, 5) & 0x7FFFFFu) * 512L;
+        var offset = (RpfFormat.ReadUInt24(packedBlock, 5) & 0x7FFFFFu) * RpfFormat.SectorSize;
         var resource = (packedBlock[7] & 0x80) != 0;
 
         if(resource)
         {
             var systemPageLength = RpfFormat.SizeFromPageFlags(systemFlagsWord);
             var graphicsPageLength = RpfFormat.SizeFromPageFlags(graphicsFlagsWord);
-            var headered = 16L + systemPageLength + graphicsPageLength;
+            var headered = RpfFormat.ResourceHeaderLength + systemPageLength + graphicsPageLength;
 
             // A size field of 0xFFFFFF doesn't hold the real size, so bound it by the next payload start instead.
-            var declaredHeaderedSize = sizeField == 0xFFFFFFu ? payloadSizeFromNextOffset(offset) : 0;
-            var headeredSize = declaredHeaderedSize > 0 ? declaredHeaderedSize : sizeField != 0 ? sizeField : headered;
+            var boundedSize = sizeField == 0xFFFFFFu ? payloadSizeAt(offset) : 0;
+            var headeredSize = boundedSize > 0 ? boundedSize : sizeField != 0 ? sizeField : headered;
 
             return new DecodedEntry(Name: name, Kind: RpfEntryKind.ResourceFile, Offset: offset, SizeOnDisk: headeredSize, UncompressedSize: headered, IsCompressed: false, IsEncrypted: name.EndsWith(".ysc", StringComparison.OrdinalIgnoreCase), SystemFlags: systemFlagsWord, GraphicsFlags: graphicsFlagsWord);
         }
@@ -314,7 +314,7 @@ public sealed class RpfArchive : IDisposable
 
     private static void WriteResourceHeader(RpfEntry entry, Span<byte> destination)
     {
-        if (destination.Length < 16)
+        if (destination.Length < RpfFormat.ResourceHeaderLength)
         {
             return;
         }
@@ -340,14 +340,14 @@ public sealed class RpfArchive : IDisposable
 
         // A resource's 16-byte header stays in cleartext; only the rest is decrypted.
         var headerPreserved = entry.Kind == RpfEntryKind.ResourceFile;
-        var ciphertext = headerPreserved && payload.Length > 16 ? payload[16..] : payload;
-        var uncompressedSize = headerPreserved ? entry.SizeOnDisk : entry.UncompressedSize;
+        var ciphertext = headerPreserved && payload.Length > RpfFormat.ResourceHeaderLength ? payload[RpfFormat.ResourceHeaderLength..] : payload;
+        var keyLength = headerPreserved ? entry.SizeOnDisk : entry.UncompressedSize;
 
         switch (Encryption)
         {
             case RpfEncryption.Ng:
             {
-                var keyIndex = RageCrypto.NgKeyIndex(entry.Name, (uint)uncompressedSize);
+                var keyIndex = RageCrypto.NgKeyIndex(entry.Name, (uint)keyLength);
                 RageCrypto.DecryptNg(ciphertext, _keys.NgKeys[keyIndex], _keys.NgDecryptTables);
                 break;
             }
@@ -390,7 +390,7 @@ public sealed class RpfArchive : IDisposable
         }
 
         var secondWord = BinaryPrimitives.ReadUInt32LittleEndian(table.Slice(4, 4));
-        if (secondWord == 0x7FFFFF00u)
+        if (secondWord == RpfBuilder.DirectoryMarker)
         {
             return;
         }
@@ -447,27 +447,27 @@ public sealed class RpfArchive : IDisposable
             };
         }
 
-        var encrypted = new byte[entry.SizeOnDisk];
-        _source.Read(entry.Offset, encrypted);
+        var stored = new byte[entry.SizeOnDisk];
+        _source.Read(entry.Offset, stored);
 
         if (entry.IsEncrypted)
         {
-            Decrypt(entry, encrypted);
+            Decrypt(entry, stored);
         }
 
         if (entry.Kind == RpfEntryKind.ResourceFile)
         {
             // Rebuild the resource header from the entry's flags.
-            WriteResourceHeader(entry, encrypted);
-            return encrypted;
+            WriteResourceHeader(entry, stored);
+            return stored;
         }
 
        if (!entry.IsCompressed)
-            return encrypted;
+            return stored;
 
         try
         {
-            using var input = new MemoryStream(encrypted, writable: false);
+            using var input = new MemoryStream(stored, writable: false);
             using var deflate = new DeflateStream(input, CompressionMode.Decompress);
             using var output = new MemoryStream((int)Math.Min(entry.UncompressedSize, int.MaxValue));
             deflate.CopyTo(output);
@@ -519,18 +519,18 @@ public sealed class RpfArchive : IDisposable
 
         if (entry.Kind == RpfEntryKind.ResourceFile)
         {
-            Span<byte> header = stackalloc byte[16];
+            Span<byte> header = stackalloc byte[RpfFormat.ResourceHeaderLength];
             WriteResourceHeader(entry, header);
             destination.Write(header);
 
-            var payloadLength = entry.SizeOnDisk - 16;
+            var payloadLength = entry.SizeOnDisk - RpfFormat.ResourceHeaderLength;
             if (payloadLength <= 0)
             {
                 return header.Length;
             }
 
             var counter = new CountingStream(destination);
-            using (var payload = new RpfRegionStream(_source, entry.Offset + 16, payloadLength))
+            using (var payload = new RpfRegionStream(_source, entry.Offset + RpfFormat.ResourceHeaderLength, payloadLength))
             {
                 payload.CopyTo(counter);
                 return header.Length + counter.BytesWritten;

@@ -15,7 +15,7 @@ namespace GtaAssistant.Rpf;
 
 public sealed class RpfBuilder
 {
-    private const uint DirectoryMarker = 0x7FFFFF00u;
+    internal const uint DirectoryMarker = 0x7FFFFF00u;
 
     // Keyed by the normalised logical path; adding a path again replaces the earlier file.
     private readonly Dictionary<string, Planned> _files = new(StringComparer.OrdinalIgnoreCase);

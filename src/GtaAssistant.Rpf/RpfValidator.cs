@@ -61,7 +61,7 @@ public static class RpfValidator
         var report = new ValidationReport { ArchiveName = archive.Name };
         CheckHeader(archive, report);
         // With no decoded entries the per-entry checks have nothing to inspect, so the report
-        // holds only header findings; CheckDirectoryRanges would also allocate an empty stamp
+        // holds only header findings; CheckDirectoryRanges would also allocate an empty parent-count
         // array for nothing.
         if (archive.Entries.Count == 0)
         {
@@ -150,7 +150,7 @@ public static class RpfValidator
                     report.AddFinding(ValidationSeverity.Error, "OFFSET_NEGATIVE",
                         $"Entry declares a negative offset ({entry.Offset}).", entry.Path);
                 }
-                else if (entry.Offset % 512L != 0)
+                else if (entry.Offset % RpfFormat.SectorSize != 0)
                 {
                     report.AddFinding(ValidationSeverity.Warning, "OFFSET_UNALIGNED",
                         $"Payload starts at 0x{entry.Offset:X}, which is not a multiple of the 512-byte sector size.",
@@ -210,7 +210,7 @@ public static class RpfValidator
         }
 
         // Each entry should be claimed by at most one parent.
-        var childStamp = new int[count];
+        var parentCounts = new int[count];
         // Indices outside the table are silently skipped because the first loop already reported
         // that range; the in-range indices of such a directory are still counted.
         foreach (var directory in archive.Directories)
@@ -219,7 +219,7 @@ public static class RpfValidator
             {
                 if (i >= 0 && i < count)
                 {
-                    childStamp[i]++;
+                    parentCounts[i]++;
                 }
             }
         }
@@ -227,10 +227,10 @@ public static class RpfValidator
         // The loop starts at 1, so the root entry is never reported as multiply parented.
         for (var i = 1; i < count; i++)
         {
-            if (childStamp[i] > 1)
+            if (parentCounts[i] > 1)
             {
                 report.AddFinding(ValidationSeverity.Error, "ENTRY_MULTIPLE_PARENTS",
-                    $"Entry {i} is listed as a child by {childStamp[i]} different directories.", archive.Entries[i].Path);
+                    $"Entry {i} is listed as a child by {parentCounts[i]} different directories.", archive.Entries[i].Path);
             }
         }
     }

@@ -34,8 +34,8 @@ public static class RageCrypto
     {
         // The length is rounded down to whole blocks, e.g. 35 bytes gives 32, and the trailing 3
         // bytes are left untouched.
-        var blocks = data.Length - (data.Length % BlockSize);
-        if (blocks == 0)
+        var wholeLength = data.Length - (data.Length % BlockSize);
+        if (wholeLength == 0)
             return;
 
         using var aes = Aes.Create();
@@ -44,9 +44,9 @@ public static class RageCrypto
         aes.Mode = CipherMode.ECB;
         aes.Padding = PaddingMode.None;
         // Input and output are the same span, so the plaintext overwrites the ciphertext.
-        var whole = data[..blocks];
+        var whole = data[..wholeLength];
         using var decryptor = aes.CreateDecryptor();
-        decryptor.TransformFinalBlock(whole.ToArray(), 0, blocks).CopyTo(whole);
+        decryptor.TransformFinalBlock(whole.ToArray(), 0, wholeLength).CopyTo(whole);
     }
 
     /// <summary>
