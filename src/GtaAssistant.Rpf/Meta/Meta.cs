@@ -35,9 +35,9 @@ public sealed class MetaEnum
 
     public string? Find(int value)
     {
-        foreach (var (name, entryValue) in Entries)
+        foreach (var (nameHash, entryValue) in Entries)
             if (entryValue == value)
-                return MetaNames.Resolve(name);
+                return MetaNames.Resolve(nameHash);
         return null;
     }
 }

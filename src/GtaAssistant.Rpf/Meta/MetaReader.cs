@@ -60,8 +60,8 @@ public static class MetaReader
             }
 
             int at = start + field.Offset;
-            string name2 = MetaNames.Resolve(field.NameHash);
-            MetaValue? value = ReadField(meta, field, pendingArrayInfo, data, at, name2, depth);
+            string fieldName = MetaNames.Resolve(field.NameHash);
+            MetaValue? value = ReadField(meta, field, pendingArrayInfo, data, at, fieldName, depth);
             if (value != null)
             {
                 obj.Fields.Add(value);
@@ -107,7 +107,7 @@ public static class MetaReader
                 return Scalar(name, ((uint)ReadInt32(data, at)).ToString(CultureInfo.InvariantCulture), MetaScalarKind.Integer);
 
             case MetaFieldType.Float:
-                return Scalar(name, Text(BitConverter.Int32BitsToSingle(ReadInt32(data, at))), MetaScalarKind.Float);
+                return Scalar(name, FormatFloat(BitConverter.Int32BitsToSingle(ReadInt32(data, at))), MetaScalarKind.Float);
 
             case MetaFieldType.Vector3:
                 return Vector(name, data, at, 3);
@@ -191,7 +191,7 @@ public static class MetaReader
             return array;
         }
 
-        int index = (int)((pointer >> 0) & 0xFFF) - 1;
+        int index = (int)(pointer & 0xFFF) - 1;
         int offset = (int)((pointer >> 12) & 0xFFFFF);
         MetaBlock? block = meta.Block(index);
         if (block == null) return array;
@@ -305,7 +305,7 @@ public static class MetaReader
         var parts = new string[components];
         for (int i = 0; i < components; i++)
         {
-            parts[i] = Text(BitConverter.Int32BitsToSingle(ReadInt32(data, at + i * 4)));
+            parts[i] = FormatFloat(BitConverter.Int32BitsToSingle(ReadInt32(data, at + i * 4)));
         }
         return new MetaScalar { Name = name, Text = string.Join(' ', parts), Kind = MetaScalarKind.Vector };
     }
@@ -320,7 +320,7 @@ public static class MetaReader
     /// A floating-point value written the way a person would write it: invariant culture, at most
     /// seven decimal places and no trailing zeros.
     /// </summary>
-    private static string Text(float value) => value.ToString("0.#######", CultureInfo.InvariantCulture);
+    private static string FormatFloat(float value) => value.ToString("0.#######", CultureInfo.InvariantCulture);
 
     private static MetaScalar Scalar(string name, int value) =>
         Scalar(name, value.ToString(CultureInfo.InvariantCulture), MetaScalarKind.Integer);

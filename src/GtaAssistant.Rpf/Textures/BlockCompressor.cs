@@ -33,27 +33,27 @@ public static partial class BlockCompressor
             case TextureFormat.A8R8G8B8:
             case TextureFormat.X8R8G8B8:
             {
-                var @out = new byte[width * height * 4];
-                for (var i = 0; i < @out.Length; i += 4)
+                var output = new byte[width * height * 4];
+                for (var i = 0; i < output.Length; i += 4)
                 {
                     // The first and third bytes swap: a pixel (10, 20, 30, 40) becomes (30, 20,
                     // 10, 40), or (30, 20, 10, 255) for X8R8G8B8, where alpha is forced opaque.
-                    @out[i] = rgba[i + 2];
-                    @out[i + 1] = rgba[i + 1];
-                    @out[i + 2] = rgba[i];
-                    @out[i + 3] = format == TextureFormat.X8R8G8B8 ? (byte)255 : rgba[i + 3];
+                    output[i] = rgba[i + 2];
+                    output[i + 1] = rgba[i + 1];
+                    output[i + 2] = rgba[i];
+                    output[i + 3] = format == TextureFormat.X8R8G8B8 ? (byte)255 : rgba[i + 3];
                 }
 
-                return @out;
+                return output;
             }
             case TextureFormat.Dxt1:
                 // DXT1 packs each 4×4 block into 8 bytes; DXT3 and DXT5 use 16 bytes because they
                 // add an alpha half.
-                return EncodeBlocks(rgba, width, height, sizeBytes: 8, (block, dest) => EncodeDxt1Block(block, dest));
+                return EncodeBlocks(rgba, width, height, sizeBytes: 8, EncodeDxt1Block);
             case TextureFormat.Dxt3:
-                return EncodeBlocks(rgba, width, height, sizeBytes: 16, (block, dest) => EncodeDxt3Block(block, dest));
+                return EncodeBlocks(rgba, width, height, sizeBytes: 16, EncodeDxt3Block);
             case TextureFormat.Dxt5:
-                return EncodeBlocks(rgba, width, height, sizeBytes: 16, (block, dest) => EncodeDxt5Block(block, dest));
+                return EncodeBlocks(rgba, width, height, sizeBytes: 16, EncodeDxt5Block);
             default:
                 throw new Core.GtaAssistantException($"Encoding to {format} from a PNG is not supported — supply a .dds in that format instead.");
         }
@@ -66,7 +66,7 @@ public static partial class BlockCompressor
     /// </summary>
     public static byte[] EncodeMipChain(byte[] rgba, int width, int height, TextureFormat format, int mipCount)
     {
-        using var @out = new MemoryStream();
+        using var output = new MemoryStream();
         var currentPixels = rgba;
         var currentWidth = width;
         var currentHeight = height;
@@ -74,7 +74,7 @@ public static partial class BlockCompressor
         for (var level = 0; level < Math.Max(1, mipCount); level++)
         {
             var payload = Encode(currentPixels, currentWidth, currentHeight, format);
-            @out.Write(payload, 0, payload.Length);
+            output.Write(payload, 0, payload.Length);
 
             // Writing stops once a 1×1 level has been emitted, so the chain never has more levels
             // than mipCount and may have fewer.
@@ -93,7 +93,7 @@ public static partial class BlockCompressor
             currentHeight = downsizedHeight;
         }
 
-        return @out.ToArray();
+        return output.ToArray();
     }
 
     private static byte[] EncodeBlocks(byte[] rgba, int width, int height, int sizeBytes, BlockEncoder encodeBlock)

@@ -68,11 +68,11 @@ public sealed class DdsImage
             // marker.
             var fourCC = format switch
             {
-                TextureFormat.Dxt1 => 827611204u,
-                TextureFormat.Dxt3 => 861165636u,
-                TextureFormat.Dxt5 => 894720068u,
-                TextureFormat.Ati1 => 826889281u,
-                TextureFormat.Ati2 => 843666497u,
+                TextureFormat.Dxt1 => (uint)TextureFormat.Dxt1,
+                TextureFormat.Dxt3 => (uint)TextureFormat.Dxt3,
+                TextureFormat.Dxt5 => (uint)TextureFormat.Dxt5,
+                TextureFormat.Ati1 => (uint)TextureFormat.Ati1,
+                TextureFormat.Ati2 => (uint)TextureFormat.Ati2,
                 _ => 808540228u,
             };
             BinaryPrimitives.WriteUInt32LittleEndian(outSpan[(pixelFormatOffset + 8)..], fourCC);

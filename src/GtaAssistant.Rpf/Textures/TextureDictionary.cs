@@ -70,8 +70,8 @@ public sealed class TextureDictionary
             if (pointerSpan.IsEmpty)
                 break;
 
-            var record = BinaryPrimitives.ReadUInt64LittleEndian(pointerSpan);
-            var recordSpan = ResolvePointer(resource, record, TextureRecordSize);
+            var recordPointer = BinaryPrimitives.ReadUInt64LittleEndian(pointerSpan);
+            var recordSpan = ResolvePointer(resource, recordPointer, TextureRecordSize);
             if (recordSpan.IsEmpty)
             {
                 // a record that resolves nowhere — no preview for this one
@@ -93,23 +93,23 @@ public sealed class TextureDictionary
 
     private static GtaTexture? FromRecord(RageResource resource, ReadOnlySpan<byte> rec, uint nameHash = 0)
     {
-        var typeNoSwizzle = BinaryPrimitives.ReadUInt16LittleEndian(rec.Slice(0x50, 2));
-        var typeXSwizzle = BinaryPrimitives.ReadUInt16LittleEndian(rec.Slice(0x52, 2));
+        var width = BinaryPrimitives.ReadUInt16LittleEndian(rec.Slice(0x50, 2));
+        var height = BinaryPrimitives.ReadUInt16LittleEndian(rec.Slice(0x52, 2));
         var format = (TextureFormat)BinaryPrimitives.ReadUInt32LittleEndian(rec.Slice(0x58, 4));
         var levels = rec[0x5D];
         var pixelDataPointer = BinaryPrimitives.ReadUInt64LittleEndian(rec.Slice(0x70, 8));
 
-        if (typeNoSwizzle <= 0 || typeXSwizzle <= 0 || typeNoSwizzle > 16384 || typeXSwizzle > 16384)
+        if (width <= 0 || height <= 0 || width > 16384 || height > 16384)
             return null;
 
-        var levelZeroSize = TextureDecoder.LevelSize(format, typeNoSwizzle, typeXSwizzle);
+        var levelZeroSize = TextureDecoder.LevelSize(format, width, height);
         if (levelZeroSize <= 0)
             return null;
 
         // The pointer addresses the mip chain — level 0 plus every level below it, each at
         // half dimensions.
         var mipCount = Math.Max((int)levels, 1);
-        var size = TextureDecoder.MipChainSize(format, typeNoSwizzle, typeXSwizzle, mipCount);
+        var size = TextureDecoder.MipChainSize(format, width, height, mipCount);
 
         var pixels = ResolvePointer(resource, pixelDataPointer, size);
         if (pixels.IsEmpty)
@@ -127,8 +127,8 @@ public sealed class TextureDictionary
         return new GtaTexture
         {
             Name = ReadString(resource, namePointer),
-            Width = typeNoSwizzle,
-            Height = typeXSwizzle,
+            Width = width,
+            Height = height,
             Levels = mipCount,
             Format = format,
             Data = pixels.ToArray(),

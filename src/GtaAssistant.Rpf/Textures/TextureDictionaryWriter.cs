@@ -51,7 +51,7 @@ public static class TextureDictionaryWriter
         var levels = new int[count];
         for (var i = 0; i < count; i++)
         {
-            Page(graphics, 256);
+            PadToAlignment(graphics, 256);
             dataOffsets[i] = (int)graphics.Length;
             var bytes = EncodeImage(textures[i]);
             graphics.Write(bytes, 0, bytes.Length);
@@ -59,7 +59,7 @@ public static class TextureDictionaryWriter
             var texture = textures[i];
             levels[i] = bytes.Length >= TextureDecoder.MipChainSize(texture.Format, texture.Width, texture.Height, texture.Levels) ? texture.Levels : 1;
         }
-        Page(graphics, 256);
+        PadToAlignment(graphics, 256);
         var graphicsBytes = graphics.ToArray();
 
         // Layout in the system segment: header, then the u32 hash table, the u64 pointer table, the
@@ -84,10 +84,10 @@ public static class TextureDictionaryWriter
 
         // Header — replayed, then the handful of fields that depend on the new contents.
         template.RawHeader.AsSpan(0, HeaderSize).CopyTo(system);
-        Put(system, 0x20, SystemBase | (uint)hashes);                            // -> u32 hashes
+        WritePointer(system, 0x20, SystemBase | (uint)hashes);                            // -> u32 hashes
         BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(0x28), (ushort)count);
         BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(0x2A), (ushort)count);
-        Put(system, 0x30, SystemBase | (uint)pointers);                          // -> u64 record pointers
+        WritePointer(system, 0x30, SystemBase | (uint)pointers);                          // -> u64 record pointers
         BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(0x38), (ushort)count);
         BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(0x3A), (ushort)count);
 
@@ -97,18 +97,18 @@ public static class TextureDictionaryWriter
 
             BinaryPrimitives.WriteUInt32LittleEndian(system.AsSpan(hashes + i * 4),
                 texture.NameHash != 0 ? texture.NameHash : RageCrypto.JenkinsHash(texture.Name));
-            Put(system, pointers + i * 8, SystemBase | (uint)(records + i * RecordSize));
+            WritePointer(system, pointers + i * 8, SystemBase | (uint)(records + i * RecordSize));
 
             var dst = records + i * RecordSize;
             (texture.RawRecord.Length == RecordSize ? texture.RawRecord : record).CopyTo(system.AsSpan(dst, RecordSize));
-            Put(system, dst + 0x28, SystemBase | (uint)(nameOffsets[i]));
+            WritePointer(system, dst + 0x28, SystemBase | (uint)(nameOffsets[i]));
             BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(dst + 0x50), (ushort)texture.Width);
             BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(dst + 0x52), (ushort)texture.Height);
             BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(dst + 0x54), 1);                    // size3
             BinaryPrimitives.WriteUInt16LittleEndian(system.AsSpan(dst + 0x56), (ushort)StrideOf(texture.Format, texture.Width));
             BinaryPrimitives.WriteUInt32LittleEndian(system.AsSpan(dst + 0x58), (uint)texture.Format);
             system[dst + 0x5D] = (byte)Math.Max(1, levels[i]);
-            Put(system, dst + 0x70, GraphicsBase | (uint)dataOffsets[i]);
+            WritePointer(system, dst + 0x70, GraphicsBase | (uint)dataOffsets[i]);
         }
 
         names.ToArray().AsSpan().CopyTo(system.AsSpan(strings));
@@ -154,12 +154,12 @@ public static class TextureDictionaryWriter
         _ => width * 4,
     };
 
-    private static void Put(byte[] buffer, int offset, ulong value)
+    private static void WritePointer(byte[] buffer, int offset, ulong value)
         => BinaryPrimitives.WriteUInt64LittleEndian(buffer.AsSpan(offset), value);
 
     private static int Align(int value, int alignment) => (value + alignment - 1) / alignment * alignment;
 
-    private static void Page(Stream stream, int alignment)
+    private static void PadToAlignment(Stream stream, int alignment)
     {
         while (stream.Length % alignment != 0)
             stream.WriteByte(0);

@@ -12,10 +12,7 @@ public enum TextureFormat : uint
     A1R5G5B5 = 25,   // D3DFMT_A1R5G5B5
     A8 = 28,   // D3DFMT_A8
     A8B8G8R8 = 32,   // D3DFMT_A8B8G8R8
-    /// <summary>
-    /// C# has no octal literals, so 050 is decimal 50.
-    /// </summary>
-    L8 = 050,   // D3DFMT_L8
+    L8 = 50,   // D3DFMT_L8
     Dxt1 = 0x31545844,   // "DXT1"
     Dxt3 = 0x33545844,   // "DXT3"
     Dxt5 = 0x35545844,   // "DXT5"

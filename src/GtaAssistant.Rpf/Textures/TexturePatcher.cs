@@ -45,14 +45,14 @@ public static class TexturePatcher
                 Name = name,
                 Width = dds.Width,
                 Height = dds.Height,
-                Levels = Math.Max(1, CountMisLevels(dds.Width, dds.Height)),
+                Levels = Math.Max(1, CountMipLevels(dds.Width, dds.Height)),
                 Format = dds.Format,
                 Data = dds.Pixels,
             };
         }
 
         var png = PngImage.Read(imageBytes);
-        var levels = CountMisLevels(png.Width, png.Height);
+        var levels = CountMipLevels(png.Width, png.Height);
         return new GtaTexture
         {
             Name = name,
@@ -65,7 +65,7 @@ public static class TexturePatcher
     }
 
     /// <summary>Number of mip levels needed to reduce <paramref name="width"/>x<paramref name="height"/> to 1x1.</summary>
-    private static int CountMisLevels(int width, int height)
+    private static int CountMipLevels(int width, int height)
     {
         var levelCount = 1;
         while (width > 1 || height > 1)
