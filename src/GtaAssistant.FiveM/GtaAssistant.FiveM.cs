@@ -2,13 +2,11 @@ using System.Text.RegularExpressions;
 
 namespace GtaAssistant.FiveM;
 
-public static partial class FiveMMapScanner
+public static class FiveMMapScanner
 {
-    private static readonly Regex ThisIsAMapPatternRegex = new(@"^\s*this_is_a_map\s+['""]yes['""]", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-    private static Regex ThisIsAMapPattern() => ThisIsAMapPatternRegex;
+    private static readonly Regex ThisIsAMapPattern = new(@"^\s*this_is_a_map\s+['""]yes['""]", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
-    private static readonly Regex DataFilePatternRegex = new(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-    private static Regex DataFilePattern() => DataFilePatternRegex;
+    private static readonly Regex DataFilePattern = new(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]", RegexOptions.Multiline | RegexOptions.IgnoreCase);
 }
 
 public sealed record ArchetypeRef(

@@ -24,41 +24,41 @@ public sealed class MapContent
                                   CancellationToken cancellation = default)
     {
         var content = new MapContent();
-        var maps = resources.SelectMany(r => r.StreamedAssets).ToList();
+        var streamed = resources.SelectMany(r => r.StreamedAssets).ToList();
 
         // Before reading the archetypes: a name stored only as a hash can only
         // be resolved against the names of the streamed files.
-        MetaNames.Learn(maps.Select(m => Path.GetFileNameWithoutExtension(m.AssetName)));
+        MetaNames.Learn(streamed.Select(m => Path.GetFileNameWithoutExtension(m.AssetName)));
 
-        foreach (var map in maps)
+        foreach (var asset in streamed)
         {
             cancellation.ThrowIfCancellationRequested();
-            var extension = Path.GetExtension(map.AssetName);
-            var archetypes = extension.Equals(".ytyp", StringComparison.OrdinalIgnoreCase);
-            var entities = extension.Equals(".ymap", StringComparison.OrdinalIgnoreCase);
-            if (!archetypes && !entities) continue;
-            if (!RageResource.IsResourceFile(map.FullPath)) continue;
+            var extension = Path.GetExtension(asset.AssetName);
+            var isArchetypeFile = extension.Equals(".ytyp", StringComparison.OrdinalIgnoreCase);
+            var isEntityFile = extension.Equals(".ymap", StringComparison.OrdinalIgnoreCase);
+            if (!isArchetypeFile && !isEntityFile) continue;
+            if (!RageResource.IsResourceFile(asset.FullPath)) continue;
 
             try
             {
-                var rsc = RageResource.OpenFile(map.FullPath);
+                var rsc = RageResource.OpenFile(asset.FullPath);
                 if (!MetaFile.IsMeta(rsc)) continue;
                 var meta = MetaReader.Read(MetaFile.Read(rsc));
-                if (archetypes) content.ReadArchetypes(meta, map);
-                else content.ReadEntities(meta, map);
+                if (isArchetypeFile) content.ReadArchetypes(meta, asset);
+                else content.ReadEntities(meta, asset);
             }
             catch (Exception e)
             {
-                content.Unreadable.Add((map, e.Message));
+                content.Unreadable.Add((asset, e.Message));
             }
         }
 
         return content;
     }
 
-    private void ReadArchetypes(MetaObject map, StreamedAsset source)
+    private void ReadArchetypes(MetaObject root, StreamedAsset source)
     {
-        if (map.Field("archetypes") is not MetaArray items) return;
+        if (root.Field("archetypes") is not MetaArray items) return;
         foreach (var item in items.Items.OfType<MetaObject>())
         {
             if (item.Field("name") is not MetaScalar name) continue;
@@ -69,9 +69,9 @@ public sealed class MapContent
         }
     }
 
-    private void ReadEntities(MetaObject map, StreamedAsset source)
+    private void ReadEntities(MetaObject root, StreamedAsset source)
     {
-        if (map.Field("entities") is not MetaArray items) return;
+        if (root.Field("entities") is not MetaArray items) return;
         foreach (var item in items.Items.OfType<MetaObject>())
         {
             if (item.Field("archetypeName") is not MetaScalar archetype) continue;

@@ -56,12 +56,11 @@ public static class ModLibrary
 
         var targets = assets.Where(a => IsGameAsset(a.Name)).Select(a => Path.GetFileNameWithoutExtension(a.Name).ToLowerInvariant()).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal).ToList();
         var kind = Classify(assets, targets);
-        var display = DisplayFrom(kind, targets);
 
         var package = new ModPackage
         {
             SourcePath = path,
-            DisplayName = display,
+            DisplayName = DisplayFrom(kind, targets),
             PackagedName = Clean(packageName) ?? Clean(deviceName),
             Kind = kind,
             Size = new FileInfo(path).Length,
@@ -103,12 +102,11 @@ public static class ModLibrary
         // just filled.
         var targets = assets.Where(a => IsGameAsset(a.Name)).Select(a => Path.GetFileNameWithoutExtension(a.Name).ToLowerInvariant()).Distinct(StringComparer.Ordinal).OrderBy(x => x, StringComparer.Ordinal).ToList();
         var kind = Classify(assets, targets);
-        var display = DisplayFrom(kind, targets);
 
         var package = new ModPackage
         {
             SourcePath = sourcePath,
-            DisplayName = display,
+            DisplayName = DisplayFrom(kind, targets),
             PackagedName = Clean(packageName) ?? Clean(deviceName),
             Kind = kind,
             Size = Directory.Exists(root) ? Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Sum(p => new FileInfo(p).Length) : 0,
@@ -257,89 +255,89 @@ public static class ModLibrary
         ["w_ex_pistolflare"] = "Flare Gun", ["w_pi_pistol50"] = "Pistol .50", ["w_pi_pistol_50"] = "Pistol .50", ["w_pi_sns_pistol"] = "SNS Pistol", ["w_pi_snspistol"] = "SNS Pistol", ["w_pi_sns_pistol_mk2"] = "SNS Pistol Mk II", ["w_pi_ceramicpistol"] = "Ceramic Pistol",
         ["w_pi_wep1_gun"] = "Perico Pistol", ["w_pi_wep1"] = "Perico Pistol", ["w_pi_stungun"] = "Stun Gun", ["w_pi_stungun_mp"] = "Stun Gun", ["w_pi_doubleaction"] = "Double-Action Revolver",
         ["w_pi_revolver_mk2"] = "Heavy Revolver Mk II", ["w_pi_gadgetpistol"] = "Perico Pistol", ["w_pi_vintage_pistol_1"] = "Vintage Pistol", ["w_sb_pdw"] = "Combat PDW", ["w_sb_machinepistol"] = "Machine Pistol",
-        ["w_sr_marksmanriflemk2"] = "Marksman Rifle Mk II", ["w_sr_heavysnipermk2"] = "Heavy Sniper Mk II", ["w_sr_precisionrifle"] = "Precision Rifle", ["w_ar_carbineriflemk2"] = "Carbine Rifle Mk II",
+        ["w_sr_marksmanriflemk2"] = "Marksman Rifle Mk II", ["w_sr_heavysnipermk2"] = "Heavy Sniper Mk II", ["w_sr_precisionrifle"] = "Precision Rifle",
         ["w_ar_bullpupriflemk2"] = "Bullpup Rifle Mk II", ["w_ar_bullpuprifle_mk2"] = "Bullpup Rifle Mk II", ["w_ar_pistolmk2"] = "Pistol Mk II", ["w_sg_pumpshotgunmk2"] = "Pump Shotgun Mk II",
         ["w_sg_bullpupshotgun"] = "Bullpup Shotgun", ["w_sg_dbshotgun"] = "Double Barrel Shotgun", ["w_mg_combatmgmk2"] = "Combat MG Mk II", ["w_me_machette"] = "Machete", ["w_me_machette_lr"] = "Machete",
         ["w_me_nightstick"] = "Nightstick", ["w_me_knife_01"] = "Knife", ["w_me_hatchet"] = "Hatchet", ["w_me_battleaxe"] = "Battle Axe", ["w_me_stone_hatchet"] = "Stone Hatchet",
         ["w_me_knuckle"] = "Knuckle Duster", ["w_me_poolcue"] = "Pool Cue", ["w_me_wrench"] = "Pipe Wrench",
     };
 
-    private static bool IsAttachment(string texture) => texture.StartsWith("w_at_", StringComparison.Ordinal);
+    private static bool IsAttachment(string modelName) => modelName.StartsWith("w_at_", StringComparison.Ordinal);
 
-    private static void Tally(ModKind kind, int count, ref ScanState i)
+    private static void Tally(ModKind kind, int count, ref ScanState state)
     {
         if (count <= 0) return;
-        i.Counts[kind] = i.Counts.GetValueOrDefault(kind) + count;
+        state.Counts[kind] = state.Counts.GetValueOrDefault(kind) + count;
     }
 
-    private static int Count(string[] extensions, ref ScanState i) =>
-        i.Assets.Count(a => Array.Exists(extensions, e => string.Equals(Path.GetExtension(a.Name), e, StringComparison.OrdinalIgnoreCase)));
+    private static int Count(string[] extensions, ref ScanState state) =>
+        state.Assets.Count(a => Array.Exists(extensions, e => string.Equals(Path.GetExtension(a.Name), e, StringComparison.OrdinalIgnoreCase)));
 
     private struct ScanState { public Dictionary<ModKind, int> Counts; public List<ModAsset> Assets; }
 
     private static ModKind Classify(List<ModAsset> assets, List<string> targets)
     {
-        var i = new ScanState { Counts = new(), Assets = assets };
-        Tally(ModKind.WeaponSkin, targets.Count(t => t.StartsWith("w_", StringComparison.Ordinal)), ref i);
-        Tally(ModKind.Map, Count([".ymap", ".ytyp"], ref i), ref i);
-        Tally(ModKind.Audio, Count([".awc", ".rel"], ref i), ref i);
-        Tally(ModKind.Animations, Count([".ycd"], ref i), ref i);
-        Tally(ModKind.Particles, Count([".ypt"], ref i), ref i);
-        Tally(ModKind.Vehicle, Count([".yft"], ref i), ref i);
-        Tally(ModKind.Ped, Count([".ydd"], ref i), ref i);
-        Tally(ModKind.Prop, Count([".ydr"], ref i), ref i);
-        Tally(ModKind.Textures, Count([".ytd"], ref i), ref i);
+        var state = new ScanState { Counts = new(), Assets = assets };
+        Tally(ModKind.WeaponSkin, targets.Count(t => t.StartsWith("w_", StringComparison.Ordinal)), ref state);
+        Tally(ModKind.Map, Count([".ymap", ".ytyp"], ref state), ref state);
+        Tally(ModKind.Audio, Count([".awc", ".rel"], ref state), ref state);
+        Tally(ModKind.Animations, Count([".ycd"], ref state), ref state);
+        Tally(ModKind.Particles, Count([".ypt"], ref state), ref state);
+        Tally(ModKind.Vehicle, Count([".yft"], ref state), ref state);
+        Tally(ModKind.Ped, Count([".ydd"], ref state), ref state);
+        Tally(ModKind.Prop, Count([".ydr"], ref state), ref state);
+        Tally(ModKind.Textures, Count([".ytd"], ref state), ref state);
 
-        if (i.Counts.Count == 0)
+        if (state.Counts.Count == 0)
         {
             // Nothing recognisable as content: either a script or something not yet modelled —
             // which is an answer too rather than an error.
             return assets.Any(a => a.Name.EndsWith(".lua", StringComparison.OrdinalIgnoreCase) || a.Name.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || a.Name.EndsWith(".asi", StringComparison.OrdinalIgnoreCase)) ? ModKind.Script : (assets.Count > 0 ? ModKind.Mixed : ModKind.Unknown);
         }
-        return i.Counts.OrderByDescending(x => x.Value).ThenBy(x => x.Key == ModKind.Textures ? 1 : 0).First().Key;
+        return state.Counts.OrderByDescending(x => x.Value).ThenBy(x => x.Key == ModKind.Textures ? 1 : 0).First().Key;
     }
 
     /// <summary>The readable name of a weapon model name, or the name itself when it isn't a known one.</summary>
-    private static string WeaponName(string texture) => WeaponNames.TryGetValue(texture, out var name) ? name : texture;
+    private static string WeaponName(string modelName) => WeaponNames.TryGetValue(modelName, out var name) ? name : modelName;
 
     /// <summary>The name a user reads in a picker, built from the mod's kind and the names of what it
     /// changes.</summary>
-    private static string DisplayFrom(ModKind kind, List<string> distinct)
+    private static string DisplayFrom(ModKind kind, List<string> targets)
     {
         if (kind == ModKind.WeaponSkin)
         {
-            var weapons = distinct.Where(t => t.StartsWith("w_", StringComparison.Ordinal) && !IsAttachment(t))
+            var weapons = targets.Where(t => t.StartsWith("w_", StringComparison.Ordinal) && !IsAttachment(t))
                 .Select(StripAttachmentSuffix).Distinct().Select(WeaponName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
             if (weapons.Count == 0)
             {
                 // An attachment-only mod names no weapon, so it is named by its attachments instead.
-                var attachments = distinct.Where(IsAttachment).Select(StripAttachmentSuffix).Distinct().ToList();
+                var attachments = targets.Where(IsAttachment).Select(StripAttachmentSuffix).Distinct().ToList();
                 return attachments.Count switch { 0 => "Weapon skin", 1 => $"Attachment: {attachments[0]}", var n => $"Weapon attachments ({n})" };
             }
             return weapons.Count switch { 0 => "Weapon skin", 1 => $"{weapons[0]} skin", var n => $"{weapons[0]} skin +{n - 1}" };
         }
         return kind switch
         {
-            ModKind.Map => Named("Map", distinct), ModKind.Vehicle => Named("Vehicle", distinct), ModKind.Ped => Named("Character", distinct),
-            ModKind.Prop => Named("Props", distinct), ModKind.Particles => Named("Particle effects", distinct), ModKind.Audio => Named("Sounds", distinct),
-            ModKind.Animations => Named("Animations", distinct), ModKind.Textures => Named("Textures", distinct),
+            ModKind.Map => Named("Map", targets), ModKind.Vehicle => Named("Vehicle", targets), ModKind.Ped => Named("Character", targets),
+            ModKind.Prop => Named("Props", targets), ModKind.Particles => Named("Particle effects", targets), ModKind.Audio => Named("Sounds", targets),
+            ModKind.Animations => Named("Animations", targets), ModKind.Textures => Named("Textures", targets),
             ModKind.Script => "Script", ModKind.Mixed => "Mixed content", _ => "Unknown",
         };
     }
 
-    private static string Named(string kind, List<string> distinct)
+    private static string Named(string label, List<string> targets)
     {
-        var names = distinct.Where(t => !t.StartsWith("w_", StringComparison.OrdinalIgnoreCase)).Select(StripAttachmentSuffix).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
-        return names.Count switch { 0 => kind, 1 => $"{kind}: {names[0]}", var n => $"{kind}: {names[0]} +{n - 1}" };
+        var names = targets.Where(t => !t.StartsWith("w_", StringComparison.OrdinalIgnoreCase)).Select(StripAttachmentSuffix).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+        return names.Count switch { 0 => label, 1 => $"{label}: {names[0]}", var n => $"{label}: {names[0]} +{n - 1}" };
     }
 
-    private static string StripAttachmentSuffix(string link)
+    private static string StripAttachmentSuffix(string name)
     {
-        var lower = link.ToLowerInvariant();
+        var lower = name.ToLowerInvariant();
         // The longer suffixes come first, so "_sight_hi" is not cut as "_hi".
         foreach (var suffix in new[] { "_sight_hi", "_supp_hi", "_hi", "+hi", "_mag1", "_mag2", "_mag3", "_clip1", "_clip2", "_sight", "_supp" })
-            if (lower.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return link[..^suffix.Length];
-        return link;
+            if (lower.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return name[..^suffix.Length];
+        return name;
     }
 
     // ---- assembly.xml ----

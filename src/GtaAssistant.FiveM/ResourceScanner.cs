@@ -11,22 +11,20 @@ namespace GtaAssistant.FiveM;
 /// shipped to the client in `stream/`.
 /// </para>
 /// </summary>
-public static partial class ResourceScanner
+public static class ResourceScanner
 {
     /// <summary>The manifest file names that make a folder a resource.</summary>
     private static readonly string[] ManifestNames = ["fxmanifest.lua", "__resource.lua"];
 
     // `this_is_a_map 'yes'` makes the client fetch the resource's map files. Anchored at
     // the start of a line so a commented-out line does not count.
-    private static readonly Regex MapManifestPatternRegex = new(@"^\s*this_is_a_map\s+['""]yes['""]",
+    private static readonly Regex MapManifestPattern = new(@"^\s*this_is_a_map\s+['""]yes['""]",
         RegexOptions.Multiline | RegexOptions.IgnoreCase);
-    private static Regex MapManifestPattern() => MapManifestPatternRegex;
 
     // `data_file 'DLC_WEAPON_PACK_FILE' 'stream/dlc.rpf'` — the launch-time archive route
     // FiveM resources use besides plain stream/ files.
-    private static readonly Regex DataFilePatternRegex = new(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]",
+    private static readonly Regex DataFilePattern = new(@"^\s*data_file\s+['""](?<type>[^'""]+)['""]\s+['""](?<path>[^'""]+)['""]",
         RegexOptions.Multiline | RegexOptions.IgnoreCase);
-    private static Regex DataFilePattern() => DataFilePatternRegex;
 
     /// <summary>Scan a server's resources folder for resources and their streamed content.</summary>
     public static List<FiveMResource> Scan(string resourcesRoot, CancellationToken cancellation = default)
@@ -75,10 +73,10 @@ public static partial class ResourceScanner
             RelativePath = Path.GetRelativePath(resourcesRoot, directory).Replace('\\', '/'),
             ManifestPath = manifestPath,
             ManifestText = manifestText,
-            DeclaresMap = MapManifestPattern().IsMatch(manifestText),
+            DeclaresMap = MapManifestPattern.IsMatch(manifestText),
         };
 
-        foreach (Match match in DataFilePattern().Matches(manifestText))
+        foreach (Match match in DataFilePattern.Matches(manifestText))
             resource.DataFiles.Add((match.Groups["type"].Value, match.Groups["path"].Value.Replace('\\', '/')));
 
         // Only the resource's own stream/ folder holds its streamed assets.

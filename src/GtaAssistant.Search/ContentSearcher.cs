@@ -78,18 +78,18 @@ public sealed class ContentSearcher
         string[] lines = text.Split('\n');
         for (int i = 0; i < lines.Length; i++)
         {
-            string raw = lines[i].TrimEnd('\r');
-            var m = _matcher.Match(raw);
+            string line = lines[i].TrimEnd('\r');
+            var m = _matcher.Match(line);
             if (!m.Success) continue;
 
-            int count = _matcher.Matches(raw).Count;
+            int count = _matcher.Matches(line).Count;
             totalMatches += count;
 
             if (matches.Count < _options.MaxMatchesPerFile)
             {
                 matches.Add(new SearchMatch(
                     LineNumber: i + 1,
-                    Line: TrimEnd(raw),
+                    Line: Clip(line),
                     Column: m.Index + 1,
                     ContextBefore: CollectContext(lines, i - _options.ContextLines, i - 1),
                     ContextAfter: CollectContext(lines, i + 1, i + _options.ContextLines)));
@@ -110,7 +110,7 @@ public sealed class ContentSearcher
         if (_options.Mode == QueryMode.Regex)
         {
             // Latin-1 maps each byte to one character, so a match's index is its byte offset.
-            foreach (Match m in _matcher.Matches(FormatDetector.Latin1.GetString(data)))
+            foreach (Match m in _matcher.Matches(Encoding.Latin1.GetString(data)))
             {
                 totalMatches++;
                 if (matches.Count < _options.MaxMatchesPerFile)
@@ -178,12 +178,12 @@ public sealed class ContentSearcher
         var list = new List<string>();
         for (int i = Math.Max(0, fromInclusive); i <= Math.Min(lines.Length - 1, toInclusive); i++)
         {
-            list.Add(TrimEnd(lines[i].TrimEnd('\r')));
+            list.Add(Clip(lines[i].TrimEnd('\r')));
         }
         return list.Count == 0 ? null : list;
     }
 
-    static string TrimEnd(string s, int max = 400) => s.Length <= max ? s : s[..max] + "…";
+    static string Clip(string s, int max = 400) => s.Length <= max ? s : s[..max] + "…";
 
     internal static byte ToLowerAscii(byte b) => b is >= (byte)'A' and <= (byte)'Z' ? (byte)(b + 32) : b;
 }

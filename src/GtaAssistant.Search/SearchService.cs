@@ -26,7 +26,6 @@ public sealed class SearchService
             if (_options.MaxFiles is int max && summary.FilesWithMatches >= max)
                 yield break;
 
-            string display = file;
             SearchHit? hit = null;
             try
             {
@@ -39,11 +38,11 @@ public sealed class SearchService
                 var data = File.ReadAllBytes(file);
                 summary.FilesScanned++;
 
-                hit = _searcher.SearchBuffer(data, display, Path.GetExtension(file));
+                hit = _searcher.SearchBuffer(data, file, Path.GetExtension(file));
             }
             catch (Exception ex)
             {
-                summary.Errors.Add($"{display}: {ex.Message}");
+                summary.Errors.Add($"{file}: {ex.Message}");
             }
 
             if (hit is null) continue;
@@ -88,8 +87,8 @@ public sealed class SearchService
                 if (nested is null) continue;
 
                 using var _ = nested;
-                foreach (var hit in SearchArchive(nested, summary, displayPath, cancellation))
-                    yield return hit;
+                foreach (var nestedHit in SearchArchive(nested, summary, displayPath, cancellation))
+                    yield return nestedHit;
                 continue;
             }
 
@@ -102,23 +101,23 @@ public sealed class SearchService
                 continue;
             }
 
-            SearchHit? hit2 = null;
+            SearchHit? hit = null;
             try
             {
                 summary.FilesScanned++;
                 var data = archive.ReadEntry(entry);
-                hit2 = _searcher.SearchBuffer(data, displayPath, Path.GetExtension(entry.Name));
+                hit = _searcher.SearchBuffer(data, displayPath, Path.GetExtension(entry.Name));
             }
             catch (Exception ex)
             {
                 summary.Errors.Add($"{displayPath}: {ex.Message}");
             }
 
-            if (hit2 is null) continue;
+            if (hit is null) continue;
 
             summary.FilesWithMatches++;
-            summary.TotalMatches += hit2.TotalMatches;
-            yield return hit2;
+            summary.TotalMatches += hit.TotalMatches;
+            yield return hit;
         }
     }
 

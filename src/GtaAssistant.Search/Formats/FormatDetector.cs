@@ -30,7 +30,6 @@ public static class FormatDetector
 
     static readonly byte[] Utf8Bom = [0xEF, 0xBB, 0xBF], Utf16LeBom = [0xFF, 0xFE], Utf16BeBom = [0xFE, 0xFF];
     static readonly Encoding StrictUtf8 = new UTF8Encoding(false, throwOnInvalidBytes: true);
-    internal static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
     /// <summary>
     /// Detects the format of <paramref name="head"/> (the first bytes of a file), with
@@ -67,7 +66,7 @@ public static class FormatDetector
             if (b < 0x20 && b is not ((byte)'\t' or (byte)'\n' or (byte)'\r' or 0x0C or 0x1B)) control++;
         if (control > head.Length / 50) return new(KnownFormats.Unknown, false, null);
 
-        return Text(head, IsUtf8(head) ? Encoding.UTF8 : Latin1, extension);
+        return Text(head, IsUtf8(head) ? Encoding.UTF8 : Encoding.Latin1, extension);
     }
 
     static FormatDetection Text(ReadOnlySpan<byte> body, Encoding encoding, string extension)
