@@ -61,7 +61,7 @@ public static class AutoInstaller
 
         // User-supplied extensions are normalised, so "ytd", ".YTD" and ".ytd" all become ".ytd".
         // An empty list falls back to the defaults rather than accepting nothing.
-        var strat = new Sink(settings.IncludeExtensions.Count > 0
+        var sink = new Sink(settings.IncludeExtensions.Count > 0
                 ? settings.IncludeExtensions.Select(Normalize).ToHashSet(StringComparer.OrdinalIgnoreCase)
                 : DefaultExtensions.ToHashSet(StringComparer.OrdinalIgnoreCase),
             settings.CompressPackage);
@@ -78,11 +78,11 @@ public static class AutoInstaller
                 ct.ThrowIfCancellationRequested();
                 progress?.Report(mod.Package.DisplayName);
                 var owner = new Owner(Path.GetFileName(mod.SourceArchive), mod.Package.DisplayName);
-                WalkFolder(mod.TreeRoot, owner, strat, result, opened, ct);
+                WalkFolder(mod.TreeRoot, owner, sink, result, opened, ct);
             }
             // This check comes before any change on disk. A run that found no usable files keeps
             // the old package and performs no backup or rename.
-            if (strat.Weapons.Count == 0)
+            if (sink.Package.Count == 0)
                 throw new GtaAssistantException(
                     "Modi so bili prebrani, a nobeden ne nosi uporabnih datotek za igro.");
 
@@ -97,8 +97,8 @@ public static class AutoInstaller
             // Stray packs are renamed before the new package is written. The current package path
             // itself is excluded inside DisableStray.
             if (settings.DisableStrayPacks) DisableStray(modsFolder, package, result);
-            result.FilesInstalled = strat.Weapons.Count;
-            result.Bytes = ModMerge.WrapAsDlcPack(strat.Weapons, package, "gta-assistant mods");
+            result.FilesInstalled = sink.Package.Count;
+            result.Bytes = ModMerge.WrapAsDlcPack(sink.Package, package, "gta-assistant mods");
             result.Validated = true;
 
             // Only now are the leftovers disposable: the package is whole and validated.
@@ -107,7 +107,7 @@ public static class AutoInstaller
                 try { if (Directory.Exists(leftover)) Directory.Delete(leftover, true);
                       else if (File.Exists(leftover)) File.Delete(leftover); } catch { }
         }
-        finally { foreach (var db in opened) db.Dispose(); }
+        finally { foreach (var archive in opened) archive.Dispose(); }
 
         // The readme goes to the app data folder, not the mods folder. The old copy in the mods
         // folder is deleted above, so the client sees only the package there.
@@ -126,10 +126,10 @@ public static class AutoInstaller
             try
             {
                 Directory.CreateDirectory(extra);
-                var lockPath = Path.Combine(extra, packageFile);
-                if (File.Exists(lockPath))
-                    Backup.Create(lockPath, settings.EffectiveBackupDir);
-                File.Copy(package, lockPath, true);
+                var extraPackage = Path.Combine(extra, packageFile);
+                if (File.Exists(extraPackage))
+                    Backup.Create(extraPackage, settings.EffectiveBackupDir);
+                File.Copy(package, extraPackage, true);
                 result.AlsoCopiedTo.Add(extra);
             }
             catch { /* optional extra location; primary install is unaffected */ }
@@ -191,11 +191,11 @@ public static class AutoInstaller
         public Sink(HashSet<string> extensions, bool compress)
         {
             _extensions = extensions;
-            Weapons = new RpfBuilder
+            Package = new RpfBuilder
                 { Compression = compress ? RpfCompressionMode.Auto : RpfCompressionMode.None };
             Taken = new(StringComparer.OrdinalIgnoreCase);
         }
-        public RpfBuilder Weapons { get; }
+        public RpfBuilder Package { get; }
         public Dictionary<string, Owner> Taken { get; }
 
         /// <summary>True for file names whose extension is one we want in the package.</summary>
@@ -245,7 +245,7 @@ public static class AutoInstaller
             }
             else if (sink.Accepts(fname))
             {
-                Claim(fname, owner, () => sink.Weapons.AddFileFrom(fname, file), sink.Taken, report);
+                Claim(fname, owner, () => sink.Package.AddFileFrom(fname, file), sink.Taken, report);
             }
         }
         foreach (var sub in Directory.EnumerateDirectories(dir))
@@ -271,7 +271,7 @@ public static class AutoInstaller
                 continue;
             }
             if (sink.Accepts(e.Name))
-                Claim(e.Name, owner, () => sink.Weapons.AddEntryFrom(archive, e, e.Name), sink.Taken, report);
+                Claim(e.Name, owner, () => sink.Package.AddEntryFrom(archive, e, e.Name), sink.Taken, report);
         }
     }
 
@@ -303,12 +303,12 @@ public static class AutoInstaller
         foreach (var rpf in Directory.EnumerateFiles(dir, "*.rpf", SearchOption.TopDirectoryOnly))
         {
             if (rpf.Equals(package, StringComparison.OrdinalIgnoreCase)) continue;
-            bool readable;
+            bool isDlcPack;
             // A pack counts as loadable only when assembly.xml sits at the archive root, meaning
             // its path has no '/'. A copy in a subfolder does not count.
-            try { using var a = RpfArchive.OpenFile(rpf); readable = a.Files.Any(f => f.Name.Equals("assembly.xml", StringComparison.OrdinalIgnoreCase) && !f.Path.Contains('/')); }
-            catch { readable = false; }
-            if (readable) continue;
+            try { using var a = RpfArchive.OpenFile(rpf); isDlcPack = a.Files.Any(f => f.Name.Equals("assembly.xml", StringComparison.OrdinalIgnoreCase) && !f.Path.Contains('/')); }
+            catch { isDlcPack = false; }
+            if (isDlcPack) continue;
             // An earlier disabled copy with the same name is deleted first, so File.Move does not
             // fail on an existing target.
             var to = rpf + ".disabled-by-gta-assistant";

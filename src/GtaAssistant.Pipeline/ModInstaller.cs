@@ -330,7 +330,7 @@ public static class ModScanner
         {
             // Only weapon-model clashes count as real conflicts; every other shared target is
             // tallied in GenericCollisions.
-            if (IsVersionBound(c.Target)) report.Conflicts.Add(c);
+            if (IsWeaponModel(c.Target)) report.Conflicts.Add(c);
             else report.GenericCollisions++;
         }
 
@@ -341,7 +341,7 @@ public static class ModScanner
     /// Splošna imena si deli veliko paketov — to ni napaka. Spor je le, kadar dva
     /// paketa prepišeta isti model orožja (<c>w_…</c>, brez dodatkov <c>w_at_…</c>).
     /// </summary>
-    private static bool IsVersionBound(string target) =>
+    private static bool IsWeaponModel(string target) =>
         target.StartsWith("w_", StringComparison.Ordinal) && !target.StartsWith("w_at_", StringComparison.Ordinal);
 
     private static string ResolveFreshly(string source, string mine, List<string> notes, CancellationToken ct)
@@ -401,8 +401,8 @@ public static class ModScanner
             var targets = m.Package.Targets;
             // At most four targets are listed; the rest show as a count, e.g. 7 targets give "a,
             // b, c, d +3".
-            var te = string.Join(", ", targets.Take(4)) + (targets.Count > 4 ? $" +{targets.Count - 4}" : "");
-            sb.AppendLine($"| {m.Package.DisplayName} | {m.Package.Kind} | {m.Package.Assets.Count} | {te} | {Path.GetFileName(m.SourceArchive)} |");
+            var targetList = string.Join(", ", targets.Take(4)) + (targets.Count > 4 ? $" +{targets.Count - 4}" : "");
+            sb.AppendLine($"| {m.Package.DisplayName} | {m.Package.Kind} | {m.Package.Assets.Count} | {targetList} | {Path.GetFileName(m.SourceArchive)} |");
         }
         sb.AppendLine();
 
