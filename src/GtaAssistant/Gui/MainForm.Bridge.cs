@@ -123,7 +123,7 @@ public sealed partial class MainForm
     private void PostToWeb(string type, object? payload)
     {
         string json = JsonSerializer.Serialize(new { type, data = payload }, WebJson);
-        if (InvokeRequired) { BeginInvoke(new Action(() => PostJson(json))); return; }
+        if (InvokeRequired) { BeginInvoke(() => PostJson(json)); return; }
         PostJson(json);
     }
 
@@ -184,16 +184,16 @@ public sealed partial class MainForm
             case "removeExtraModsFolder": RemoveExtraModsFolder(msg); break;
             case "modList": await LoadModListAsync(); break;
             case "toggleMod": ToggleMod(msg); break;
-            case "autoInstall": await ValidateInstallPreconditionsAsync(); break;
+            case "autoInstall": await AutoInstallAsync(); break;
             case "install": await RunInstallAsync(msg); break;
-            case "pack": await DoSaveAsync(msg); break;
+            case "pack": await PackFilesAsync(msg); break;
             case "exportPack": await ExportPackAsync(msg); break;
             case "mergeMods": await MergeModsAsync(msg); break;
-            case "exportResource": await MergeSkinsAsync(msg); break;
+            case "exportResource": await ExportResourceAsync(msg); break;
             case "diff": await ComputeRpfDiffAsync(msg); break;
             case "restoreBackup": await RestoreBackupAsync(msg); break;
             case "fiveMLocations": await LoadFiveMLocationsAsync(); break;
-            case "serverReport": await ProcessDroppedPathAsync(msg); break;
+            case "serverReport": await RunServerReportAsync(msg); break;
             case "scanFolder": await HandleModScanAsync(msg); break;
             case "runJobs": await RunJobsAsync(msg); break;
             case "recoverKeys": await RecoverKeysFromGameAsync(); break;
@@ -207,11 +207,11 @@ public sealed partial class MainForm
             case "exportObj": await ExportObjAsync(msg); break;
             case "resourceXml": await ReadResourceXmlAsync(msg); break;
             case "metaToXml": await SaveMetaXmlAsync(msg); break;
-            case "search": await RunRemoveAsync(msg); break;
-            case "saveEdits": await RunCleanupAsync(msg); break;
+            case "search": await SearchArchiveAsync(msg); break;
+            case "saveEdits": await SaveEditsAsync(msg); break;
             case "replaceTexture": await ReplaceTextureAsync(msg); break;
-            case "ytdEdit": await HandleLicenseYtdSaveAsync(msg); break;
-            case "skinArt": await HandleLicenseSkinArtAsync(); break;
+            case "ytdEdit": await EditYtdAsync(msg); break;
+            case "skinArt": await MakeSkinArtAsync(); break;
             case "skinFromImage": await SkinFromImageAsync(msg); break;
             case "cancel": _work?.Cancel(); break;
             default: PostToWeb("editorError", new { message = "Neznano sporočilo: " + msg.Type }); break;
@@ -252,12 +252,12 @@ public sealed partial class MainForm
     private void ToggleMod(ArchiveRequest msg)
     {
         if (string.IsNullOrWhiteSpace(msg.Path)) return;
-        var match = new DisabledModMatcher { @file = msg.Path! };
+        var match = new DisabledModMatcher { fileName = msg.Path! };
         _settings.DisabledMods.RemoveAll(match.MatchesFile);
         bool enabled = msg.Enabled ?? true;
-        if (!enabled) _settings.DisabledMods.Add(match.@file);
+        if (!enabled) _settings.DisabledMods.Add(match.fileName);
         _settings.Save();
-        PostToWeb("modToggled", new { file = match.@file, enabled });
+        PostToWeb("modToggled", new { file = match.fileName, enabled });
         SendSettings();
     }
 

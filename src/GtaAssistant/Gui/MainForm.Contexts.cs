@@ -36,7 +36,7 @@ public sealed partial class MainForm
     }
 
     // Export the chosen mods as a FiveM resource into a server's resources folder.
-    private sealed class ExportHandler
+    private sealed class ResourceExportContext
     {
         public MainForm Owner;
         public ArchiveRequest msg;

@@ -1,5 +1,6 @@
 using System.Drawing.Imaging;
 using System.Text.Json;
+using Bridge;
 using GtaAssistant.Core;
 using GtaAssistant.FiveM;
 using GtaAssistant.Pipeline;
@@ -7,6 +8,7 @@ using GtaAssistant.Rpf;
 using GtaAssistant.Search;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
+using Models;
 
 namespace GtaAssistant.Gui;
 
@@ -22,15 +24,14 @@ public sealed partial class MainForm : Form
         install.includeLoose = install.msg.IncludeLoose ?? false;
         install.merge = install.msg.MergeExisting ?? true;
         install.plan = await Task.Run(install.PreviewInstall);
-        install.Confirmed = false;
-        Invoke(new Action(install.ConfirmInstall));
+        Invoke(install.ConfirmInstall);
         if (!install.Confirmed) return;
         try
         {
             var save = await Task.Run(install.RunInstall);
-            PostToWeb("installDone", new global::Models.DoneEvent<SaveResult>(save));
+            PostToWeb("installDone", new DoneEvent<SaveResult>(save));
         }
-        catch (Exception sav) { PostToWeb("editorError", new { message = sav.Message }); }
+        catch (Exception ex) { PostToWeb("editorError", new { message = ex.Message }); }
     }
 
     private async Task ExportPackAsync(ArchiveRequest msg)
@@ -41,29 +42,27 @@ public sealed partial class MainForm : Form
         export.name = _settings.PackageName.EndsWith(".rpf", StringComparison.OrdinalIgnoreCase) ? _settings.PackageName : _settings.PackageName + ".rpf";
         export.packageRpf = Path.Combine(_settings.ModsFolder ?? "", export.name);
         if (!File.Exists(export.packageRpf)) { PostToWeb("editorError", new { message = $"Paketa ni: {export.packageRpf}. Najprej zaženi »Namesti«."}); return; }
-        export.outPath = null;
-        Invoke(new Action(export.ShowSaveDialog));
+        Invoke(export.ShowSaveDialog);
         if (export.outPath is null) return;
         try
         {
             var res = await Task.Run(export.Export);
             PostToWeb("packExported", new { zipPath = res.ZipPath, bytes = res.Bytes, packageName = res.PackageName });
         }
-        catch (Exception exEx) { PostToWeb("editorError", new { message = "Izvoz ni uspel: " + exEx.Message }); }
+        catch (Exception ex) { PostToWeb("editorError", new { message = "Izvoz ni uspel: " + ex.Message }); }
     }
 
-    private async Task MergeSkinsAsync(ArchiveRequest msg)
+    private async Task ExportResourceAsync(ArchiveRequest msg)
     {
-        var skins = new ExportHandler();
-        skins.Owner = this;
-        skins.msg = msg;
-        if (skins.msg.Paths is null || skins.msg.Paths.Length <= 0) return;
-        skins.name = string.IsNullOrWhiteSpace(skins.msg.ArchiveName) ? "my_skins" : skins.msg.ArchiveName;
-        skins.folder = null;
-        Invoke(new Action(skins.ShowFolderDialog));
-        if (skins.folder is null) return;
-        PostToWeb("mergeBusy", new global::Bridge.BusyState<bool>(true));
-        await RunCancellableAsync(skins.RunExportAsync);
+        var export = new ResourceExportContext();
+        export.Owner = this;
+        export.msg = msg;
+        if (export.msg.Paths is null || export.msg.Paths.Length <= 0) return;
+        export.name = string.IsNullOrWhiteSpace(export.msg.ArchiveName) ? "my_skins" : export.msg.ArchiveName;
+        Invoke(export.ShowFolderDialog);
+        if (export.folder is null) return;
+        PostToWeb("mergeBusy", new BusyState<bool>(true));
+        await RunCancellableAsync(export.RunExportAsync);
     }
 
     private async Task ExtractEntriesAsync(ArchiveRequest msg)
@@ -72,15 +71,14 @@ public sealed partial class MainForm : Form
         extract.Owner = this;
         extract.msg = msg;
         if (string.IsNullOrWhiteSpace(extract.msg.Path) || extract.msg.Entries is null || extract.msg.Entries.Length <= 0) return;
-        extract.outDir = null;
-        Invoke(new Action(extract.ShowExtractDialog));
+        Invoke(extract.ShowExtractDialog);
         if (extract.outDir is null) return;
         try
         {
             int wrote = await Task.Run(extract.ExtractEntries);
             PostToWeb("extractDone", new { count = wrote, outDir = extract.outDir });
         }
-        catch (Exception exZip) { PostToWeb("editorError", new { message = exZip.Message }); }
+        catch (Exception ex) { PostToWeb("editorError", new { message = ex.Message }); }
     }
 
     private async Task ExportTexturesAsync(ArchiveRequest msg)
@@ -90,14 +88,13 @@ public sealed partial class MainForm : Form
         textures.msg = msg;
         if (string.IsNullOrWhiteSpace(textures.msg.Path) || string.IsNullOrWhiteSpace(textures.msg.Query)) return;
         textures.asDds = string.Equals(textures.msg.Format, "dds", StringComparison.OrdinalIgnoreCase);
-        textures.folder = null;
-        Invoke(new Action(textures.ChooseFolder));
+        Invoke(textures.ChooseFolder);
         if (textures.folder is null) return;
         try
         {
             int n = await Task.Run(textures.ExportTextures);
             PostToWeb("texturesExported", new { count = n, folder = textures.folder });
-            global::Bridge.BridgeApi.RevealInExplorer(textures.folder);
+            BridgeApi.RevealInExplorer(textures.folder);
         }
         catch (Exception ex) { PostToWeb("editorError", new { message = ex.Message }); }
     }
@@ -107,7 +104,7 @@ public sealed partial class MainForm : Form
         try
         {
             var locations = await Task.Run(DelegateCache.Instance.FindFiveMLocations);
-            PostToWeb("fiveMLocations", new global::Bridge.LocationList<IReadOnlyList<FiveMLocation>>(locations));
+            PostToWeb("fiveMLocations", new LocationList<IReadOnlyList<FiveMLocation>>(locations));
         }
         catch (Exception ex) { PostToWeb("editorError", new { message = ex.Message }); }
     }
@@ -139,7 +136,7 @@ public sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            global::Bridge.DiagnosticLog.LogException(ex, "webview2-init");
+            DiagnosticLog.LogException(ex, "webview2-init");
             _splash.Close();
             Hide();
             try
@@ -155,8 +152,8 @@ public sealed partial class MainForm : Form
 
     private async Task LoadModListAsync()
     {
-        if (!Directory.Exists(_settings.DownloadsFolder)) { PostToWeb("modList", new global::Models.ModList<object[]>(Array.Empty<object>())); return; }
-        await RunCancellableAsync(WatchFolderAsync);
+        if (!Directory.Exists(_settings.DownloadsFolder)) { PostToWeb("modList", new ModList<object[]>(Array.Empty<object>())); return; }
+        await RunCancellableAsync(ScanModListAsync);
     }
 
     private async Task MergeModsAsync(ArchiveRequest msg)
@@ -166,15 +163,14 @@ public sealed partial class MainForm : Form
         merge.msg = msg;
         if (merge.msg.Paths is null || merge.msg.Paths.Length <= 0) return;
         merge.device = string.IsNullOrWhiteSpace(merge.msg.ArchiveName) ? "merged_mods" : merge.msg.ArchiveName;
-        merge.outPath = null;
-        Invoke(new Action(merge.ShowMergeSaveDialog));
+        Invoke(merge.ShowMergeSaveDialog);
         if (merge.outPath is null) return;
         if (File.Exists(merge.outPath))
         {
             try { File.Delete(merge.outPath); }
-            catch (Exception exDel) { PostToWeb("editorError", new { message = exDel.Message }); return; }
+            catch (Exception ex) { PostToWeb("editorError", new { message = ex.Message }); return; }
         }
-        PostToWeb("mergeBusy", new global::Bridge.BusyState<bool>(true));
+        PostToWeb("mergeBusy", new BusyState<bool>(true));
         await RunCancellableAsync(merge.RunMergeAsync);
     }
 
@@ -182,8 +178,7 @@ public sealed partial class MainForm : Form
     {
         var pick = new ArchiveOpenDialog();
         pick.Owner = this;
-        pick.path = null;
-        Invoke(new Action(pick.PickArchive));
+        Invoke(pick.PickArchive);
         if (pick.path is null) return;
         await OpenEditorAsync(pick.path);
     }

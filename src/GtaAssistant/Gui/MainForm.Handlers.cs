@@ -43,18 +43,15 @@ public sealed partial class MainForm : Form
         catch (Exception ex) { PostToWeb("editorError", new { message = ex.Message }); }
     }
 
-    private async Task DoSaveAsync(ArchiveRequest msg)
+    private async Task PackFilesAsync(ArchiveRequest msg)
     {
         var paths = msg.Paths;
         if (paths is null || paths.Length == 0) return;
-        // A blank format falls back to "rpf", and any other value is lowercased, so "RPF" becomes
-        // "rpf".
-        var format = string.IsNullOrWhiteSpace(msg.Format) ? "rpf" : msg.Format!.ToLowerInvariant();
         // Native save-file dialog (runs on the UI thread).
         string? outPath = null;
         // Invoke blocks until the dialog closes, and the closure writes the chosen path into
         // outPath.
-        this.Invoke(new Action(() =>
+        Invoke(() =>
         {
             using var dlg = new SaveFileDialog
             {
@@ -63,7 +60,7 @@ public sealed partial class MainForm : Form
                 Filter = RpfFilter,
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) outPath = dlg.FileName;
-        }));
+        });
         if (outPath is null) return;
 
         try
@@ -81,14 +78,14 @@ public sealed partial class MainForm : Form
         // fallback title and still saves and resends the settings, but it changes no field.
         var which = msg.Path ?? "";
         string? picked = null;
-        this.Invoke(new Action(() =>
+        Invoke(() =>
         {
             using var dlg = new FolderBrowserDialog
             {
                 Description = which == "downloads" ? "Mapa Downloads" : which == "mods" ? "Mapa mods" : "GTA GaX",
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) picked = dlg.SelectedPath;
-        }));
+        });
         if (picked is null) return;
         switch (which)
         {
@@ -121,13 +118,13 @@ public sealed partial class MainForm : Form
     private async Task RecoverKeysFromGameAsync()
     {
         string? folder = null;
-        this.Invoke(new Action(() =>
+        Invoke(() =>
         {
             using var dlg = new FolderBrowserDialog
             {
             };
             if (dlg.ShowDialog(this) == DialogResult.OK) folder = dlg.SelectedPath;
-        }));
+        });
         if (folder is null) return;
         // Posted only after a folder is chosen. Cancellation and errors are then reported by
         // RunCancellableAsync.
@@ -139,11 +136,11 @@ public sealed partial class MainForm : Form
     {
         if (string.IsNullOrWhiteSpace(msg.Query) || string.IsNullOrWhiteSpace(msg.Texture)) return;
         string? image = null;
-        this.Invoke(new Action(() =>
+        Invoke(() =>
         {
             using var dlg = new OpenFileDialog();
             if (dlg.ShowDialog(this) == DialogResult.OK) image = dlg.FileName;
-        }));
+        });
         if (image is null) return;
 
         try

@@ -200,13 +200,12 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class TextureAddJob
+    private sealed class YtdEditJob
     {
         public MainForm Owner;
         public string image;
         public ArchiveRequest msg;
-        public bool @add;
-        public Predicate<GtaTexture> NameFilter;
+        public bool add;
 
         internal void PickNewTexture()
         {
@@ -225,7 +224,7 @@ public sealed partial class MainForm : Form
         {
             TextureDictionary dictionary = TextureDictionary.Read(RageResource.OpenFile(msg.Query));
             List<GtaTexture> textures = dictionary.Textures.ToList();
-            if (@add)
+            if (add)
             {
                 var matcher = new TextureNameMatcher();
                 matcher.name = Path.GetFileNameWithoutExtension(image).ToLowerInvariant();
@@ -234,7 +233,7 @@ public sealed partial class MainForm : Form
             }
             else
             {
-                textures.RemoveAll(NameFilter ??= new Predicate<GtaTexture>(MatchesTexture));
+                textures.RemoveAll(MatchesTexture);
                 if (textures.Count == 0)
                 {
                     throw new Exception("To bi izpraznilo .ytd.");
@@ -396,11 +395,11 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class EntryBytesContext
+    private sealed class FileBytesLoader
     {
         public ArchiveRequest msg;
 
-        internal byte[] ReadPackageBytes()
+        internal byte[] ReadFileBytes()
         {
             return File.ReadAllBytes(msg.Path);
         }
@@ -420,7 +419,7 @@ public sealed partial class MainForm : Form
     {
         public ArchiveRequest msg;
 
-        internal byte[] ReadQueryBytes()
+        internal byte[] ReadEntryBytes()
         {
             return ArchiveEditor.ReadEntryBytes(msg.Path, msg.Query);
         }
@@ -517,11 +516,11 @@ public sealed partial class MainForm : Form
 
     private sealed class DisabledModMatcher
     {
-        public string @file;
+        public string fileName;
 
         internal bool MatchesFile(string candidate)
         {
-            return candidate.Equals(@file, StringComparison.OrdinalIgnoreCase);
+            return candidate.Equals(fileName, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -625,7 +624,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private sealed class RpfDiffContext
+    private sealed class ServerReportContext
     {
         public ArchiveRequest msg;
         public MainForm Owner;
@@ -643,7 +642,7 @@ public sealed partial class MainForm : Form
     private sealed class ServerReportWork
     {
         public CancellationToken token;
-        public RpfDiffContext Owner;
+        public ServerReportContext Owner;
 
         internal object LoadReport()
         {

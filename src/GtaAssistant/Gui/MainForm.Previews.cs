@@ -13,7 +13,6 @@ public sealed partial class MainForm
     {
         var ctx = new ModelExportContext { msg = msg, Owner = this };
         if (string.IsNullOrWhiteSpace(ctx.msg.Query)) return;
-        ctx.dest = null;
         Invoke(ctx.ChooseModelDestination);
         if (ctx.dest == null) return;
         try
@@ -27,17 +26,17 @@ public sealed partial class MainForm
 
     private async Task AddExtraModsFolderAsync()
     {
-        var pick = new FolderPickState { Owner = this, picked = null };
+        var pick = new FolderPickState { Owner = this };
         Invoke(pick.PickModsFolder);
         if (pick.picked == null) return;
-        if (!Enumerable.Contains(_settings.ExtraModsFolders, pick.picked, StringComparer.OrdinalIgnoreCase))
+        if (!_settings.ExtraModsFolders.Contains(pick.picked, StringComparer.OrdinalIgnoreCase))
             _settings.ExtraModsFolders.Add(pick.picked);
         _settings.Save();
         SendSettings();
         await Task.CompletedTask;
     }
 
-    private async Task ValidateInstallPreconditionsAsync()
+    private async Task AutoInstallAsync()
     {
         if (string.IsNullOrWhiteSpace(_settings.ModsFolder))
         { PostToWeb("editorError", new { message = "FiveM mods mapa ni nastavljena — odpri Nastavitve." }); return; }
@@ -45,12 +44,12 @@ public sealed partial class MainForm
         { PostToWeb("editorError", new { message = "Mapa s prenosi ne obstaja: " + _settings.DownloadsFolder + ". Odpri Nastavitve." }); return; }
         if (IsFiveMRunning())
         { PostToWeb("editorError", new { message = "FiveM je odprt — zapri ga in poskusi znova. Dokler teče, paketa v mods mapi ne morem prepisati." }); return; }
-        await RunCancellableAsync(WatchAutoAsync);
+        await RunCancellableAsync(RunAutoInstallAsync);
     }
 
-    private async Task ProcessDroppedPathAsync(ArchiveRequest msg)
+    private async Task RunServerReportAsync(ArchiveRequest msg)
     {
-        var ctx = new RpfDiffContext { msg = msg, Owner = this };
+        var ctx = new ServerReportContext { msg = msg, Owner = this };
         if (string.IsNullOrWhiteSpace(ctx.msg.Path)) return;
         await RunCancellableAsync(ctx.RunServerReport);
     }
@@ -83,7 +82,7 @@ public sealed partial class MainForm
         if (string.IsNullOrWhiteSpace(loader.msg.Path) || string.IsNullOrWhiteSpace(loader.msg.Query)) return;
         try
         {
-            byte[]? data = await Task.Run(loader.ReadQueryBytes);
+            byte[]? data = await Task.Run(loader.ReadEntryBytes);
             if (data == null)
             { PostToWeb("entryPreview", new { kind = "error", message = "Datoteke ni bilo mogoče prebrati." }); return; }
             string ext = Path.GetExtension(loader.msg.Query).ToLowerInvariant();
@@ -106,12 +105,12 @@ public sealed partial class MainForm
 
     private async Task BuildEntryPreviewWithYtdAsync(ArchiveRequest msg)
     {
-        var ctx = new EntryBytesContext { msg = msg };
+        var ctx = new FileBytesLoader { msg = msg };
         if (string.IsNullOrWhiteSpace(ctx.msg.Path) || !File.Exists(ctx.msg.Path)) return;
         try
         {
             var ytdLoader = new YtdBytesLoader();
-            byte[] data = await Task.Run(ctx.ReadPackageBytes);
+            byte[] data = await Task.Run(ctx.ReadFileBytes);
             string ext = Path.GetExtension(ctx.msg.Path).ToLowerInvariant();
             string fileName = Path.GetFileName(ctx.msg.Path);
             if (ext == ".ytd")

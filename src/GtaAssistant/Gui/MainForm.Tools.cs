@@ -54,7 +54,7 @@ public sealed partial class MainForm : Form
         });
     }
     
-    private async Task HandleLicenseSkinArtAsync()
+    private async Task MakeSkinArtAsync()
     {
         var art = new SkinArtContext { Owner = this };
         Invoke(art.PickSkinFiles);
@@ -108,7 +108,7 @@ public sealed partial class MainForm : Form
     }
 
     // ── Iskanje v arhivu ────────────────────────────────────────────────────
-    private async Task RunRemoveAsync(ArchiveRequest msg)
+    private async Task SearchArchiveAsync(ArchiveRequest msg)
     {
         if (string.IsNullOrWhiteSpace(msg.Path) || string.IsNullOrWhiteSpace(msg.Query)) return;
         await RunCancellableAsync(async ct =>
@@ -119,7 +119,7 @@ public sealed partial class MainForm : Form
     }
     
     // ── YTD save ─────────────────────────────────────────────────────────
-    private async Task HandleLicenseYtdSaveAsync(ArchiveRequest msg)
+    private async Task EditYtdAsync(ArchiveRequest msg)
     {
         if (string.IsNullOrWhiteSpace(msg.Query) ||
             !File.Exists(msg.Query)) return;
@@ -140,7 +140,7 @@ public sealed partial class MainForm : Form
         {
             await Task.Run(() =>
             {
-                new TextureAddJob { Owner = this, msg = msg, image = image!, @add = add }.WriteTexture();
+                new YtdEditJob { Owner = this, msg = msg, image = image!, add = add }.WriteTexture();
             });
             PostToWeb("ytdDone", new { message = $"Tekstura {(add ? "dodana" : "odstranjena")} — testiraj .ytd v FiveM." });
         }
@@ -151,7 +151,7 @@ public sealed partial class MainForm : Form
     }
 
     // ── Editor save ─────────────────────────────────────────────────────────
-    private async Task RunCleanupAsync(ArchiveRequest msg)
+    private async Task SaveEditsAsync(ArchiveRequest msg)
     {
         if (string.IsNullOrWhiteSpace(msg.Path) ||
             msg.Edits == null) return;

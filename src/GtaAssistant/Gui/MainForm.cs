@@ -22,8 +22,6 @@ namespace GtaAssistant.Gui;
 /// </summary>
 public sealed partial class MainForm : Form
 {
-    private sealed partial record ArchiveRequest;
-
     private sealed record EditDto(string LogicalPath, string? Src = null, bool Delete = false);
 
     private async void Reinitialize()
@@ -31,7 +29,7 @@ public sealed partial class MainForm : Form
         await InitializeAsync();
     }
 
-    private async Task WatchAutoAsync(CancellationToken token)
+    private async Task RunAutoInstallAsync(CancellationToken token)
     {
         var installJob = new InstallJob
         {
@@ -68,7 +66,7 @@ public sealed partial class MainForm : Form
         }
     }
 
-    private async Task WatchFolderAsync(CancellationToken token)
+    private async Task ScanModListAsync(CancellationToken token)
     {
         var scanJob = new ModScanJob
         {

@@ -359,7 +359,7 @@ public sealed class NativeFallbackForm : Form
 
     private static TreeNode Build(GtaAssistant.Pipeline.ArchiveNode node)
     {
-        var n = new TreeNode(node.Name + (node.IsDirectory ? "" : "    " + Human(node.Size))) { Tag = node };
+        var n = new TreeNode(node.Name + (node.IsDirectory ? "" : "    " + FormatSize(node.Size))) { Tag = node };
         if (!node.IsDirectory)
         {
             // Colour by file type, matching the legend under the tree.
@@ -384,7 +384,7 @@ public sealed class NativeFallbackForm : Form
     {
         if (node == null || node.IsDirectory || _archive == null) return;
         if (!node.Name.EndsWith(".ytd", StringComparison.OrdinalIgnoreCase))
-        { _texInfo.Text = $"{node.Name}\r\n{Human(node.Size)}\r\n{node.Kind}"; return; }
+        { _texInfo.Text = $"{node.Name}\r\n{FormatSize(node.Size)}\r\n{node.Kind}"; return; }
 
         try
         {
@@ -458,7 +458,7 @@ public sealed class NativeFallbackForm : Form
         return b;
     }
 
-    private static string Human(long bytes)
+    private static string FormatSize(long bytes)
     {
         const long oneMb = 1L << 20, oneGb = 1L << 30;
         return bytes >= oneGb ? $"{bytes / (double)oneGb:0.#} GB"
