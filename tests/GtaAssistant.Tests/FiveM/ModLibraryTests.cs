@@ -1,5 +1,5 @@
 /*
- * Jobs 1-4: reading installed mod packages, finding duplicates and conflicts, merging mods into one
+ * Reading installed mod packages, finding duplicates and conflicts, merging mods into one
  * dlc pack and exporting them as a FiveM resource.
  */
 using GtaAssistant.Core;

@@ -1,5 +1,5 @@
 /*
- * Job 5: reading a FiveM server's resources folder and the archetypes and entities of the map files
+ * Reading a FiveM server's resources folder and the archetypes and entities of the map files
  * its resources stream.
  */
 using GtaAssistant.FiveM;

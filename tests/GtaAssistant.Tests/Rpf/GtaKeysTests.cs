@@ -1,5 +1,5 @@
 /*
- * Job 7: loading a key folder, opening an archive whose tables are AES-encrypted with a key the test
+ * Loading a key folder, opening an archive whose tables are AES-encrypted with a key the test
  * makes, and looking for the AES key in an executable that lacks it.
  */
 using System.Buffers.Binary;

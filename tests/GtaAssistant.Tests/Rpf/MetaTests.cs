@@ -1,5 +1,5 @@
 /*
- * Job 6: a ymap's Meta container read into the value tree and rendered as XML. The test writes a
+ * A ymap's Meta container read into the value tree and rendered as XML. The test writes a
  * CMapData with a hash, an integer, an enum, a vector and an array of structures in a second block.
  */
 using System.Buffers.Binary;

@@ -1,5 +1,5 @@
 /*
- * Job 4: reading a RAGE resource, assembling one from two segments and repacking it; the page-flags
+ * Reading a RAGE resource, assembling one from two segments and repacking it; the page-flags
  * arithmetic those rest on.
  */
 using GtaAssistant.Core;

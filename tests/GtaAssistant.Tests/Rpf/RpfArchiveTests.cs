@@ -1,5 +1,5 @@
 /*
- * Jobs 1-3: reading an archive (stored, deflated, resource and nested entries), writing one with
+ * Reading an archive (stored, deflated, resource and nested entries), writing one with
  * RpfBuilder from bytes, files and other archives' entries, and validating sound and damaged ones.
  */
 using System.Buffers.Binary;

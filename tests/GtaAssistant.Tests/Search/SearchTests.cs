@@ -1,5 +1,5 @@
 /*
- * Job 6: searching a folder and an archive (with a nested archive) by content and by name, and the
+ * Searching a folder and an archive (with a nested archive) by content and by name, and the
  * format sniffing the content search rests on.
  */
 using System.Text;
